@@ -98,7 +98,7 @@ namespace IxviNor.Views
                 HttpClient client = new HttpClient();
                 loading.IsRunning = true;
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-                var taskk = await client.GetStringAsync("https://accessportal.example/api2/access/code-request?estate=" + KW + "&entries=" + entries + "exit=" + exits + "&tel=" + username);
+                var taskk = await client.GetStringAsync("https://accessportal.example/api2/access/code-request?estate=" + KW + "&entries=" + entries + "&exit=" + exits + "&tel=" + username);
 
                 var rep = JsonConvert.DeserializeObject<Code>(taskk);
 

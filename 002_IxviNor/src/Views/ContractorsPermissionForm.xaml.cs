@@ -10,6 +10,8 @@ using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
 using Newtonsoft.Json;
+using Application = Xamarin.Forms.Application;
+using Entry = Xamarin.Forms.Entry;
 
 namespace IxviNor.Views
 {

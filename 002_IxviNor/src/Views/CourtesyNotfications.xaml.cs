@@ -10,6 +10,7 @@ using System.Net.NetworkInformation;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using System.Reflection;
+using SwipeView = Xamarin.Forms.SwipeView;
 
 namespace IxviNor.Views
 {

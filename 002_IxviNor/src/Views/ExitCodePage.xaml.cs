@@ -59,7 +59,7 @@ namespace IxviNor.Views
             {
                 // With no stored user name, this default text is sent as the tel value.
                 string kw = Preferences.Get("UserName", "No Account Linked to this device, Please sign up using your cell phone number.");
-                string estate = Preferences.Get("KW", "null");
+                string estate = Preferences.Get("SignleEstateKW", "null");
                 int timingcounter = Preferences.Get("SignleEstate", (int)3);
                 HttpClient client = new HttpClient();
                 EpLoadingV(true);

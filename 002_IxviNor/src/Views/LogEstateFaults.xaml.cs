@@ -99,7 +99,8 @@ namespace IxviNor.Views
 
             try
             {
-                // SelectedIndex is -1 before a choice, so this reads "MetaData-1". A missing key
+                // With several estates SelectedIndex is -1 before a choice, so this reads
+                // "MetaData-1"; a single estate is selected at index 0. A missing key
                 // returns "null", which fails the Contains check and falls back to the built-in
                 // categories.
                 string MetaDataJson = Preferences.Get("MetaData" + pickerEstate.SelectedIndex.ToString(), "null");
@@ -171,6 +172,7 @@ namespace IxviNor.Views
                 // id under the plain "FaultKW" key.
                 if (Estatesize == 1 || Estatesize == -1)
                 {
+                    pickerEstate.SelectedIndex = 0;
                     pickerEstate.IsVisible = false;
                     SelectEstateDrop.IsVisible = false;
                     // If the list is empty, index 0 throws, and the empty catch swallows it,
@@ -222,9 +224,6 @@ namespace IxviNor.Views
             try
             {
 
-                // With a single hidden estate SelectedIndex stays -1, so contacts come from
-                // "MetaData-1" and EmailContacts may be empty. The mail then opens with no
-                // recipients.
                 string keyword = Preferences.Get("MetaData" + pickerEstate.SelectedIndex.ToString(), "null");
                 List<string> EmailContacts = new List<string>();
 

@@ -69,6 +69,7 @@ namespace IxviNor.Views
 
                         {
                             Preferences.Set("password", EnteredPassword.Text);
+                            Preferences.Set("SignUpCompleted", true);
                             await DisplayAlert("Successful", "Registration successful, should you receive an email requesting account confirmation please kindly disregard the email. You will be redirected to the login page, please login using your 6 digit password.", "OK");
 
                             Application.Current.MainPage = new NavigationPage(new LoginPage(0));
@@ -96,7 +97,7 @@ namespace IxviNor.Views
                             ReceivedData = JsonConvert.DeserializeObject<ReceivedData>(await response.Content.ReadAsStringAsync());
                             if (ReceivedData.result)
                             {
-                                response2 = await client.GetStringAsync("https://portal.residence-hub.example/api2/access/confirm/" + ReceivedData.code);
+                                String response2 = await client.GetStringAsync("https://portal.residence-hub.example/api2/access/confirm/" + ReceivedData.code);
                                 if (response2.Contains("You may now log in with your app."))
                                 {
                                     Preferences.Set("password", EnteredPassword.Text);

@@ -1,0 +1,6 @@
+namespace IxviNor.ViewModels
+{
+    public class BaseViewModel
+    {
+    }
+}
