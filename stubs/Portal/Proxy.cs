@@ -40,7 +40,9 @@ namespace Portal
     {
         readonly TcpListener listener;
         readonly X509Certificate2 certificate;
-        readonly Func<Request, Response> handle;
+        /// <summary>What answers the requests; a test may hand in a fresh portal.</summary>
+        public Func<Request, Response> Handler { get; set; }
+
         readonly HashSet<string> hosts;
         readonly CancellationTokenSource stop = new CancellationTokenSource();
 
@@ -49,7 +51,7 @@ namespace Portal
         public Proxy(int port, string certFile, IEnumerable<string> hosts, Func<Request, Response> handle)
         {
             this.hosts = new HashSet<string>(hosts, StringComparer.OrdinalIgnoreCase);
-            this.handle = handle;
+            Handler = handle;
             certificate = LoadOrMakeCertificate(certFile, this.hosts);
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
@@ -150,7 +152,7 @@ namespace Portal
                     request.Query[Uri.UnescapeDataString(name)] = eq < 0 ? "" : Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' '));
                 }
             Response response;
-            try { response = handle(request); }
+            try { response = Handler(request); }
             catch (Exception e) { response = Response.Text("{\"result\":false,\"error\":\"" + e.Message.Replace("\"", "'") + "\"}", 500); }
             await Write(stream, $"HTTP/1.1 {response.Status} {(response.Status < 400 ? "OK" : "Error")}\r\nContent-Type: {response.ContentType}\r\nContent-Length: {response.Body.Length}\r\n\r\n");
             await stream.WriteAsync(response.Body, 0, response.Body.Length);

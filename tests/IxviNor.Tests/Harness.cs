@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Linq;
+using Portal;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace IxviNor.Tests
+{
+    /// <summary>
+    /// Each test gets a fresh portal (seed data) and a phone with a fresh data folder, running the
+    /// app as the phone stand-in joins it; the portal's proxy is shared by the whole run.
+    /// </summary>
+    public abstract class Harness : IDisposable
+    {
+        static Proxy proxy;
+
+        protected readonly Api Portal;
+        protected Phone.Phone Phone;
+
+        protected Harness()
+        {
+            Portal = new Api(Path.Combine(AppContext.BaseDirectory, "seed.json"));
+            if (proxy == null)
+                proxy = new Proxy(8878, Environment.GetEnvironmentVariable("SSL_CERT_FILE"), Portal.Hosts, Portal.Handle);
+            proxy.Handler = Portal.Handle;
+        }
+
+        protected static string NewFolder() => Directory.CreateTempSubdirectory("ixvinor-phone-").FullName;
+
+        /// <summary>Starts the app on a phone; with the user's PIN, logs that resident in first.</summary>
+        protected string Start(string folder = null) => (Phone = global::Phone.Phone.Start(folder ?? NewFolder())).Screen;
+
+        protected string Do(string command) => Phone.Do(command);
+
+        protected string WaitFor(string text) => Phone.WaitFor(text);
+
+        /// <summary>The number the screen gives the first line holding the text.</summary>
+        protected int N(string text, string screen = null)
+        {
+            var line = (screen ?? Phone.Screen).Split('\n').First(l => l.Contains(text) && l.Contains("["));
+            return int.Parse(line.Substring(line.IndexOf('[') + 1, line.IndexOf(']') - line.IndexOf('[') - 1));
+        }
+
+        protected string Tap(string text) => Do("tap " + N(text));
+
+        protected string Type(string text, string value) => Do($"type {N(text)} {value}");
+
+        /// <summary>A phone on which the seed resident with this number and PIN has logged in.</summary>
+        protected string LoggedIn(string mobile, string pin, string folder = null)
+        {
+            folder ??= NewFolder();
+            File.WriteAllText(Path.Combine(folder, "preferences.json"), $"{{\"UserName\":\"{mobile}\",\"SignUpCompleted\":\"True\",\"UseBiometrics\":\"False\"}}");
+            Start(folder);
+            Type("EnteredPassword", pin);
+            Tap("LOGIN");
+            return WaitFor("== HomePage");
+        }
+
+        public void Dispose() => Phone?.Dispose();
+    }
+}
