@@ -46,7 +46,8 @@ namespace Phone
         {
             if (!Listening)
                 return;
-            Listening = false;
+            // A finger the phone does not know leaves the sensor waiting for another try.
+            Listening = !enrolledFinger;
             MessagingCenter.Send<string>("Auth", enrolledFinger ? "Success" : "Fail");
         }
     }

@@ -112,12 +112,15 @@ namespace Phone
                 CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = culture;
                 while (PopupNavigation.Instance.PopupStack.Count > 0)
                     PopupNavigation.Instance.PopAsync();
-                MessagingCenter.Subscribe<Page, AlertArguments>(phone.subscriber, Page.AlertSignalName, (page, args) => phone.dialogs.Add(new Dialog
+                MessagingCenter.Subscribe<Page, AlertArguments>(phone.subscriber, Page.AlertSignalName, (page, args) =>
                 {
-                    Text = "ALERT " + args.Title + (string.IsNullOrEmpty(args.Message) ? "" : "\n  " + args.Message),
-                    Buttons = new[] { args.Cancel, args.Accept }.Where(b => b != null).ToArray(),
-                    Answer = i => args.SetResult(args.Accept != null && i == (args.Cancel == null ? 0 : 1)),
-                }));
+                    phone.dialogs.Add(new Dialog
+                    {
+                        Text = "ALERT " + args.Title + (string.IsNullOrEmpty(args.Message) ? "" : "\n  " + args.Message),
+                        Buttons = new[] { args.Cancel, args.Accept }.Where(b => b != null).ToArray(),
+                        Answer = i => args.SetResult(args.Accept != null && i == (args.Cancel == null ? 0 : 1)),
+                    });
+                });
                 MessagingCenter.Subscribe<Page, ActionSheetArguments>(phone.subscriber, Page.ActionSheetSignalName, (page, args) =>
                 {
                     var buttons = new[] { args.Cancel, args.Destruction }.Concat(args.Buttons ?? new string[0]).Where(b => b != null).ToArray();
@@ -201,8 +204,10 @@ namespace Phone
                 yield return page;
                 if (page is Shell shell)
                 {
-                    var modal = shell.Navigation.ModalStack.LastOrDefault();
-                    page = modal ?? shell.CurrentPage;
+                    // Shell makes a ShellContent's page only when the platform asks for it.
+                    if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content)
+                        content.GetOrCreateContent();
+                    page = shell.Navigation.ModalStack.LastOrDefault() ?? shell.CurrentPage;
                 }
                 else if (page is NavigationPage navigation)
                     page = navigation.CurrentPage;
@@ -294,7 +299,8 @@ namespace Phone
                 screen.AppendLine("  (phone) " + line);
             if (FingerprintSensor.Listening)
                 screen.AppendLine("  (phone) fingerprint sensor: waiting for a finger");
-            var dialog = dialogs.FirstOrDefault();
+            // As on Android, the newest dialog is on top.
+            var dialog = dialogs.LastOrDefault();
             if (dialog != null)
             {
                 screen.AppendLine("== " + dialog.Text);
@@ -554,7 +560,7 @@ namespace Phone
                 case "date":
                     Act(() =>
                     {
-                        var dialog = dialogs.First(d => d.Picker != null);
+                        var dialog = dialogs.Last(d => d.Picker != null);
                         dialogs.Remove(dialog);
                         dialog.Picker.Date = DateTime.ParseExact(parts[1], "yyyy-MM-dd", CultureInfo.InvariantCulture);
                         dialog.Answer(0);

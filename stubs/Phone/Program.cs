@@ -30,7 +30,7 @@ namespace Phone
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine("phone: " + e.Message);
+                    Console.WriteLine("phone: " + (e.InnerException ?? e).Message);
                     Console.Write(phone.Screen);
                 }
             }

@@ -72,6 +72,7 @@ namespace Portal
         public List<JObject> facilities = new List<JObject>();
         public List<Booking> bookings = new List<Booking>();
         public Dictionary<string, JObject> usermeta = new Dictionary<string, JObject>();
+        public Dictionary<string, string> messagingUsers = new Dictionary<string, string>();
     }
 
     public sealed class Api
@@ -82,7 +83,6 @@ namespace Portal
         readonly List<AccessCode> codes = new List<AccessCode>();
         readonly Dictionary<string, JObject> sos = new Dictionary<string, JObject>();
         readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
-        readonly Dictionary<string, string> messagingUsers = new Dictionary<string, string>();
         readonly List<string> outbox = new List<string>();
         readonly List<string> gateLog = new List<string>();
 
@@ -399,12 +399,12 @@ namespace Portal
             string user = (string)message["UserName"];
             if (path == "signup")
             {
-                messagingUsers[user] = (string)message["Password"];
+                Data.messagingUsers[user] = (string)message["Password"];
                 return Json(new { Result = "Success", Description = "User created" });
             }
             if (path == "signin")
             {
-                if (!messagingUsers.TryGetValue(user ?? "", out var password) || password != (string)message["Password"])
+                if (!Data.messagingUsers.TryGetValue(user ?? "", out var password) || password != (string)message["Password"])
                     return Json(new { Result = "Failed", Description = "Invalid user name or password" }, 401);
                 var token = Guid.NewGuid().ToString("N");
                 tokens[token] = user;

@@ -29,8 +29,17 @@ namespace IxviNor.Tests
 
         protected static string NewFolder() => Directory.CreateTempSubdirectory("ixvinor-phone-").FullName;
 
-        /// <summary>Starts the app on a phone; with the user's PIN, logs that resident in first.</summary>
-        protected string Start(string folder = null) => (Phone = global::Phone.Phone.Start(folder ?? NewFolder())).Screen;
+        /// <summary>Switches a phone on (a fresh one unless a folder is given) and starts the app.</summary>
+        protected string Start(string folder = null, global::Phone.PhoneSettings settings = null) =>
+            (Phone = global::Phone.Phone.Start(folder ?? NewFolder(), settings)).Screen;
+
+        /// <summary>A phone folder whose storage holds these preferences, as a registered phone's would.</summary>
+        protected static string Registered(string mobile, string extra = "")
+        {
+            var folder = NewFolder();
+            File.WriteAllText(Path.Combine(folder, "preferences.json"), $"{{\"UserName\":\"{mobile}\",\"SignUpCompleted\":\"True\",\"StandLocation\":\"DNR\"{extra}}}");
+            return folder;
+        }
 
         protected string Do(string command) => Phone.Do(command);
 
@@ -50,11 +59,11 @@ namespace IxviNor.Tests
         /// <summary>A phone on which the seed resident with this number and PIN has logged in.</summary>
         protected string LoggedIn(string mobile, string pin, string folder = null)
         {
-            folder ??= NewFolder();
-            File.WriteAllText(Path.Combine(folder, "preferences.json"), $"{{\"UserName\":\"{mobile}\",\"SignUpCompleted\":\"True\",\"UseBiometrics\":\"False\"}}");
-            Start(folder);
+            Start(folder ?? Registered(mobile, ",\"UseBiometrics\":\"False\""));
             Type("EnteredPassword", pin);
-            Tap("LOGIN");
+            var screen = Tap("LOGIN");
+            if (screen.Contains("Checking Estates"))
+                Tap("Okay");
             return WaitFor("== HomePage");
         }
 
