@@ -15,7 +15,8 @@ namespace OneSignalSDK.Xamarin
 
     public class OneSignal
     {
-        public static OneSignal Default { get; } = new OneSignal();
+        /// <summary>The SDK of the running app; the phone stand-in makes a new one at each start.</summary>
+        public static OneSignal Default { get; set; } = new OneSignal();
 
         public PushSubscriptionState PushSubscriptionState { get; } = new PushSubscriptionState();
 

@@ -92,10 +92,14 @@ namespace Phone
             Permissions.Answer = name => settings.Permissions.TryGetValue(name, out var answer) ? answer : PermissionStatus.Granted;
             FingerprintSensor.Enrolled = settings.FingerprintEnrolled;
             FingerprintSensor.Listening = false;
+            OneSignalSDK.Xamarin.OneSignal.Default = new OneSignalSDK.Xamarin.OneSignal();
             var culture = new CultureInfo(settings.Culture);
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = culture;
             if (ui == null)
             {
+                // Enough pool threads from the start, so the app's timers and requests are not
+                // held up while the pool grows.
+                ThreadPool.SetMinThreads(16, 16);
                 ui = new UiThread();
                 ui.Crashed += e => current?.Log("app exception: " + e);
                 Device.PlatformServices = new PlatformServices(ui, url => Devices.Use("browser", url));
@@ -114,6 +118,8 @@ namespace Phone
                     PopupNavigation.Instance.PopAsync();
                 MessagingCenter.Subscribe<Page, AlertArguments>(phone.subscriber, Page.AlertSignalName, (page, args) =>
                 {
+                    if (!phone.Mine(page))
+                        return;
                     phone.dialogs.Add(new Dialog
                     {
                         Text = "ALERT " + args.Title + (string.IsNullOrEmpty(args.Message) ? "" : "\n  " + args.Message),
@@ -123,6 +129,8 @@ namespace Phone
                 });
                 MessagingCenter.Subscribe<Page, ActionSheetArguments>(phone.subscriber, Page.ActionSheetSignalName, (page, args) =>
                 {
+                    if (!phone.Mine(page))
+                        return;
                     var buttons = new[] { args.Cancel, args.Destruction }.Concat(args.Buttons ?? new string[0]).Where(b => b != null).ToArray();
                     phone.dialogs.Add(new Dialog { Text = "CHOOSE " + args.Title, Buttons = buttons, Answer = i => args.SetResult(buttons[i]) });
                 });
@@ -143,6 +151,14 @@ namespace Phone
             });
             if (current == this)
                 current = null;
+        }
+
+        /// <summary>False for a page of an app this phone ran before (a test's earlier phone).</summary>
+        bool Mine(Element page)
+        {
+            while (page.Parent != null)
+                page = page.Parent;
+            return !(page is Application) || page == Application.Current;
         }
 
         void Log(string line)
@@ -239,7 +255,7 @@ namespace Phone
 
         static void SetFocused(VisualElement element, bool focused)
         {
-            var key = (BindablePropertyKey)typeof(VisualElement).GetField("IsFocusedPropertyKey", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var key = (BindablePropertyKey)typeof(VisualElement).GetField("IsFocusedPropertyKey", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             ((IVisualElementController)element).SetValueFromRenderer(key, focused);
         }
 
@@ -414,7 +430,7 @@ namespace Phone
                     }, depth);
                     return;
                 case ImageButton imageButton:
-                    Target(screen, $"image button{Named(name)}: {Describe(imageButton.Source)}{(string.IsNullOrEmpty(imageButton.StyleId) || imageButton.StyleId == name ? "" : " -> " + imageButton.StyleId)}", () =>
+                    Target(screen, $"image button{Named(name)}: {Describe(imageButton.Source)}{(string.IsNullOrEmpty(imageButton.StyleId) || imageButton.StyleId == name ? "" : " -> " + imageButton.StyleId)}{(imageButton.IsEnabled ? "" : " (disabled)")}", () =>
                     {
                         if (!imageButton.IsEnabled)
                             return;
@@ -636,7 +652,7 @@ namespace Phone
                 Thread.Sleep(20);
                 if (ui.IsBusy || Volatile.Read(ref HttpWatch.InFlight) > 0)
                     quiet.Restart();
-                else if (quiet.ElapsedMilliseconds > 250)
+                else if (quiet.ElapsedMilliseconds > 400)
                     return;
             }
         }

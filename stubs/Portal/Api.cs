@@ -357,8 +357,8 @@ namespace Portal
             {
                 authcode = authcode, tel = tel, estate = estateId, @for = dayText, exitCode = exitCode, entriesrequested = exitCode ? 0 : entries,
                 message = exitCode
-                    ? $"Your {estate.name} exit code is {authcode}, valid on {dayText} for one exit."
-                    : $"Your {estate.name} access code is {authcode}, valid on {dayText} for {entries} entr{(entries == 1 ? "y" : "ies")}.",
+                    ? $"Your {estate.name} exit code is {authcode}, valid on {dayText} for one exit. http://codelink.example/{authcode}"
+                    : $"Your {estate.name} access code is {authcode}, valid on {dayText} for {entries} entr{(entries == 1 ? "y" : "ies")}. http://codelink.example/{authcode}",
             };
             codes.Add(code);
             return Json(new { result = true, code.authcode, code.exitCode, code.message });

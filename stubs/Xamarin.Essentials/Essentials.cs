@@ -147,14 +147,12 @@ namespace Xamarin.Essentials
         /// <summary>The phone's GPS fix, moved by the phone stand-in; null when it has none.</summary>
         public static Location Position { get; set; }
 
-        public static async Task<Location> GetLocationAsync(GeolocationRequest request)
+        public static Task<Location> GetLocationAsync(GeolocationRequest request)
         {
             if (Permissions.Answer(nameof(Permissions.LocationWhenInUse)) != PermissionStatus.Granted)
                 throw new PermissionException("Location permission was not granted");
-            // A fix takes a moment on a phone; a tenth of a second keeps polling loops calm.
-            await Task.Delay(100).ConfigureAwait(false);
             var fix = Position;
-            return fix == null ? null : new Location(fix.Latitude, fix.Longitude) { Accuracy = fix.Accuracy ?? 5 };
+            return Task.FromResult(fix == null ? null : new Location(fix.Latitude, fix.Longitude) { Accuracy = fix.Accuracy ?? 5 });
         }
     }
 

@@ -48,7 +48,9 @@ namespace IxviNor.Tests
         /// <summary>The number the screen gives the first line holding the text.</summary>
         protected int N(string text, string screen = null)
         {
-            var line = (screen ?? Phone.Screen).Split('\n').First(l => l.Contains(text) && l.Contains("["));
+            screen ??= Phone.Screen;
+            var line = screen.Split('\n').FirstOrDefault(l => l.Contains(text) && l.Contains("["))
+                ?? throw new Xunit.Sdk.XunitException($"nothing to tap holds '{text}'; the screen is:\n{screen}");
             return int.Parse(line.Substring(line.IndexOf('[') + 1, line.IndexOf(']') - line.IndexOf('[') - 1));
         }
 

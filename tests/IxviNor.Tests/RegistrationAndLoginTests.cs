@@ -162,7 +162,8 @@ namespace IxviNor.Tests
         public void J3_ForgotPinMailsThePinToTheResident()
         {
             Start(Registered("0821111111", ",\"UseBiometrics\":\"False\""));
-            Assert.Contains("Your password has been emailed to you.", Tap("I FORGOT MY 6 DIGIT PIN"));
+            Tap("I FORGOT MY 6 DIGIT PIN");
+            WaitFor("Your password has been emailed to you.");
             Assert.Contains("to thandi@mail.example: Your IxviNor PIN is 111111", Portal.Outbox);
         }
 

@@ -128,10 +128,9 @@ namespace IxviNor.Views
                     var contactEstate = await DisplayAlert("Successful", "Code has been marked for cancellation and should be disabled at the gate with in the next 15 minutes, Would you like to contact your estate ?", "Yes Please.", "No Thanks.");
                     if (contactEstate)
                     {
-                        // The repeated "../" pops back up the Shell stack before pushing
-                        // EstateContacts, so the same route works from wherever this page was
-                        // reached.
-                        await Shell.Current.GoToAsync($"../../../../../../EstateContacts");
+                        // The absolute route pops back to HomePage before pushing
+                        // EstateContacts, so it works from wherever this page was reached.
+                        await Shell.Current.GoToAsync($"//HomePage/EstateContacts");
                     }
                 }
                 else
@@ -139,7 +138,7 @@ namespace IxviNor.Views
                     var contactEstate = await DisplayAlert("Failed", "Code cancellation failed, Would you like to contact your estate ?", "Yes Please.", "No Thanks.");
                     if (contactEstate)
                     {
-                        await Shell.Current.GoToAsync($"../../../../../../EstateContacts");
+                        await Shell.Current.GoToAsync($"//HomePage/EstateContacts");
                     }
                 }
 

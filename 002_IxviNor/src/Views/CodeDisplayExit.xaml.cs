@@ -172,9 +172,9 @@ namespace IxviNor.Views
                     var res = await DisplayAlert("Successful", "Code has been marked for cancellation and should be disabled at the gate with in the next 15 mintues, Would you like to contact your estate ?", "Yes Please.", "No Thanks.");
                     if (res)
                     {
-                        // This relative route climbs four levels of the navigation stack before
-                        // opening EstateContacts.
-                        await Shell.Current.GoToAsync("../../../../EstateContacts");
+                        // This absolute route pops back to HomePage before opening
+                        // EstateContacts.
+                        await Shell.Current.GoToAsync("//HomePage/EstateContacts");
                     }
 
                 }
@@ -183,7 +183,7 @@ namespace IxviNor.Views
                     var res = await DisplayAlert("Failed", "Code cancellation failed, Would you like to contact your estate ?", "Yes Please.", "No Thanks.");
                     if (res)
                     {
-                        await Shell.Current.GoToAsync("../../../../EstateContacts");
+                        await Shell.Current.GoToAsync("//HomePage/EstateContacts");
                     }
 
                 }

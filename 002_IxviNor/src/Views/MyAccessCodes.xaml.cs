@@ -25,9 +25,7 @@ namespace IxviNor.Views {
             if (Device.RuntimePlatform == "iOS") {
                 this.On<Xamarin.Forms.PlatformConfiguration.iOS>().SetUseSafeArea(true);
             }
-            // The constructor starts a load as well, and OnAppearing starts another, so two loads
-            // can overlap and add duplicate banners to MainLayout.
-            GetEstatesContacts();
+            // The codes are loaded by OnAppearing, each time the page appears.
             BindingContext = this;
 
             if (Preferences.Get("DarkMode", false))
