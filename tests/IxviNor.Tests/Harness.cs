@@ -69,6 +69,22 @@ namespace IxviNor.Tests
             return WaitFor("== HomePage");
         }
 
+        /// <summary>
+        /// Logs in three times: the first login keeps the estate list, the second fetches its
+        /// metadata, and the third builds the home page from it.
+        /// </summary>
+        protected string LoggedInWithMetadata(string mobile, string pin, string extra = "")
+        {
+            var folder = Registered(mobile, ",\"UseBiometrics\":\"False\"" + extra);
+            for (int i = 0; i < 2; i++)
+            {
+                LoggedIn(mobile, pin, folder);
+                Phone.WaitIdle();
+                Phone.Dispose();
+            }
+            return LoggedIn(mobile, pin, folder);
+        }
+
         public void Dispose() => Phone?.Dispose();
     }
 }

@@ -8,22 +8,6 @@ namespace IxviNor.Tests
 {
     public class HomeAndCodesTests : Harness
     {
-        /// <summary>
-        /// Logs in three times: the first login keeps the estate list, the second fetches its
-        /// metadata, and the third builds the home page from it.
-        /// </summary>
-        string LoggedInWithMetadata(string mobile, string pin, string extra = "")
-        {
-            var folder = Registered(mobile, ",\"UseBiometrics\":\"False\"" + extra);
-            for (int i = 0; i < 2; i++)
-            {
-                LoggedIn(mobile, pin, folder);
-                Phone.WaitIdle();
-                Phone.Dispose();
-            }
-            return LoggedIn(mobile, pin, folder);
-        }
-
         T Pref<T>(Func<T> read) => Phone.OnUi(read);
 
         [Fact]
