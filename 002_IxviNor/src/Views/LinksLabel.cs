@@ -5,32 +5,25 @@ using Xamarin.Forms;
 namespace IxviNor.Views
 {
     /// <summary>
-    /// A label whose http(s) links are shown as tappable spans that open in the browser.
+    /// A label whose http(s) link opens in the browser when the label is tapped.
     /// </summary>
     public class LinksLabel : Label
     {
-        static readonly Regex Link = new Regex(@"https?://[^\s]+");
+        static readonly Regex Link = new Regex(@"https?://\S+");
 
-        protected override void OnPropertyChanged(string propertyName = null)
+        public LinksLabel()
         {
-            base.OnPropertyChanged(propertyName);
-            if (propertyName == TextProperty.PropertyName && Text != null && Link.IsMatch(Text))
+            GestureRecognizers.Add(new TapGestureRecognizer
             {
-                var text = Text;
-                var formatted = new FormattedString();
-                int start = 0;
-                foreach (Match match in Link.Matches(text))
+                Command = new Command(() =>
                 {
-                    formatted.Spans.Add(new Span { Text = text.Substring(start, match.Index - start) });
-                    var link = new Span { Text = match.Value, TextColor = Color.FromHex("#0077C0"), TextDecorations = TextDecorations.Underline };
-                    var uri = new Uri(match.Value);
-                    link.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => Device.OpenUri(uri)) });
-                    formatted.Spans.Add(link);
-                    start = match.Index + match.Length;
-                }
-                formatted.Spans.Add(new Span { Text = text.Substring(start) });
-                FormattedText = formatted;
-            }
+                    Match match = Link.Match(Text ?? string.Empty);
+                    if (match.Success)
+                    {
+                        Device.OpenUri(new Uri(match.Value));
+                    }
+                })
+            });
         }
     }
 }
