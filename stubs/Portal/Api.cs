@@ -399,7 +399,9 @@ namespace Portal
             string user = (string)message["UserName"];
             if (path == "signup")
             {
-                Data.messagingUsers[user] = (string)message["Password"];
+                // A user it holds already keeps its password.
+                if (!Data.messagingUsers.ContainsKey(user))
+                    Data.messagingUsers[user] = (string)message["Password"];
                 return Json(new { Result = "Success", Description = "User created" });
             }
             if (path == "signin")
