@@ -420,24 +420,10 @@ namespace Phone
                     Typing[targets.Count] = t => search.Text = t;
                     return;
                 case Button button:
-                    Target(screen, $"button{Named(name)}: {button.Text}{(button.IsEnabled ? "" : " (disabled)")}", () =>
-                    {
-                        if (!button.IsEnabled)
-                            return;
-                        ((IButtonController)button).SendPressed();
-                        ((IButtonController)button).SendReleased();
-                        ((IButtonController)button).SendClicked();
-                    }, depth);
+                    Target(screen, $"button{Named(name)}: {button.Text}{(button.IsEnabled ? "" : " (disabled)")}", () => Press(button), depth);
                     return;
                 case ImageButton imageButton:
-                    Target(screen, $"image button{Named(name)}: {Describe(imageButton.Source)}{(string.IsNullOrEmpty(imageButton.StyleId) || imageButton.StyleId == name ? "" : " -> " + imageButton.StyleId)}{(imageButton.IsEnabled ? "" : " (disabled)")}", () =>
-                    {
-                        if (!imageButton.IsEnabled)
-                            return;
-                        ((IButtonController)imageButton).SendPressed();
-                        ((IButtonController)imageButton).SendReleased();
-                        ((IButtonController)imageButton).SendClicked();
-                    }, depth);
+                    Target(screen, $"image button{Named(name)}: {Describe(imageButton.Source)}{(string.IsNullOrEmpty(imageButton.StyleId) || imageButton.StyleId == name ? "" : " -> " + imageButton.StyleId)}{(imageButton.IsEnabled ? "" : " (disabled)")}", () => Press(imageButton), depth);
                     return;
                 case Image image:
                     if (tap != null)
@@ -499,6 +485,17 @@ namespace Phone
                 Target(screen, "tap area" + Named(name), () => tap.SendTapped((View)element), depth);
             foreach (var child in Children(element))
                 Write(screen, child, owner, depth + (tap != null ? 1 : 0));
+        }
+
+        /// <summary>A finger on an enabled button: pressed, released, clicked.</summary>
+        static void Press(VisualElement button)
+        {
+            if (!button.IsEnabled)
+                return;
+            var controller = (IButtonController)button;
+            controller.SendPressed();
+            controller.SendReleased();
+            controller.SendClicked();
         }
 
         readonly Dictionary<int, Action<string>> Typing = new Dictionary<int, Action<string>>();
