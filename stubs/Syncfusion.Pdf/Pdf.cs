@@ -40,25 +40,18 @@ namespace Syncfusion.Pdf
         public void Save(Stream stream)
         {
             var builder = new PdfDocumentBuilder();
-            var fonts = new Dictionary<PdfFontFamily, PdfDocumentBuilder.AddedFont>();
+            // Helvetica is the only family the app asks for.
+            var font = builder.AddStandard14Font(Standard14Font.Helvetica);
             foreach (var page in Pages.All)
             {
                 var output = builder.AddPage(PageSize.A4);
                 double height = output.PageSize.Height;
                 if (!SyncfusionLicenseProvider.IsLicensed)
-                    page.Graphics.Operations.Insert(0, new PdfGraphics.Operation
-                    {
-                        Text = SyncfusionLicenseProvider.TrialMessage,
-                        Font = new PdfStandardFont(PdfFontFamily.Helvetica, 8),
-                        Brush = PdfBrushes.Black,
-                        At = new PointF(5, 2)
-                    });
+                    output.AddText(SyncfusionLicenseProvider.TrialMessage, 8, new PdfPoint(5, height - 10), font);
                 foreach (var op in page.Graphics.Operations)
                 {
                     if (op.Text != null)
                     {
-                        if (!fonts.TryGetValue(op.Font.FontFamily, out var font))
-                            fonts[op.Font.FontFamily] = font = builder.AddStandard14Font(Standard14Font.Helvetica);
                         output.SetTextAndFillColor(op.Brush.R, op.Brush.G, op.Brush.B);
                         output.AddText(op.Text, op.Font.Size, new PdfPoint(op.At.X, height - op.At.Y - op.Font.Size), font);
                         output.ResetColor();
