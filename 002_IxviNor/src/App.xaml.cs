@@ -25,7 +25,7 @@ namespace IxviNor
 
             // Puts MockDataStore behind DependencyService lookups.
             DependencyService.Register<MockDataStore>();
-            MainPage = new LoginPage(0);
+            MainPage = new LoginPage();
             // Each estate build picks its own OneSignal app by package name. The comparison is
             // exact and case-sensitive. An unlisted package name skips Initialize completely.
             if (AppInfo.PackageName.Equals("com.example.solnetro"))

@@ -14,6 +14,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using GoogleVisionBarCodeScanner;
 using IxviNor;
 using IxviNor.Views;
@@ -600,8 +601,22 @@ namespace Phone
                 case "finger":
                     Act(() => FingerprintSensor.Read(parts.Length < 2 || parts[1] != "wrong"));
                     break;
+                case "open":
+                    // A link from the phone hands the route to the app's Shell.
+                    Act(() =>
+                    {
+                        if (Shell.Current == null)
+                            Log("phone: no shell is shown to open " + Rest(1));
+                        else
+                            Shell.Current.GoToAsync(Rest(1)).ContinueWith(t => Log("phone: " + t.Exception.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
+                    });
+                    break;
+                case "scanner":
+                    // The scanner plugin's page, opened as a calling page would.
+                    Act(() => Leaf().Navigation.PushModalAsync(new Plugin.BarcodeScanner.BarcodeScannerMobileView()));
+                    break;
                 default:
-                    Log("phone: unknown command " + parts[0] + " (screen, tap N, type N TEXT, pick N ITEM, date YYYY-MM-DD, back, gps LAT LNG, scan TEXT, finger [wrong], quit)");
+                    Log("phone: unknown command " + parts[0] + " (screen, tap N, type N TEXT, pick N ITEM, date YYYY-MM-DD, back, gps LAT LNG, scan TEXT, finger [wrong], open ROUTE, scanner, quit)");
                     break;
             }
             WaitIdle();

@@ -246,12 +246,13 @@ namespace Portal
                 case "usermeta":
                     if (r.Method == "PUT")
                     {
-                        var body = JObject.Parse(r.Body);
-                        body["result"] = true;
+                        var body = JToken.Parse(r.Body) as JObject;
+                        if (body != null)
+                            body["result"] = true;
                         Data.usermeta[Arg(1)] = body;
                         return Ok();
                     }
-                    return Response.Text(Data.usermeta.TryGetValue(Arg(1), out var meta) ? meta.ToString(Formatting.None) : "null");
+                    return Response.Text(Data.usermeta.GetValueOrDefault(Arg(1))?.ToString(Formatting.None) ?? "null");
                 case "estates":
                     return Json(EstatesOf(Arg(1)).Select(e => new { e.id, e.keyword, e.name, e.description, e.estate }));
                 case "meta":
@@ -262,7 +263,7 @@ namespace Portal
                     return CodeRequest(r.Query);
                 case "code-cancel":
                     {
-                        var code = codes.FirstOrDefault(c => c.authcode == r.Query.GetValueOrDefault("code") && c.tel == r.Query.GetValueOrDefault("username") && c.estate == r.Query.GetValueOrDefault("estate") && !c.cancelled);
+                        var code = codes.FirstOrDefault(c => c.authcode == r.Query.GetValueOrDefault("code") && c.tel == r.Query.GetValueOrDefault("username") && SameEstate(c.estate, r.Query.GetValueOrDefault("estate")) && !c.cancelled);
                         if (code == null)
                             return Fail("No such code");
                         code.cancelled = true;
@@ -270,7 +271,7 @@ namespace Portal
                     }
                 case "codes":
                     {
-                        var live = codes.Where(c => c.tel == Arg(1) && c.estate == Arg(2) && !c.cancelled && DateTime.Parse(c.@for, CultureInfo.InvariantCulture) >= DateTime.Today);
+                        var live = codes.Where(c => c.tel == Arg(1) && SameEstate(c.estate, Arg(2)) && !c.cancelled && DateTime.Parse(c.@for, CultureInfo.InvariantCulture) >= DateTime.Today);
                         var estate = Data.estates.FirstOrDefault(e => e.id == Arg(2));
                         var standno = Data.residents.FirstOrDefault(x => x.mobile == Arg(1) && x.estate == Arg(2))?.standno;
                         return Json(new
@@ -338,6 +339,11 @@ namespace Portal
             return Fail("Unknown request " + r.Method + " " + r.Path, 404);
         }
 
+        // Code types of one estate are records sharing "estate"; their codes are listed and
+        // cancelled under any of their ids.
+        bool SameEstate(string id, string otherId) =>
+            Data.estates.FirstOrDefault(e => e.id == id)?.estate == Data.estates.FirstOrDefault(e => e.id == otherId)?.estate;
+
         Response CodeRequest(Dictionary<string, string> q)
         {
             string tel = q.GetValueOrDefault("tel"), estateId = q.GetValueOrDefault("estate");
@@ -357,7 +363,7 @@ namespace Portal
             {
                 authcode = authcode, tel = tel, estate = estateId, @for = dayText, exitCode = exitCode, entriesrequested = exitCode ? 0 : entries,
                 message = exitCode
-                    ? $"Your {estate.name} exit code is {authcode}, valid on {dayText} for one exit. http://codelink.example/{authcode}"
+                    ? $"Your {estate.name} exit code is {authcode}, valid on {dayText} for one exit. http://gatepass.example/{authcode}"
                     : $"Your {estate.name} access code is {authcode}, valid on {dayText} for {entries} entr{(entries == 1 ? "y" : "ies")}. http://codelink.example/{authcode}",
             };
             codes.Add(code);

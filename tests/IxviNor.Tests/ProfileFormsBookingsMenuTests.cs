@@ -152,6 +152,11 @@ namespace IxviNor.Tests
             Assert.DoesNotContain("menu Newsletters", menu);
             Assert.Contains("== BarcodeScan", Tap("menu Scan To Entry/Exit"));
             Tap("HeaderImage");
+            var blank = Tap("Slider").Split('\n').Single(l => l.TrimEnd().EndsWith("] menu")).Trim();
+            Assert.Contains("== LoginPage", Do("tap " + blank.Substring(1, blank.IndexOf(']') - 1)));
+            Type("EnteredPassword", "111111");
+            Tap("LOGIN");
+            WaitFor("== HomePage");
             Tap("Slider");
             var login = Tap("menu Logout");
             Assert.Contains("== LoginPage", login);

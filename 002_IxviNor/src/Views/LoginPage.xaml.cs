@@ -135,6 +135,10 @@ namespace IxviNor.Views
         string REST_API_KEY = "0";
         string APP_ID = "0";
         string APPID = "0";
+        public LoginPage() : this(0)
+        {
+        }
+
         public LoginPage(int LoggedOut)
         {
             LoggedOutActive = LoggedOut;
