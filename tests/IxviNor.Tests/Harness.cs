@@ -51,8 +51,11 @@ namespace IxviNor.Tests
             screen ??= Phone.Screen;
             var line = screen.Split('\n').FirstOrDefault(l => l.Contains(text) && l.Contains("["))
                 ?? throw new Xunit.Sdk.XunitException($"nothing to tap holds '{text}'; the screen is:\n{screen}");
-            return int.Parse(line.Substring(line.IndexOf('[') + 1, line.IndexOf(']') - line.IndexOf('[') - 1));
+            return Number(line);
         }
+
+        /// <summary>The number a screen line carries in its brackets.</summary>
+        protected static int Number(string line) => int.Parse(line.Substring(line.IndexOf('[') + 1, line.IndexOf(']') - line.IndexOf('[') - 1));
 
         protected string Tap(string text) => Do("tap " + N(text));
 

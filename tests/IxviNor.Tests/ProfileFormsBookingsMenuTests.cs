@@ -17,8 +17,7 @@ namespace IxviNor.Tests
         void TapTheSwitchAfter(string label)
         {
             var screen = Phone.Screen.Split('\n').ToList();
-            var line = screen[screen.FindIndex(l => l.Trim() == label) + 1].Trim();
-            Do("tap " + line.Substring(1, line.IndexOf(']') - 1));
+            Do("tap " + Number(screen[screen.FindIndex(l => l.Trim() == label) + 1]));
         }
 
         [Fact]
@@ -152,8 +151,8 @@ namespace IxviNor.Tests
             Assert.DoesNotContain("menu Newsletters", menu);
             Assert.Contains("== BarcodeScan", Tap("menu Scan To Entry/Exit"));
             Tap("HeaderImage");
-            var blank = Tap("Slider").Split('\n').Single(l => l.TrimEnd().EndsWith("] menu")).Trim();
-            Assert.Contains("== LoginPage", Do("tap " + blank.Substring(1, blank.IndexOf(']') - 1)));
+            var blank = Tap("Slider").Split('\n').Single(l => l.TrimEnd().EndsWith("] menu"));
+            Assert.Contains("== LoginPage", Do("tap " + Number(blank)));
             Type("EnteredPassword", "111111");
             Tap("LOGIN");
             WaitFor("== HomePage");
