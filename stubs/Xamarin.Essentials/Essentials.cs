@@ -1,7 +1,8 @@
 // Stand-in for the device parts of Xamarin.Essentials (the served package throws on this platform).
-// Preferences are really kept (a JSON file in the phone's data folder); distances are real
-// great-circle maths. GPS, permissions, share sheet, mail app and dialer are devices: the phone
-// stand-in (stubs/Phone) sets their state and hears what they are handed through Devices.Used.
+// Preferences are really kept (a JSON file in the phone's data folder), and so are the values of
+// secure storage (a file of their own); distances are real great-circle maths. GPS, permissions,
+// share sheet, mail app and dialer are devices: the phone stand-in (stubs/Phone) sets their state
+// and hears what they are handed through Devices.Used.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -84,6 +85,40 @@ namespace Xamarin.Essentials
         public static void Set(string key, bool value) => Write(key, value.ToString());
 
         public static void Set(string key, DateTime value) => Write(key, value.ToBinary().ToString(CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>
+    /// The device's secure storage. A phone keeps these values encrypted under a key of its
+    /// keystore, a device part; this stand-in keeps them apart from the preferences, in their own
+    /// file in the phone's data folder.
+    /// </summary>
+    public static class SecureStorage
+    {
+        static readonly object gate = new object();
+
+        static string FilePath => Path.Combine(FileSystem.AppDataDirectory, "securestorage.json");
+
+        static Dictionary<string, string> Load() => File.Exists(FilePath)
+            ? JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(FilePath))
+            : new Dictionary<string, string>();
+
+        public static Task<string> GetAsync(string key)
+        {
+            lock (gate)
+                return Task.FromResult(Load().TryGetValue(key, out var value) ? value : null);
+        }
+
+        public static Task SetAsync(string key, string value)
+        {
+            lock (gate)
+            {
+                var values = Load();
+                values[key] = value;
+                Directory.CreateDirectory(FileSystem.AppDataDirectory);
+                File.WriteAllText(FilePath, JsonConvert.SerializeObject(values, Formatting.Indented));
+            }
+            return Task.CompletedTask;
+        }
     }
 
     public static class AppInfo

@@ -31,7 +31,11 @@ namespace IxviNor.Tests
             LoggedIn("0821111111", "111111");
             Tap("tile2: scan.png");
             Assert.Contains("Torch: flashlight.png", Tap("Torch"));
+            Fails("GET", "/api2/access/access/");
             Do("scan " + SideGate);
+            WaitFor("ALERT Gate panel failed to open");
+            Mended();
+            Tap("Okay");
             WaitFor("== HomePage");
             Assert.Equal(new[] { "OH-SIDE lane 2 opened for 0821111111" }, Portal.GateLog);
 
@@ -45,6 +49,42 @@ namespace IxviNor.Tests
             Do("scan {\"type\":\"access\",\"panel\":\"AP-MAIN\",\"lane\":\"1\"}");
             WaitFor("ALERT App Access Not Allowed");
             Assert.Single(Portal.GateLog);
+        }
+
+        [Fact]
+        public void CoordinatesKeepTheirSeparatorOnAPhoneWithDecimalPoints()
+        {
+            var settings = global::Phone.PhoneSettings.Load(null);
+            settings.Culture = "en-US";
+            LoggedIn("0821111111", "111111", settings: settings);
+            Tap("tile2: scan.png");
+            Do("scan " + MainGate);
+            WaitFor("474 Meters away.");
+            Do("gps -25.7500 28.1900");
+            WaitFor("== HomePage");
+            Assert.Single(Portal.GateLog);
+
+            Tap("tile5: panic.png");
+            Tap("PanicButton");
+            WaitFor("ALERT Panic Has Been Sent !!!");
+            Assert.Contains(Portal.Outbox, m => m.EndsWith("https://maps.google.com/maps?q=-25.75,28.19"));
+            Tap("okay");
+
+            Phone.WaitIdle();
+            Phone.OnUi(() => Xamarin.Forms.Shell.Current.GoToAsync("LogEstateFaults"));
+            WaitFor("items: Street light");
+            Do($"pick {N("Select an issue")} Pothole");
+            Tap("Submit Fault");
+            Assert.Contains("https://maps.google.com/maps?q=-25.75,28.19", Phone.DeviceLog.Single(l => l.StartsWith("mail:")));
+
+            Tap("homewhite.png");
+            Tap("Slider");
+            Tap("menu My Profile");
+            Tap("Set stand location");
+            Tap("Okay");
+            WaitFor("Location Set");
+            Tap("Okay");
+            Assert.Equal("https://maps.google.com/maps?q=-25.75,28.19", Phone.OnUi(() => Xamarin.Essentials.Preferences.Get("StandLocation", "")));
         }
 
         [Fact]
@@ -105,6 +145,11 @@ namespace IxviNor.Tests
             Assert.Contains("to 0835550001: PANIC from Thandi Mokoena (0821111111): https://maps.google.com/maps?q=-25.7461,28.1881", Portal.Outbox);
             Assert.Contains("== HomePage", Tap("okay"));
             Tap("tile5: panic.png");
+            Fails("POST", "/api2/access/sos/");
+            Tap("PanicButton");
+            WaitFor("ALERT The Panic Message has failed to send !!!");
+            Assert.DoesNotContain("PanicButton: panicbutton.png (disabled)", Tap("okay"));
+            Mended();
             Tap("Cancel panic");
             WaitFor("ALERT Panic Canceled");
             Assert.Empty(Portal.Panics);
@@ -131,6 +176,18 @@ namespace IxviNor.Tests
             Tap("Remove1");
             Phone.WaitIdle();
             Assert.DoesNotContain(Portal.Data.panicContacts, c => c.username == "0822222222");
+            Tap("Okay");
+            Type("name2", "Lindi");
+            Type("number2", "0837770002");
+            Tap("Add2");
+            WaitFor("ALERT Add Contact");
+            Tap("Okay");
+            var slots = WaitFor("entry number1: 0837770002");
+            Assert.DoesNotContain("entry number2: 0837770002", slots);
+            Fails("DELETE", "/api2/access/contact/");
+            Tap("Remove1");
+            Assert.Contains("Failed", WaitFor("ALERT Delete"));
+            Assert.Single(Portal.Data.panicContacts, c => c.username == "0822222222");
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Portal;
 using Xunit;
 
@@ -33,11 +35,16 @@ namespace IxviNor.Tests
         protected string Start(string folder = null, global::Phone.PhoneSettings settings = null) =>
             (Phone = global::Phone.Phone.Start(folder ?? NewFolder(), settings)).Screen;
 
-        /// <summary>A phone folder whose storage holds these preferences, as a registered phone's would.</summary>
-        protected static string Registered(string mobile, string extra = "")
+        /// <summary>
+        /// A phone folder whose storage holds these preferences, as a registered phone's would, and
+        /// in its secure storage the PIN that registration saved, where one is given.
+        /// </summary>
+        protected static string Registered(string mobile, string extra = "", string pin = null)
         {
             var folder = NewFolder();
             File.WriteAllText(Path.Combine(folder, "preferences.json"), $"{{\"UserName\":\"{mobile}\",\"SignUpCompleted\":\"True\",\"StandLocation\":\"DNR\"{extra}}}");
+            if (pin != null)
+                File.WriteAllText(Path.Combine(folder, "securestorage.json"), $"{{\"password\":\"{pin}\"}}");
             return folder;
         }
 
@@ -61,32 +68,54 @@ namespace IxviNor.Tests
 
         protected string Type(string text, string value) => Do($"type {N(text)} {value}");
 
-        /// <summary>A phone on which the seed resident with this number and PIN has logged in.</summary>
-        protected string LoggedIn(string mobile, string pin, string folder = null)
+        /// <summary>
+        /// A phone on which the seed resident with this number and PIN has logged in. The estate
+        /// metadata this login fetches is held back until the home page shows, as on a slow
+        /// network, so that page follows the metadata of the logins before.
+        /// </summary>
+        protected string LoggedIn(string mobile, string pin, string folder = null, global::Phone.PhoneSettings settings = null)
         {
-            Start(folder ?? Registered(mobile, ",\"UseBiometrics\":\"False\""));
-            Type("EnteredPassword", pin);
-            var screen = Tap("LOGIN");
-            if (screen.Contains("Checking Estates"))
-                Tap("Okay");
-            return WaitFor("== HomePage");
+            proxy.Handler = r =>
+            {
+                for (var wait = Stopwatch.StartNew(); r.Path.StartsWith("/api2/access/meta/") && wait.Elapsed.TotalSeconds < 10
+                    && !Phone.OnUi(() => Xamarin.Forms.Shell.Current?.CurrentPage is IxviNor.Views.HomePage);)
+                    Thread.Sleep(50);
+                return Portal.Handle(r);
+            };
+            try
+            {
+                Start(folder ?? Registered(mobile, ",\"UseBiometrics\":\"False\""), settings);
+                Type("EnteredPassword", pin);
+                var screen = Tap("LOGIN");
+                if (screen.Contains("Checking Estates"))
+                    Tap("Okay");
+                return WaitFor("== HomePage");
+            }
+            finally
+            {
+                proxy.Handler = Portal.Handle;
+            }
         }
 
         /// <summary>
-        /// Logs in three times: the first login keeps the estate list, the second fetches its
-        /// metadata, and the third builds the home page from it.
+        /// Logs in twice: the first login keeps the estate list and fetches its metadata, and the
+        /// second builds the home page from it (the side menu follows from the next login).
         /// </summary>
         protected string LoggedInWithMetadata(string mobile, string pin, string extra = "")
         {
             var folder = Registered(mobile, ",\"UseBiometrics\":\"False\"" + extra);
-            for (int i = 0; i < 2; i++)
-            {
-                LoggedIn(mobile, pin, folder);
-                Phone.WaitIdle();
-                Phone.Dispose();
-            }
+            LoggedIn(mobile, pin, folder);
+            Phone.WaitIdle();
+            Phone.Dispose();
             return LoggedIn(mobile, pin, folder);
         }
+
+        /// <summary>From now on the portal answers this method on paths starting so with a server error.</summary>
+        protected void Fails(string method, string path) =>
+            proxy.Handler = r => r.Method == method && r.Path.StartsWith(path) ? Response.Text("{\"result\":false}", 500) : Portal.Handle(r);
+
+        /// <summary>The portal answers every request again.</summary>
+        protected void Mended() => proxy.Handler = Portal.Handle;
 
         public void Dispose() => Phone?.Dispose();
     }

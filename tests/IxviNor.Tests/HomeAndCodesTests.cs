@@ -71,6 +71,17 @@ namespace IxviNor.Tests
         {
             LoggedIn("0821111111", "111111");
             Phone.OnUi(() => { Preferences.Set("StandLocation", (string)null); return 0; });
+            Phone.OnUi(() => Shell.Current.GoToAsync("CodeDisplay"));
+            Assert.Contains("ALERT No Code", Tap("Share access code"));
+            Tap("Okay");
+            Preferences.Set("StandLocation", "https://maps.google.com/maps?q=-25.7461,28.1881");
+            Assert.Contains("ALERT No Code", Tap("Share code with stand location"));
+            Tap("Okay");
+            Preferences.Set("StandLocation", (string)null);
+            Tap("Revoke code");
+            Assert.Contains("ALERT No Code", Tap("YES! CANCEL THE CODE."));
+            Tap("Okay");
+            Tap("homewhite.png");
             var page = Tap("tile0: entry.png");
             Assert.Contains("== EntryExitCodePage", page);
             Tap("DateButton");

@@ -33,6 +33,32 @@ namespace IxviNor.Tests
         }
 
         [Fact]
+        public void SwipedNotificationsLeaveInAnyOrderAndStayGone()
+        {
+            LoggedInWithMetadata("0821111111", "111111");
+            Tap("tile1:");
+            WaitFor("Refuse collection moves to Tuesday.");
+            void Swipe(int row) => Do("tap " + Number(Phone.Screen.Split('\n').Where(l => l.Contains("swipe Delete")).ElementAt(row)));
+            var rows = Phone.Screen.Split('\n').Where(l => l.Contains("checkbox")).Count();
+            Assert.Equal(3, rows);
+            Swipe(0);
+            Tap("checkbox");
+            Tap("DeleteButton");
+            Phone.WaitIdle();
+            Assert.Equal(1, Phone.Screen.Split('\n').Count(l => l.Contains("checkbox")));
+            Portal.Data.notifications.ForEach(n => n.read = "0");
+            Tap("homewhite.png");
+            Tap("tile1:");
+            WaitFor("Welcome to Oak Hill.");
+            Swipe(0);
+            Swipe(1);
+            Swipe(0);
+            Phone.WaitIdle();
+            Assert.Equal(1, Phone.Screen.Split('\n').Count(l => l.Contains("checkbox")));
+            Assert.Single(Portal.Data.notifications, n => n.read == "0");
+        }
+
+        [Fact]
         public void NotificationSettingsRefreshAndDeleteAllOnlyWhenConfirmed()
         {
             LoggedInWithMetadata("0821111111", "111111");
@@ -44,6 +70,12 @@ namespace IxviNor.Tests
             Tap("Delete all notifications?");
             Tap("CANCEL");
             Assert.All(Portal.Data.notifications.Where(n => n.id != "N4"), n => Assert.Equal("0", n.read));
+            Fails("DELETE", "/api2/access/notifications/");
+            Tap("Delete all notifications?");
+            Tap("DELETE ALL NOTIFICATIONS?");
+            WaitFor("The notifications could not be deleted");
+            Tap("Okay");
+            Mended();
             Tap("Delete all notifications?");
             Tap("DELETE ALL NOTIFICATIONS?");
             WaitFor("All notifications deleted.");

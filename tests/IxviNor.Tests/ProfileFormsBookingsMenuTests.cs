@@ -27,6 +27,7 @@ namespace IxviNor.Tests
             Tap("Slider");
             Tap("menu My Profile");
             WaitFor("FirstName: Thandi");
+            Assert.Equal("OH1", Phone.OnUi(() => Preferences.Get("FaultKW", "")));
             Type("FirstName", " ");
             Assert.Contains("first name field cannot be blank", Tap("SaveChanges"));
             Tap("OK");
@@ -48,7 +49,8 @@ namespace IxviNor.Tests
             WaitFor("Your PIN has been changed");
             Assert.Contains("== MyProfile", Tap("OK"));
             Assert.Equal("123456", Portal.Data.accounts.Single(a => a.mobile == "0821111111").password);
-            Assert.Equal("123456", Phone.OnUi(() => Preferences.Get("password", "")));
+            Assert.Equal("123456", Phone.OnUi(() => SecureStorage.GetAsync("password").Result));
+            Assert.Null(Phone.OnUi(() => Preferences.Get("password", (string)null)));
         }
 
         [Fact]
@@ -59,11 +61,28 @@ namespace IxviNor.Tests
             Tap("menu My Profile");
             Tap("DeleteAccount");
             Assert.Contains("== MyProfile", Tap("Cancel"));
+            Fails("PUT", "/api2/access/usermeta/");
+            Tap("DeleteAccount");
+            Tap("Yes");
+            WaitFor("Your account could not be deleted");
+            Assert.Equal("0821111111", Phone.OnUi(() => Preferences.Get("UserName", "")));
+            Tap("Okay");
+            Mended();
             Tap("DeleteAccount");
             Tap("Yes");
             WaitFor("Your account has been deleted");
             Assert.Contains("Welcome to IxviNor", Tap("Okay"));
             Assert.Equal("null", Phone.OnUi(() => Preferences.Get("UserName", "")));
+        }
+
+        [Fact]
+        public void ProfileKeysEachFaultEstateByItsPickerEntry()
+        {
+            LoggedIn("0822222222", "222222");
+            Tap("Slider");
+            Tap("menu My Profile");
+            WaitFor("FirstName: Pieter");
+            Assert.Equal("SR2", Phone.OnUi(() => Preferences.Get("FaultKW0", "")));
         }
 
         [Fact]
@@ -73,6 +92,7 @@ namespace IxviNor.Tests
             Go("ContractorsPermissionForm");
             WaitFor("(Company name)");
             Phone.WaitIdle();
+            Assert.Equal("OH1", Phone.OnUi(() => Preferences.Get("FaultKW", "")));
             Type("(Company name)", "Bright Builders");
             Type("(Number of workers)", "4");
             Tap("2026 Dec");
@@ -137,6 +157,17 @@ namespace IxviNor.Tests
             Tap("Yes, Delete the booking.");
             WaitFor("The booking has been deleted.");
             Assert.Equal(new[] { "other" }, Portal.Data.bookings.Select(b => b.BookingGuidId));
+        }
+
+        [Fact]
+        public void SlotsEndByClosingTimeFromTheFirstLogin()
+        {
+            LoggedIn("0821111111", "111111", Registered("0821111111", ",\"UseBiometrics\":\"False\"", "111111"));
+            Phone.WaitIdle();
+            Go("FacilitiesBooking");
+            WaitFor("Clubhouse");
+            Do("tap " + Number(Phone.Screen.Split('\n').Where(l => l.Contains("Make A Booking")).ElementAt(1)));
+            Assert.DoesNotContain("14:00 - 16:00", WaitFor("items: 10:00 - 12:00"));
         }
 
         [Fact]

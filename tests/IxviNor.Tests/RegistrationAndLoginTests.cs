@@ -95,7 +95,7 @@ namespace IxviNor.Tests
         [Fact]
         public void J2_ResidentLogsInByPinAndOpensTheShellOnHome()
         {
-            Start(Registered("0821111111", ",\"UseBiometrics\":\"False\""));
+            Start(Registered("0821111111", ",\"UseBiometrics\":\"False\"", "111111"));
             Assert.Contains("Please Enter a Password", Tap("LOGIN"));
             Tap("OK");
             Type("EnteredPassword", "999999");
@@ -108,6 +108,10 @@ namespace IxviNor.Tests
             var home = WaitFor("== HomePage");
             Assert.Contains("tile0: entry.png", home);
             Assert.Contains("\"id\":\"OH1\"", Phone.OnUi(() => Xamarin.Essentials.Preferences.Get("EstateList", "")));
+            Phone.WaitIdle();
+            Assert.Contains("appLayout", Phone.OnUi(() => Xamarin.Essentials.Preferences.Get("MetaData0", "")));
+            Assert.NotEqual("null", Phone.OnUi(() => Xamarin.Essentials.Preferences.Get("Zero1Token", "null")));
+            Assert.Null(Phone.OnUi(() => Xamarin.Essentials.Preferences.Get("password", (string)null)));
         }
 
         [Fact]
@@ -128,10 +132,7 @@ namespace IxviNor.Tests
         [Fact]
         public void LoginAlertsForAProfileUsedOnAnotherDeviceAndForANumberWithNoEstate()
         {
-            var folder = Registered("0825555555", ",\"UseBiometrics\":\"False\"");
-            LoggedIn("0825555555", "555555", folder);
-            Phone.Dispose();
-            Start(folder);
+            Start(Registered("0825555555", ",\"UseBiometrics\":\"False\""));
             Type("EnteredPassword", "555555");
             Tap("LOGIN");
             WaitFor("Profile Blocked");
@@ -146,12 +147,20 @@ namespace IxviNor.Tests
         [Fact]
         public void FingerprintLogsInWhenEnrolledAndAlertsWhenNot()
         {
-            var folder = Registered("0821111111", ",\"password\":\"111111\",\"number\":\"1\"");
+            var folder = Registered("0821111111", ",\"number\":\"1\"", "111111");
             Assert.Contains("fingerprint sensor: waiting for a finger", Start(folder));
             Do("finger wrong");
             Assert.DoesNotContain("== HomePage", Phone.Screen);
             Do("finger");
             WaitFor("== HomePage");
+
+            var said = new System.Collections.Generic.List<string>();
+            Portal.Said += said.Add;
+            Start(Registered("0821111111", ",\"number\":\"1\""));
+            Do("finger");
+            Assert.Contains("Please login using your password", WaitFor("ALERT Login"));
+            Tap("Okay");
+            Assert.DoesNotContain(said, r => r.Contains("/signin?"));
 
             var settings = global::Phone.PhoneSettings.Load(null);
             settings.FingerprintEnrolled = false;

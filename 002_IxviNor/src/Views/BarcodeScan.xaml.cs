@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
@@ -193,7 +194,7 @@ namespace IxviNor.Views
                             switcher = false;
                         } else if (GateLocationData[i].Equals('.'))
                         {
-                            Longitude = Longitude + ",";
+                            Longitude = Longitude + NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
                         } else
                         {
                             Longitude = Longitude + string.Format("{0}", GateLocationData[i]);
@@ -203,7 +204,7 @@ namespace IxviNor.Views
                     {
                         if (GateLocationData[i].Equals('.'))
                         {
-                            Latitude = Latitude + ",";
+                            Latitude = Latitude + NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
                         }
                         else
                         {
@@ -237,8 +238,17 @@ namespace IxviNor.Views
             client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
 
 
-            HttpResponseMessage result = await client.GetAsync("https://api.example/api2/access/access/" + Username + "/" + Panel + "/" + Lane);
-            string AccessResult = await result.Content.ReadAsStringAsync();
+            string AccessResult;
+            try
+            {
+                HttpResponseMessage result = await client.GetAsync("https://api.example/api2/access/access/" + Username + "/" + Panel + "/" + Lane);
+                AccessResult = await result.Content.ReadAsStringAsync();
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Error", ex.Message, "Okay");
+                return;
+            }
 
 
             if (AccessResult.Contains("\"result\":true"))
@@ -256,8 +266,8 @@ namespace IxviNor.Views
             }
             else
             {
-                GetLocation();
                 await DisplayAlert("Gate panel failed to open", "The gate failed to open, retrying.", "Okay");
+                OpenGate();
 
             }
 
@@ -277,7 +287,7 @@ namespace IxviNor.Views
         public async Task<object> CompareLocation(Location GateLocaion)
         {
             bool runloop = true;
-            while (runloop)
+            while (runloop && Run)
             {
                 if (FoundLocation)
                 {
@@ -317,18 +327,28 @@ namespace IxviNor.Views
         {
             while (Run)
             {
-                var location = await Geolocation.GetLocationAsync(new GeolocationRequest
+                try
                 {
-                    DesiredAccuracy = GeolocationAccuracy.Best,
-                    Timeout = TimeSpan.FromSeconds(5)
-                });
-                Devicelocation = location;
-                FoundLocation = true;
-                float Accuracy = (float)Devicelocation.Accuracy;
-                Device.BeginInvokeOnMainThread(() =>
+                    var location = await Geolocation.GetLocationAsync(new GeolocationRequest
+                    {
+                        DesiredAccuracy = GeolocationAccuracy.Best,
+                        Timeout = TimeSpan.FromSeconds(5)
+                    });
+                    if (location != null)
+                    {
+                        Devicelocation = location;
+                        FoundLocation = true;
+                        float Accuracy = (float)Devicelocation.Accuracy;
+                        Device.BeginInvokeOnMainThread(() =>
+                        {
+                            HeaderLabel.Text = "Accurate to: " + Accuracy.ToString("00.00") + " Meters ";
+                        });
+                    }
+                }
+                catch (Exception)
                 {
-                    HeaderLabel.Text = "Accurate to: " + Accuracy.ToString("00.00") + " Meters ";
-                });
+                    // No fix this time: keep polling.
+                }
                
                 await Task.Delay(500);
             }

@@ -58,7 +58,7 @@ namespace IxviNor.Views
                 var result = JsonConvert.DeserializeObject<Response>(await response.Content.ReadAsStringAsync());
                 if (result.result)
                 {
-                    Preferences.Set("password", EnteredPassword.Text);
+                    await SecureStorage.SetAsync("password", EnteredPassword.Text);
                     await DisplayAlert("Update", "Your PIN has been changed", "OK");
                     await Navigation.PopModalAsync(true);
                 }

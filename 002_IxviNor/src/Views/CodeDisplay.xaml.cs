@@ -57,9 +57,13 @@ namespace IxviNor.Views
             else
             {
                 string shareText = string.Empty;
-                // With no stored code this deserializes to null and the message access below
-                // throws.
+                // With no stored code this deserializes to null, and there is nothing to share.
                 Code accessCode = JsonConvert.DeserializeObject<Code>(Preferences.Get("AccessCode", "null"));
+                if (accessCode == null)
+                {
+                    await DisplayAlert("No Code", "There is no access code on this device.", "Okay");
+                    return;
+                }
 
                 // The stand location is spliced in just before the link so the link stays last in
                 // the shared text; Replace acts on every occurrence of the link.
@@ -90,6 +94,11 @@ namespace IxviNor.Views
             // Reads the code fresh from preferences on each tap, so a code stored after the page
             // opened is shared.
             Code code = JsonConvert.DeserializeObject<Code>(Preferences.Get("AccessCode", "null"));
+            if (code == null)
+            {
+                await DisplayAlert("No Code", "There is no access code on this device.", "Okay");
+                return;
+            }
             await Share.RequestAsync(new ShareTextRequest
             {
                 Subject = "SolneTro Access Code",
@@ -110,6 +119,11 @@ namespace IxviNor.Views
                 string userName = Preferences.Get("UserName", "No Account Linked to this device, Please sign up using your cell phone number.");
                 string estateKeyword = Preferences.Get("SignleEstateKW", "null");
                 Code accessCode = JsonConvert.DeserializeObject<Code>(Preferences.Get("AccessCode", "null"));
+                if (accessCode == null)
+                {
+                    await DisplayAlert("No Code", "There is no access code on this device.", "Okay");
+                    return;
+                }
 
                 int siteID = Preferences.Get("SignleEstate", 3);
 
@@ -117,10 +131,18 @@ namespace IxviNor.Views
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                 // Only the user name, auth code and estate keyword go to the service; siteID read
                 // above is not sent.
-                string response = await client.GetStringAsync($"https://gateservice.example/api2/access/code-cancel?username=" + userName + "&code=" + accessCode.authcode + "&estate=" + estateKeyword);
                 // The service reply reuses the Code shape, and only its result flag decides
-                // success or failure here.
-                Code cancelResult = JsonConvert.DeserializeObject<Code>(response);
+                // success or failure here; a request that fails counts as a failed cancellation.
+                Code cancelResult;
+                try
+                {
+                    string response = await client.GetStringAsync($"https://gateservice.example/api2/access/code-cancel?username=" + userName + "&code=" + accessCode.authcode + "&estate=" + estateKeyword);
+                    cancelResult = JsonConvert.DeserializeObject<Code>(response);
+                }
+                catch (Exception)
+                {
+                    cancelResult = new Code();
+                }
                 if (cancelResult.result)
                 {
                     // Success only means the code was marked for cancellation; the message tells

@@ -125,13 +125,13 @@ namespace IxviNor.Views
                 // that the device is offline. A ping to a public address tells the two apart.
                 if (Ex.Message.Contains("Unable to resolve host"))
                 {
-                    Ping myPing = new Ping();
+                    // A ping that cannot even be sent means no network.
+                    using Ping myPing = new Ping();
                     String host = "8.8.8.8";
                     int timeout = 2000;
-                    // Ping.Send is synchronous, so this handler waits up to the 2000 ms timeout
-                    // before an alert appears.
-                    PingReply reply = myPing.Send(host, timeout);
-                    if (reply.Status == IPStatus.Success)
+                    PingReply reply = null;
+                    try { reply = await myPing.SendPingAsync(host, timeout); } catch (PingException) { }
+                    if (reply?.Status == IPStatus.Success)
                     {
                         await DisplayAlert("Maintenance", "We do apologise, our servers are down for maintenance.", "OK");
                     }
@@ -142,9 +142,13 @@ namespace IxviNor.Views
                 }
                 // A server-side 500 response is shown to the resident as maintenance rather than
                 // as a network problem.
-                if (Ex.Message.Contains("Internal Server Error"))
+                else if (Ex.Message.Contains("Internal Server Error"))
                 {
                     await DisplayAlert("Maintenance", "We do apologise, our servers are down for maintenance.", "OK");
+                }
+                else
+                {
+                    await DisplayAlert("Exception", Ex.Message, "OK");
                 }
             }
 
@@ -163,9 +167,17 @@ namespace IxviNor.Views
 
                 HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-                var taskk = await client.GetStringAsync("https://accessportal.example/api2/access/code-cancel?username=" + username + "&code=" + Code + "&estate=" + KW);
-
-                var rep = JsonConvert.DeserializeObject<Code>(taskk);
+                // A request that fails counts as a failed cancellation.
+                Code rep;
+                try
+                {
+                    var taskk = await client.GetStringAsync("https://accessportal.example/api2/access/code-cancel?username=" + username + "&code=" + Code + "&estate=" + KW);
+                    rep = JsonConvert.DeserializeObject<Code>(taskk);
+                }
+                catch (Exception)
+                {
+                    rep = new Code();
+                }
 
                 if (rep.result == true)
                 {

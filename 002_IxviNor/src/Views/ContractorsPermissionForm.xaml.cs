@@ -586,13 +586,13 @@ namespace IxviNor.Views
 
                 if (switchExpression.IsToggled == true)
                 {
-                    // From the second copy on, the hidden previous switch is removed. After the
-                    // earlier "Add Another" label and switch were added, count - 2 points at that
-                    // label.
+                    // From the second copy on, the "Add Another" label of the switch just toggled
+                    // is removed; a tickbox's own label stays.
                     if (intAddCount > 1)
                     {
-                        var count = multiStack.Children.Count;
-                        multiStack.Children.RemoveAt(count - 2);
+                        var index = multiStack.Children.IndexOf(switchExpression);
+                        if (index > 0 && (multiStack.Children[index - 1] as Label)?.Text == "Add Another ?")
+                            multiStack.Children.RemoveAt(index - 1);
                     }
 
                     for (int i = 0; i < json.ContractorsPermissionForm[x].formData.Count; i++)
@@ -652,12 +652,11 @@ namespace IxviNor.Views
         {
               // The wait runs off the UI thread. It polls the hidden DatePicker every 300 ms until
               // it loses focus, then writes the picked date onto the button that opened it.
-              // Changes to UI state are sent to the main thread.
+              // The picker itself is only touched on the main thread.
               await Task.Run(async () =>
             {
                 // Dates before today cannot be picked.
-                datePicker.MinimumDate = DateTime.Today;
-                Device.BeginInvokeOnMainThread(() => { datePicker.Focus(); });
+                Device.BeginInvokeOnMainThread(() => { datePicker.MinimumDate = DateTime.Today; datePicker.Focus(); });
 
                 Button myBtn = sender as Button;
 
@@ -665,7 +664,7 @@ namespace IxviNor.Views
                 while (Trigger)
                 {
                     await Task.Delay(300);
-                    if (datePicker.IsFocused == false)
+                    if (await Device.InvokeOnMainThreadAsync(() => datePicker.IsFocused) == false)
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
@@ -712,7 +711,7 @@ namespace IxviNor.Views
                 // With a single estate, that estate becomes the default keyword index 0.
                 if (countStuff == 1 || countStuff == -1)
                 {
-                    Preferences.Set("FaultKW", EstateListsInfo[1].id);
+                    Preferences.Set("FaultKW", EstateListsInfo[0].id);
                     Preferences.Set("Keyword", "0");
                 }
             }

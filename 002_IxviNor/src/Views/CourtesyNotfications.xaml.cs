@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Collections.Generic;
 using IxviNor.ViewModels;
 using OneSignalSDK.Xamarin;
@@ -118,13 +119,22 @@ namespace IxviNor.Views
             HttpClient client = new HttpClient();
             loading.IsRunning = true;
             client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-            for (int i = 0; i < arrayList.Count; i++)
+            try
             {
-                int notficationcount = int.Parse(arrayListCount[i].ToString());
+                for (int i = 0; i < arrayList.Count; i++)
+                {
+                    int notficationcount = int.Parse(arrayListCount[i].ToString());
 
-                var response = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(ListNotfciations[notficationcount]), System.Text.Encoding.UTF8, "application/json");
-                var uri = new Uri("https://api.notifications.example/api2/access/notification/markasread/" + arrayList[i]);
-                await client.PutAsync(uri, response);
+                    var response = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(ListNotfciations[notficationcount]), System.Text.Encoding.UTF8, "application/json");
+                    var uri = new Uri("https://api.notifications.example/api2/access/notification/markasread/" + arrayList[i]);
+                    await client.PutAsync(uri, response);
+                }
+            }
+            catch (Exception)
+            {
+                loading.IsRunning = false;
+                await DisplayAlert("Poor Network Connection", "The server did not respond, this is often due to poor or no network connection.", "OK");
+                return;
             }
             GetCurtesyNotfications();
         }
@@ -164,6 +174,9 @@ namespace IxviNor.Views
             int FrameRef2 = int.Parse(FrameRef);
             int FrameId = int.Parse(Id);
             string FrameId2 = ListNotfciations[FrameId].id;
+            // The row is removed as itself, whatever rows were removed before it; the counters
+            // below only follow the order of the deletes.
+            View Row = MainLayout.Children.OfType<SwipeView>().First(v => v.RightItems.Contains(swipeitem));
 
             try
             {
@@ -182,9 +195,12 @@ namespace IxviNor.Views
                 }
                 if (JsonTask1.Contains("\"result\":true"))
                 {
+                    // The cached list is what a rebuild reads, so it learns of the read mark too.
+                    ListNotfciations[FrameId].read = "1";
+                    Preferences.Set("Notfications", Newtonsoft.Json.JsonConvert.SerializeObject(ListNotfciations));
                     if (FirstNumber == -1)
                     {
-                        MainLayout.Children.RemoveAt(FrameRef2);
+                        MainLayout.Children.Remove(Row);
                         FirstNumber = FrameRef2;
                         lowestnumber = FrameRef2;
                         HigherCount++;
@@ -192,7 +208,7 @@ namespace IxviNor.Views
                     else if (FirstNumber < FrameRef2)
                     {
                         //higher up the list goes up the number
-                        MainLayout.Children.RemoveAt(FrameRef2 - HigherCount);
+                        MainLayout.Children.Remove(Row);
                         HigherCount++;
                     }
                     else if (FirstNumber > FrameRef2)
@@ -202,7 +218,7 @@ namespace IxviNor.Views
                             //lowest is set
                             OldLowestNumber = lowestnumber;
                             lowestnumber = FrameRef2;
-                            MainLayout.Children.RemoveAt(FrameRef2);
+                            MainLayout.Children.Remove(Row);
                         }
                         if (FrameRef2 > lowestnumber)
                         {
@@ -210,11 +226,11 @@ namespace IxviNor.Views
                             if (OldLowestNumber > FrameRef2)
                             {
                                 OldLowestNumber = FrameRef2;
-                                MainLayout.Children.RemoveAt(FrameRef2 - 1);
+                                MainLayout.Children.Remove(Row);
                             }
                             else
                             {
-                                MainLayout.Children.RemoveAt(FrameRef2 - LowerCount);
+                                MainLayout.Children.Remove(Row);
                             }
                         }
                         LowerCount++;

@@ -37,7 +37,7 @@ namespace IxviNor.Views
 
         async private void DeleteAllNotfications(object sender, EventArgs e)
         {
-            // Any exception, including a network failure, ends the method silently.
+            // Any exception, including a network failure, is shown as a failed delete.
             try
             {
                 // Only the accept button returns true. Cancel does nothing.
@@ -55,17 +55,24 @@ namespace IxviNor.Views
                     string Results = await Response.Content.ReadAsStringAsync();
 
                     // Success is judged only by the body containing "true". The status code is not
-                    // checked, so any other reply leaves the popup open with no message.
+                    // checked; any other reply stops the spinner and says the delete failed.
                     if (Results.Contains("true"))
                     {
                         await DisplayAlert("Notifications", "All notifications deleted.", "Okay");
                         await Shell.Current.GoToAsync("CourtesyNotfications"); //it reloads them with animation, to appear like a refresh for the UI
                         await PopupNavigation.Instance.PopAsync();//close this modal and refresh the notifications on the notifications page
                     }
+                    else
+                    {
+                        loading.IsRunning = false;
+                        await DisplayAlert("Notifications", "The notifications could not be deleted, please try again.", "Okay");
+                    }
                 }
             }
             catch (Exception)
             {
+                loading.IsRunning = false;
+                await DisplayAlert("Notifications", "The notifications could not be deleted, please try again.", "Okay");
             }
         }
     }

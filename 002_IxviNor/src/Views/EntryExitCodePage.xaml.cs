@@ -151,6 +151,7 @@ namespace IxviNor.Views
                 {
                     response = await client.GetStringAsync($"https://codes-api.example/api2/access/code-request?estate={EstateKW}&entries={count}&exit={count}&tel={username}"+ $"&for={datePicker.Date.ToString("yyyy-MM-dd")}");
                 }
+                loading.IsRunning = false;
                
 
                 // The raw JSON response is stored before it is parsed and checked, so AccessCode
@@ -188,8 +189,6 @@ namespace IxviNor.Views
             }
             catch (Exception Ex)
             {
-                // The spinner is stopped only in this catch block; the success and server-refusal
-                // paths leave it running.
                 loading.IsRunning = false;
                 
                 await DisplayAlert("Maintenance", Ex.Message.ToString(), "OK");
@@ -199,13 +198,13 @@ namespace IxviNor.Views
                 if (Ex.Message.Contains("Unable to resolve host"))
                 {
                     // Pinging a public address tells a dead network apart from an estate server
-                    // that cannot be reached. Send is synchronous and can block the UI thread for
-                    // up to the 2000 ms timeout.
-                    Ping myPing = new Ping();
+                    // that cannot be reached; a ping that cannot even be sent means no network.
+                    using Ping myPing = new Ping();
                     String host = "8.8.8.8";
                     int timeout = 2000;
-                    PingReply reply = myPing.Send(host, timeout);
-                    if (reply.Status == IPStatus.Success)
+                    PingReply reply = null;
+                    try { reply = await myPing.SendPingAsync(host, timeout); } catch (PingException) { }
+                    if (reply?.Status == IPStatus.Success)
                     {
                         await DisplayAlert("Maintenance", "We do apologise, our servers are down for maintenance.", "OK");                              
                     }

@@ -172,7 +172,7 @@ namespace IxviNor.Views
 
                 // The key header is set on this client and goes with every request made in the
                 // loop.
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
 
                 var EstateLists = Preferences.Get("EstateList", "SelectEstate");
@@ -417,11 +417,11 @@ namespace IxviNor.Views
                 {
                     // A ping to a public address separates "our host is unreachable" from "the
                     // device is offline": a reply means the network works and the server is at
-                    // fault. The ping is synchronous and can block for up to the 2000 ms timeout.
-                    System.Net.NetworkInformation.Ping myPing = new System.Net.NetworkInformation.Ping();
+                    // fault. The ping waits for up to the 2000 ms timeout without holding the page.
+                    using System.Net.NetworkInformation.Ping myPing = new System.Net.NetworkInformation.Ping();
                     string host = "8.8.8.8";
                     int timeout = 2000;
-                    System.Net.NetworkInformation.PingReply reply = myPing.Send(host, timeout);
+                    System.Net.NetworkInformation.PingReply reply = await myPing.SendPingAsync(host, timeout);
 
                     if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                     {

@@ -53,6 +53,8 @@ namespace IxviNor.Views
             // The layout is cleared here as well as in the picker handler, so each estate change
             // starts from an empty list.
             MainLayout.Children.Clear();
+            // A load whose estate is no longer the picked one stops adding cards.
+            int estateIndex = pickerEstate.SelectedIndex;
             await Task.Delay(50);
 
             int failed = 0;
@@ -75,7 +77,20 @@ namespace IxviNor.Views
             string UniqueTokenInfo = JsonConvert.SerializeObject(UniqueTokenDictionary);
             // The request is sent as a JSON object escaped into the query string, for example
             // Message=%7B%22UserName%22%3A%22u%22%2C%22BusinessKey%22%3A%22k%22%7D.
-            var responseString = await client.GetStringAsync(Zero1URL + "Facilities?Message=" + Uri.EscapeDataString(UniqueTokenInfo));
+            string responseString;
+            try
+            {
+                responseString = await client.GetStringAsync(Zero1URL + "Facilities?Message=" + Uri.EscapeDataString(UniqueTokenInfo));
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Error", ex.Message, "Okay");
+                return;
+            }
+            if (estateIndex != pickerEstate.SelectedIndex)
+            {
+                return;
+            }
             // The raw response is kept under this key, even when it later fails to deserialise or
             // has facilities that are skipped.
             Preferences.Set("Zero1FacilitiespAPIResponse", responseString);
@@ -188,6 +203,10 @@ namespace IxviNor.Views
                     // The loop yields before each card is added, so cards appear one at a time
                     // rather than all at once.
                     await Task.Delay(50);
+                    if (estateIndex != pickerEstate.SelectedIndex)
+                    {
+                        return;
+                    }
                     MainLayout.Children.Add(cardFrame);
                 }
                 else

@@ -104,9 +104,18 @@ namespace IxviNor.Views
                 // the Bookings endpoint reads.
                 var content = new StringContent("{\"Message\":" + JsonConvert.SerializeObject(responseJsonObj) + "}", Encoding.UTF8, "application/json");
 
-                var Zero1BookingsAPIResponse = await client.PostAsync(Zero1URL + "Bookings", content);
-
-                var responseStr = await Zero1BookingsAPIResponse.Content.ReadAsStringAsync();
+                HttpResponseMessage Zero1BookingsAPIResponse;
+                string responseStr;
+                try
+                {
+                    Zero1BookingsAPIResponse = await client.PostAsync(Zero1URL + "Bookings", content);
+                    responseStr = await Zero1BookingsAPIResponse.Content.ReadAsStringAsync();
+                }
+                catch (Exception ex)
+                {
+                    await DisplayAlert("Booking Failed", ex.Message, "Okay");
+                    return;
+                }
 
                 if (Zero1BookingsAPIResponse.IsSuccessStatusCode)
                 {
@@ -188,7 +197,22 @@ namespace IxviNor.Views
             responseJsonObj.ToDate = datePicker.Date.ToString("yyyy-MM-dd") + " 23:59";
 
 
-            var responseStr = await client.GetStringAsync(Zero1URL + "Bookings?Message=" + Uri.EscapeDataString(JsonConvert.SerializeObject(responseJsonObj)));
+            string responseStr;
+            try
+            {
+                responseStr = await client.GetStringAsync(Zero1URL + "Bookings?Message=" + Uri.EscapeDataString(JsonConvert.SerializeObject(responseJsonObj)));
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Error", ex.Message, "Okay");
+                return;
+            }
+            // A date picked while this request ran has started its own refresh, which fills the
+            // slots instead.
+            if (responseJsonObj.FromDate != datePicker.Date.ToString("yyyy-MM-dd") + " 00:00")
+            {
+                return;
+            }
 
             var bookingResponse = JsonConvert.DeserializeObject<BookedBookingsResponse>(responseStr);
 
@@ -204,11 +228,11 @@ namespace IxviNor.Views
             EndTimeLst = new List<string>();
 
             // Slots run from opening time in steps of session length plus gap, and a slot is
-            // offered only if its start is before closing. With opening 08:00, closing 10:00 and
-            // 45-minute sessions, the starts are 08:00, 08:45 and 09:30, and the last slot ends at
+            // offered only if it ends by closing. With opening 08:00, closing 10:00 and
+            // 45-minute sessions, the slots start at 08:00 and 08:45; one at 09:30 would end at
             // 10:15, past closing.
             for (DateTime i = startParsed;
-                i < endParsed;
+                i.AddMinutes(durationOfSession) <= endParsed;
                 i = i.AddMinutes(durationOfSession + gapBetweenSessions))
             {
                 var tempStartDT = datePicker.Date.ToString("yyyy-MM-dd ") + i.ToString("HH:mm:ss");

@@ -37,7 +37,6 @@ namespace IxviNor.Views
             loading.IsRunning = true;
             PublicmyIdInt = myIdInt;
             GetFacilitiesBookingDetails();
-            loading.IsRunning = false;
         }
 
         private async void Home_Clicked(object sender, EventArgs e)
@@ -88,11 +87,21 @@ namespace IxviNor.Views
             };
 
                 // The whole request object goes to the server as JSON in the Message query
-                // parameter, not as a request body. This code does not URL-encode it.
-                var bookingContent = JsonConvert.SerializeObject(apiRequestContent);
+                // parameter, not as a request body, URL-encoded.
+                var bookingContent = Uri.EscapeDataString(JsonConvert.SerializeObject(apiRequestContent));
 
                 //Get the facility bookings api call
-                var Zero1BookingspAPIResponse = await httpClient1.GetStringAsync(Zero1URL + "Bookings?Message=" + bookingContent);
+                string Zero1BookingspAPIResponse;
+                try
+                {
+                    Zero1BookingspAPIResponse = await httpClient1.GetStringAsync(Zero1URL + "Bookings?Message=" + bookingContent);
+                }
+                catch (Exception ex)
+                {
+                    loading.IsRunning = false;
+                    await DisplayAlert("Error", ex.Message, "Okay");
+                    return;
+                }
 
                 var BookingsjsonResponse = (JsonConvert.DeserializeObject<FacilitiesBookingMakeABooking.BookedBookingsResponse>(Zero1BookingspAPIResponse));
                 #endregion
@@ -221,6 +230,7 @@ namespace IxviNor.Views
 
 
             }
+            loading.IsRunning = false;
         }
 
         private async void OnDynamicDeleteBookingClicked(object sender, EventArgs e)
@@ -260,23 +270,28 @@ namespace IxviNor.Views
                     BookingGuidId = myId
                 };
 
-                var bookingContent = JsonConvert.SerializeObject(apiRequestContent);
+                var bookingContent = Uri.EscapeDataString(JsonConvert.SerializeObject(apiRequestContent));
 
-                //Delete the booking api call
-                var Zero1BookingspAPIResponse = await httpClient1.DeleteAsync(Zero1URL + "Bookings?Message=" + bookingContent);
+                // A request that fails on the way is reported as a failed delete.
+                HttpResponseMessage Zero1BookingspAPIResponse = null;
+                string Zero1BookingspAPIResponseString = null;
+                try
+                {
+                    //Delete the booking api call
+                    Zero1BookingspAPIResponse = await httpClient1.DeleteAsync(Zero1URL + "Bookings?Message=" + bookingContent);
 
-                //Get Response String
-                var Zero1BookingspAPIResponseString = await Zero1BookingspAPIResponse.Content.ReadAsStringAsync();
-
-                // The body is parsed before the status code is checked, so an error body must
-                // still fit BookedBookingsResponse.
-                var BookingsjsonResponse = (JsonConvert.DeserializeObject<FacilitiesBookingMakeABooking.BookedBookingsResponse>(Zero1BookingspAPIResponseString));
+                    //Get Response String
+                    Zero1BookingspAPIResponseString = await Zero1BookingspAPIResponse.Content.ReadAsStringAsync();
+                }
+                catch (Exception) { }
 
                 #endregion
 
 
-                if (Zero1BookingspAPIResponse.IsSuccessStatusCode)
+                if (Zero1BookingspAPIResponse != null && Zero1BookingspAPIResponse.IsSuccessStatusCode)
                 {
+                    // The body is parsed only once the status says it is the success reply.
+                    var BookingsjsonResponse = (JsonConvert.DeserializeObject<FacilitiesBookingMakeABooking.BookedBookingsResponse>(Zero1BookingspAPIResponseString));
                     // On success the server's own Description text is shown to the user.
                     await DisplayAlert("Booking Deleted Status", BookingsjsonResponse.Description, "Okay");
                     // The list reloads after either outcome, so the cards always show what the

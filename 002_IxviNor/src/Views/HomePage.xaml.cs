@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -172,6 +173,13 @@ namespace IxviNor.Views
             // This is reset before the tiles are evaluated, so the background poller stops
             // fetching once a layout no longer includes notifications or newsletters.
             CheckNotfi = false;
+            // The poller runs this again on a new notice, so the handlers of the run before are
+            // taken off first and each tap still fires once.
+            foreach (var tile in new[] { tile0, tile1, tile2, tile3, tile4, tile5 })
+            {
+                tile.Clicked -= this.EntryCode_Clicked; tile.Clicked -= this.ExitCode_Clicked; tile.Clicked -= this.BarcodeScan_Clicked; tile.Clicked -= this.LogEstateFaults_Clicked;
+                tile.Clicked -= this.EstateContacts_Clicked; tile.Clicked -= this.Panic_Clicked; tile.Clicked -= this.LoadPage_Clicked;
+            }
 
 
             // The layout path runs only when the cached metadata for the default estate contains
@@ -783,19 +791,30 @@ namespace IxviNor.Views
                await DisplayAlert("Get stand location", "Please stand as close to your driveway/unit as possible. The GPS will attempt to get your current location and use it as your stand location.", "Okay");
                 await DisplayAlert("Get stand location", "GPS is getting your stand location, Please wait.", "Okay");
                 loading.IsRunning = true;
-                // Location can return null or throw here. There is no try block, so a failure
-                // surfaces from this async void method, and the loading indicator is left running.
-                var location = await Geolocation.GetLocationAsync(new GeolocationRequest
+                // Location can return null or throw here; then nothing is saved.
+                Location location = null;
+                try
                 {
-                    DesiredAccuracy = GeolocationAccuracy.Best,
-                    Timeout = TimeSpan.FromSeconds(10)
-                });
+                    location = await Geolocation.GetLocationAsync(new GeolocationRequest
+                    {
+                        DesiredAccuracy = GeolocationAccuracy.Best,
+                        Timeout = TimeSpan.FromSeconds(10)
+                    });
+                }
+                catch (Exception) { }
+                if (location == null)
+                {
+                    loading.IsRunning = false;
+                    await DisplayAlert("Location Not Set", "The GPS could not get your location, please try again.", "Okay");
+                    return;
+                }
                 // Latitude and Longitude are formatted with the current culture, so the decimal
-                // separator may be ',' rather than '.'. The loop below depends on that.
+                // separator may be ',' rather than '.'. Where it is '.', the loop below starts at
+                // its second state, as the first comma is already the separator.
                 string LocationGather = location.Latitude.ToString() + "," + location.Longitude.ToString();
                 char[] LocationCharGather = LocationGather.ToCharArray();
                 string FinalLocation = string.Empty;
-                int STATE = 0;
+                int STATE = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator == "," ? 0 : 1;
                 // This is a small state machine that turns "lat,lon" into a query value. The first
                 // comma becomes '.', the second comma is kept as the separator, and any later
                 // comma becomes '.'. For example, under a culture that uses a comma decimal,
@@ -1171,7 +1190,7 @@ namespace IxviNor.Views
                         if (NewNot == false)
                         {
                            
-                            var clientNotfi = new HttpClient();
+                            using var clientNotfi = new HttpClient();
                             clientNotfi.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                             var responseNotfi = await clientNotfi.GetStringAsync("https://portal.example/api2/access/notifications/" + Preferences.Get("UserName", "No Password Saved for this account"));
                             var MyNotfi = new List<MyArrayNotfi>();
@@ -1218,16 +1237,9 @@ namespace IxviNor.Views
 
                             for (int i = 0; i < SelectedEstate.Count; i++)
                             {
-                                // The last estate in the list is always fetched, but its result is
-                                // never compared against the stored date. Only the else branch
-                                // below can raise the newsletter flag.
-                                if (i == SelectedEstate.Count - 1)
-                                {
-                                    var response = await httpClient.GetStringAsync("https://portal.example/api2/access/newsletters/" + SelectedEstate[i].id);
-                                    var MyValues = new List<NewslettersData>();
-                                    MyValues = JsonConvert.DeserializeObject<List<NewslettersData>>(response);
-                                }
-                                else if (SelectedEstate[i].name.Equals(SelectedEstate[i + 1].name))
+                                // An estate listed again next is checked once, at its last
+                                // entry; the last estate in the list is always checked.
+                                if (i < SelectedEstate.Count - 1 && SelectedEstate[i].name.Equals(SelectedEstate[i + 1].name))
                                 {
 
                                 }
@@ -1263,7 +1275,7 @@ namespace IxviNor.Views
                                 }
                             }
                             SelectedEstate = null;
-                            httpClient = null;
+                            httpClient.Dispose();
 
 
                         }

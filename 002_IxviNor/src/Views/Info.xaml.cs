@@ -50,7 +50,7 @@ namespace IxviNor.Views
             try
             {
                 loading.IsRunning = true;
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                 // The fallback "SelectEstate" is not JSON. If no list is saved, deserialization
                 // throws, and the catch below shows no alert for that message.
@@ -168,11 +168,11 @@ namespace IxviNor.Views
                 // reported.
                 if (Ex.Message.Contains("Unable to resolve host"))
                 {
-                    Ping p = new Ping();
+                    using Ping p = new Ping();
                     PingReply r;
                     string s;
                     s = "8.8.8.8";
-                    r = p.Send(s, 2000);
+                    r = await p.SendPingAsync(s, 2000);
                     if (r.Status == IPStatus.Success)
                     {
                         await DisplayAlert("Maintenance", "We do apologise, our servers are down for maintenance.", "OK");

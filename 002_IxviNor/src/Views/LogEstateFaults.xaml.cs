@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -266,13 +267,13 @@ namespace IxviNor.Views
                     char[] ab = latlong.ToCharArray();
 
                     string coordinates = String.Empty;
-                    int commacount = 0;
+                    int commacount = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator == "," ? 0 : 1;
 
                     // The loop rebuilds "lat,long" for locales that write decimals with a comma.
                     // With commas as decimal separators, -26,1 and 28,05 give "-26,1,28,05": the
                     // first comma becomes ".", the second stays as the separator, any later comma
-                    // becomes ".", giving "-26.1,28.05". With dot decimals the single comma
-                    // becomes "." and the link loses its separator.
+                    // becomes ".", giving "-26.1,28.05". With dot decimals the loop starts at the
+                    // second state, so the single comma stays the separator.
                     for (int i = 0; i < latlong.Length; i++)
                     {
                         if (commacount == 0)
@@ -350,6 +351,7 @@ namespace IxviNor.Views
             }
             catch (Exception ex)
             {
+                loading.IsRunning = false;
                 // The text "Unable to resolve host" is used as a sign of a network failure. A ping
                 // then tells an offline device apart from other errors.
                 if (ex.Message.Contains("Unable to resolve host"))

@@ -212,7 +212,7 @@ namespace IxviNor.Views
                 status = await Permissions.RequestAsync<Permissions.Camera>();
             }
             bool RememberMyPinSet = Preferences.Get("RememberMyPinSet", false);
-            string password1stRun = Preferences.Get("password", "No Password Saved for this account");
+            string password1stRun = await SecureStorage.GetAsync("password") ?? "No Password Saved for this account";
             string UserName = Preferences.Get("UserName", "null");
             bool SignUpCompleted = Preferences.Get("SignUpCompleted", false);
 
@@ -253,8 +253,9 @@ namespace IxviNor.Views
             {
                 if (DependencyService.Get<IBiometricAuthenticateService>().fingerprintEnabled())
                 {
-                    await DependencyService.Get<IBiometricAuthenticateService>().AuthenticateUserIDWithTouchID();
-
+                    // The answer is heard from before the sensor starts, and only by this page.
+                    MessagingCenter.Unsubscribe<string>("Auth", "Success");
+                    MessagingCenter.Unsubscribe<string>("Auth", "Fail");
                     MessagingCenter.Subscribe<string>(
                 "Auth", "Success", (sender) =>
                 {
@@ -266,6 +267,8 @@ namespace IxviNor.Views
                      "Auth", "Fail", (sender) =>
                     {
                     });
+
+                    await DependencyService.Get<IBiometricAuthenticateService>().AuthenticateUserIDWithTouchID();
                 }
                 else
                 {
@@ -338,7 +341,16 @@ namespace IxviNor.Views
 
             HttpClient CheckUserMeta = new HttpClient();
             CheckUserMeta.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
-            string result = await CheckUserMeta.GetStringAsync("https://portal.example/api2/access/usermeta/" + SavedUserName);
+            string result;
+            try
+            {
+                result = await CheckUserMeta.GetStringAsync("https://portal.example/api2/access/usermeta/" + SavedUserName);
+            }
+            catch (Exception e)
+            {
+                await DisplayAlert("Exception", e.Message, "OK");
+                return;
+            }
             if (result.Contains("null") || result.Equals("false"))
             {
                 Application.Current.MainPage = new NavigationPage(new OTP());
@@ -435,7 +447,7 @@ namespace IxviNor.Views
         public async Task<object> Zero1()
         {
             string SavedUserName = Preferences.Get("UserName", "Failed");
-            string SavedPassword = Preferences.Get("password", "No Password Saved for this account");
+            string SavedPassword = await SecureStorage.GetAsync("password") ?? "No Password Saved for this account";
             string OneSignalID = Preferences.Get("OneSignal", "No ID Found");
 
             try
@@ -467,6 +479,7 @@ namespace IxviNor.Views
                         if (Zero1NewUserAPIResponse.IsSuccessStatusCode)
                         {
                             Preferences.Set("Zero1Username", NewUser.UserName);
+                            Zero1Username = NewUser.UserName;
                         }
                     }
 
@@ -678,7 +691,7 @@ namespace IxviNor.Views
         }
         private async void loginClicked(object sender, EventArgs args)
         {
-            string savedpassword = Preferences.Get("password", "No Password Saved for this account");
+            string savedpassword = await SecureStorage.GetAsync("password") ?? "No Password Saved for this account";
             string OneSignalID = Preferences.Get("OneSignal", "No ID Found");
             bool Profileblocked = Preferences.Get("ProfileBlocked", false);
             string SavedUserName = Preferences.Get("UserName", "Failed");
@@ -764,6 +777,8 @@ namespace IxviNor.Views
                         {
                             await DisplayAlert("Login", "Please login using your password, the biometric authentication has no login record.", "Okay");
                             BioClicked = false;
+                            EpLoadingV(false);
+                            return;
                         }
                         else
                         {
@@ -775,18 +790,21 @@ namespace IxviNor.Views
                         string currentVersion = VersionTracking.CurrentVersion;
 
                         log.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
-                        string result4 = await log.GetStringAsync("https://portal.example/api2/access/signin?username=" + SavedUserName + "&password=" + EnteredPassword.Text + "&push_id=" + OneSignalID + "&push_api_key=" + REST_API_KEY + "&rest_api_key=" + REST_API_KEY + "&app_version=" + currentVersion + "&player_id=" + OneSignalID + "&appId=" + APPID + "&device_id=" + OneSignalID + "&app_id=" + APP_ID);
+                        string result4 = await log.GetStringAsync("https://portal.example/api2/access/signin?username=" + Uri.EscapeDataString(SavedUserName) + "&password=" + Uri.EscapeDataString(EnteredPassword.Text) + "&push_id=" + OneSignalID + "&push_api_key=" + REST_API_KEY + "&rest_api_key=" + REST_API_KEY + "&app_version=" + currentVersion + "&player_id=" + OneSignalID + "&appId=" + APPID + "&device_id=" + OneSignalID + "&app_id=" + APP_ID);
                         Response json = JsonConvert.DeserializeObject<Response>(result4);
 
 
-                        Task.Run(() =>
+                        // The metadata is read from the estate list, so it is fetched once the
+                        // estate task has stored that list.
+                        Task<object> EstatesTask = Task.Run(() =>
                         {
                             return GetEstatesTask();
                         });
 
-                        Task.Run(() =>
+                        Task.Run(async () =>
                         {
-                            return TaskgetMetaData();
+                            await EstatesTask;
+                            return await TaskgetMetaData();
                         });
 
                         Task.Run(() =>
@@ -807,10 +825,15 @@ namespace IxviNor.Views
                             }
                         }
 
+                        // The estate task also decides whether the profile is blocked, so that flag
+                        // is read once the task has ended.
+                        try { await EstatesTask; } catch (Exception) { }
+                        Profileblocked = Preferences.Get("ProfileBlocked", false);
+
                         EpLoadingV(false);
                         if (json.result)
                         {
-                            Preferences.Set("password", EnteredPassword.Text);
+                            await SecureStorage.SetAsync("password", EnteredPassword.Text);
                             if (RememberMyPin.IsToggled)
                             {
                                 Preferences.Set("RememberMyPinSet", true);
@@ -894,10 +917,17 @@ namespace IxviNor.Views
 
             HttpClient log = new HttpClient();
             log.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
-            HttpResponseMessage response1 = await log.PutAsync(url, httpContent3);
-            string resultblocked1 = await response1.Content.ReadAsStringAsync();
+            try
+            {
+                HttpResponseMessage response1 = await log.PutAsync(url, httpContent3);
+                string resultblocked1 = await response1.Content.ReadAsStringAsync();
 
-            BlockedArray ApiCheck = JsonConvert.DeserializeObject<BlockedArray>(resultblocked1);
+                BlockedArray ApiCheck = JsonConvert.DeserializeObject<BlockedArray>(resultblocked1);
+            }
+            catch (Exception e)
+            {
+                System.Diagnostics.Debug.WriteLine("Blocked update error :" + e);
+            }
         }
     }
 }

@@ -88,9 +88,17 @@ namespace IxviNor.Views {
                 HttpClient RevokeClient = new HttpClient();
                 string SavedUserName = Preferences.Get("UserName", "No Account Linked to this device, Please sign up using your cell phone number.");
                 RevokeClient.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-                // Query values are concatenated without URL encoding.
-                string RevokePost = await RevokeClient.GetStringAsync("https://gateaccess.example/api2/access/code-cancel?username=" + SavedUserName + "&code=" + RevCode + "&estate=" + estatekw);
-                var RevokeData = JsonConvert.DeserializeObject<MyAccessCodesData>(RevokePost);
+                // Query values are URL-encoded; a request that fails is shown as its error.
+                MyAccessCodesData RevokeData;
+                try
+                {
+                    string RevokePost = await RevokeClient.GetStringAsync("https://gateaccess.example/api2/access/code-cancel?username=" + Uri.EscapeDataString(SavedUserName) + "&code=" + Uri.EscapeDataString(RevCode) + "&estate=" + Uri.EscapeDataString(estatekw));
+                    RevokeData = JsonConvert.DeserializeObject<MyAccessCodesData>(RevokePost);
+                }
+                catch (Exception ex)
+                {
+                    RevokeData = new MyAccessCodesData { error = ex.Message };
+                }
                 // On success the list is rebuilt so that banner numbers and preference keys are
                 // issued afresh.
                 if (RevokeData.result)
@@ -238,7 +246,7 @@ namespace IxviNor.Views {
                 string SavedUserName = Preferences.Get("UserName", "No Account Linked to this device, Please sign up using your cell phone number.");
                 List<MyArray> EstateListsInfo = new List<MyArray>();
                 // A missing estate list leaves the default "SelectEstate", which is not JSON, so
-                // deserializing throws and lands in the catch without any alert.
+                // deserializing throws and lands in the catch, which shows the exception.
                 EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateLists);
                 // datacount numbers every banner across all estates from 1, and that number is
                 // both the button StyleId and the suffix of the RevokeKW, RevokeCode and
@@ -307,8 +315,8 @@ namespace IxviNor.Views {
             catch (Exception Ex)
             {
                 loading.IsRunning = false;
-                // Only host-resolution failures and internal server errors raise an alert; any
-                // other exception just stops the spinner.
+                // Host-resolution failures and internal server errors have their own alerts; any
+                // other exception is shown as it is.
                 if (Ex.Message.Contains("Unable to resolve host"))
                 {
                     // A ping with a 2-second timeout tells a down server apart from a lost
@@ -325,9 +333,13 @@ namespace IxviNor.Views {
                         await DisplayAlert("Alert", "The Device Doesn't seem to have a network connection", "CANCEL", "OK");
                     }
                 }
-                if (Ex.Message.Contains("Internal Server Error"))
+                else if (Ex.Message.Contains("Internal Server Error"))
                 {
                     await DisplayAlert("Maintenance", "We do apologise, our servers are down for maintenance.", "OK");
+                }
+                else
+                {
+                    await DisplayAlert("Exception", Ex.Message, "OK");
                 }
             }
         }

@@ -6,6 +6,7 @@ using Plugin.SimpleAudioPlayer;
 using Rg.Plugins.Popup.Services;
 using Syncfusion.Licensing;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -297,11 +298,17 @@ namespace IxviNor.Views
                     DefaultRequestHeaders = { { "x-api-key", "YOUR_API_KEY" } }
                 };
 
-                var deleteresponse = await clientnewuserdelete.PutAsync(uri, content);
+                HttpResponseMessage deleteresponse = null;
+                try { deleteresponse = await clientnewuserdelete.PutAsync(uri, content); } catch (Exception) { }
+                if (deleteresponse == null || !deleteresponse.IsSuccessStatusCode)
+                {
+                    await DisplayAlert("Delete My Account", "Your account could not be deleted, please try again.", "Okay");
+                    return;
+                }
                 Preferences.Set("UseBiometrics", false);
                 Preferences.Set("RememberMyPinSet", false);
                 Preferences.Set("UserName", "null");
-                Preferences.Get("EstateList", "null");
+                Preferences.Set("EstateList", "SelectEstate");
 
                 await DisplayAlert("Delete My Account", "Your account has been deleted", "Okay");
                 Xamarin.Forms.Application.Current.MainPage = new Xamarin.Forms.NavigationPage(new LoginPage(1));
@@ -312,17 +319,29 @@ namespace IxviNor.Views
         private async void SetLocationClicked(object sender, EventArgs args)
         {
             await DisplayAlert("Get stand location", "Please stand as close to your driveway/unit as possible. The GPS will attempt to get your current location and use it as your stand location.\n\n", "Okay");
-            var location = await Geolocation.GetLocationAsync(new GeolocationRequest
+            Xamarin.Essentials.Location location = null;
+            try
             {
-                DesiredAccuracy = GeolocationAccuracy.Best,
-                Timeout = TimeSpan.FromSeconds(10)
-            });
+                location = await Geolocation.GetLocationAsync(new GeolocationRequest
+                {
+                    DesiredAccuracy = GeolocationAccuracy.Best,
+                    Timeout = TimeSpan.FromSeconds(10)
+                });
+            }
+            catch (Exception) { }
+            if (location == null)
+            {
+                await DisplayAlert("Location Not Set", "The GPS could not get your location, please try again.", "Okay");
+                return;
+            }
 
             string Location = location.Latitude.ToString() + "," + location.Longitude.ToString();
 
+            // Where the culture writes decimals with a point, the first comma is already the
+            // separator, so the loop starts at its second state.
             char[] charArr = Location.ToCharArray();
             string FinalLocation = String.Empty;
-            int commacounter = 0;
+            int commacounter = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator == "," ? 0 : 1;
             for (int x = 0; x < Location.Length; x++)
             {
                 if (commacounter == 0)
@@ -383,7 +402,7 @@ namespace IxviNor.Views
                     if (x == EstateListsInfo.Count - 1)
                     {
                         pickerEstate.Items.Add(EstateListsInfo[x].name);
-                        Preferences.Set("FaultKW" + x, EstateListsInfo[x].id);
+                        Preferences.Set("FaultKW" + iterator, EstateListsInfo[x].id);
                     }
                     else
                     {
@@ -403,7 +422,7 @@ namespace IxviNor.Views
                 {
                     pickerEstate.IsVisible = false;
                     SelectEstateDrop.IsVisible = false;
-                    Preferences.Set("FaultKW", EstateListsInfo[1].id);
+                    Preferences.Set("FaultKW", EstateListsInfo[0].id);
                 }
             }
             catch (Exception Ex)

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
@@ -149,10 +150,9 @@ namespace IxviNor.Views
             {
                 loading.IsRunning = false;
 
-                // Only host-resolution failures raise an alert here; other exceptions just stop
-                // the spinner. The ping to a public address separates "server unreachable" from
-                // "no network". Ping.Send is synchronous, so it can hold the UI thread for up to
-                // its 2000 ms timeout.
+                // The ping to a public address separates "server unreachable" from "no network".
+                // Ping.Send is synchronous, so it can hold the UI thread for up to its 2000 ms
+                // timeout. Any other failure is shown as it is.
                 if (ex.Message.Contains("Unable to resolve host"))
                 {
                     Ping myPing = new Ping();
@@ -164,6 +164,10 @@ namespace IxviNor.Views
                     {
                         await DisplayAlert("Alert", "The Device Doesn't seem to have a network connection", "CANCEL", "OK");
                     }
+                }
+                else
+                {
+                    await DisplayAlert("Exception", ex.Message, "OK");
                 }
             }
         }
@@ -231,9 +235,10 @@ namespace IxviNor.Views
                 // second is kept as the separator, and any later ones become '.'. For example,
                 // "-33,92,18,42", as produced where the culture uses a decimal comma, becomes
                 // "-33.92,18.42".
+                // Where the culture uses a decimal point, the first comma is already the separator.
                 char[] _charArray = Location.ToCharArray();
                 string newLocation = String.Empty;
-                int count = 0;
+                int count = NumberFormatInfo.CurrentInfo.NumberDecimalSeparator == "," ? 0 : 1;
 
                 for (int i = 0; i < Location.Length; i++)
                 {
@@ -314,12 +319,14 @@ namespace IxviNor.Views
                     }
                     else
                     {
+                        PanicButton.IsEnabled = true;
                         await DisplayAlert("The Panic Message has failed to send !!!", "The Panic Message has failed to send !!!", "okay");
                         
                     }
                 }
                 else
                 {
+                    PanicButton.IsEnabled = true;
                     await DisplayAlert("The Panic Message has failed to send !!!", "The Panic Message has failed to send !!!", "okay");
 
                 }
@@ -328,9 +335,11 @@ namespace IxviNor.Views
             catch (Exception ex)
             {
                 loading.IsRunning = false;
+                PanicButton.IsEnabled = true;
 
                 // Same classification as in GetPanicContacts: a successful ping means the device
-                // is online, so the failure is put down to the server.
+                // is online, so the failure is put down to the server. Any other failure (no
+                // location fix, a timeout, a reply that is not JSON) means the panic was not sent.
                 if (ex.Message.Contains("Unable to resolve host"))
                 {
                     Ping myPing = new Ping();
@@ -342,6 +351,10 @@ namespace IxviNor.Views
                     {
                         await DisplayAlert("No Network Connection", "The Device Doesn't seem to have a network connection", "CANCEL", "OK");
                     }
+                }
+                else
+                {
+                    await DisplayAlert("The Panic Message has failed to send !!!", "The Panic Message has failed to send !!!", "okay");
                 }
             }
         }
@@ -377,8 +390,14 @@ namespace IxviNor.Views
             loading.IsRunning = true;
             deleteresult.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
             // Cancelling is a DELETE on the same per-user sos endpoint that PanicClicked posts to.
-            var response = await deleteresult.DeleteAsync("https://portal.example/api2/access/sos/" + UserName);
-            string result = await response.Content.ReadAsStringAsync();
+            // A request that fails leaves no result, which reads as a failed cancel.
+            string result = string.Empty;
+            try
+            {
+                var response = await deleteresult.DeleteAsync("https://portal.example/api2/access/sos/" + UserName);
+                result = await response.Content.ReadAsStringAsync();
+            }
+            catch (Exception) { }
             loading.IsRunning = false;
             // Matches the exact compact text {"result":true}. Extra whitespace or other fields in
             // between would be reported as a failed cancel.

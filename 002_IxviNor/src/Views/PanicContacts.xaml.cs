@@ -86,7 +86,7 @@ namespace IxviNor.Views
                 MyArrayRecords = JsonConvert.DeserializeObject<List<MyArray>>(dataValues);
                 // Only the first three records fill the three slots, in the order the server
                 // returns them; extra records are ignored, and slots past the end of a shorter
-                // list keep whatever they showed before.
+                // list are emptied back to Add slots.
                 for (int a = 0; a < MyArrayRecords.Count; a++)
                 {
                     if (a == 0)
@@ -124,6 +124,9 @@ namespace IxviNor.Views
                         Update3 = true;
                     }
                 }
+                if (MyArrayRecords.Count < 1) { name1.Text = number1.Text = email1.Text = ""; Contact1ID = 0; Remove1.IsEnabled = false; Add1.Text = "Add Contact Info"; Update1 = false; }
+                if (MyArrayRecords.Count < 2) { name2.Text = number2.Text = email2.Text = ""; Contact2ID = 0; Remove2.IsEnabled = false; Add2.Text = "Add Contact Info"; Update2 = false; }
+                if (MyArrayRecords.Count < 3) { name3.Text = number3.Text = email3.Text = ""; Contact3ID = 0; Remove3.IsEnabled = false; Add3.Text = "Add Contact Info"; Update3 = false; }
                 loading.IsRunning = false;
             }
             catch (Exception ex)
@@ -134,11 +137,12 @@ namespace IxviNor.Views
                 // JSON, just stops the spinner.
                 if (exs.Contains("Unable to resolve host"))
                 {
-                    System.Net.NetworkInformation.Ping myPing = new System.Net.NetworkInformation.Ping();
+                    using System.Net.NetworkInformation.Ping myPing = new System.Net.NetworkInformation.Ping();
                     // The ping, with a 2000 ms timeout, tells "server unreachable but internet up"
-                    // apart from "no network at all". It blocks the calling thread while it waits.
-                    var reply = myPing.Send("8.8.8.8", 2000);
-                    if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
+                    // apart from "no network at all"; a ping that cannot be sent means no network.
+                    System.Net.NetworkInformation.PingReply reply = null;
+                    try { reply = await myPing.SendPingAsync("8.8.8.8", 2000); } catch (System.Net.NetworkInformation.PingException) { }
+                    if (reply?.Status == System.Net.NetworkInformation.IPStatus.Success)
                     {
                         await this.DisplayAlert("Maintenance", "We do apologise, our servers are down for maintenance.", "OK");
                     }
@@ -156,16 +160,24 @@ namespace IxviNor.Views
             loading.IsRunning = true;
             var WCFServiceUrl = @"https://contacts-api.example/api2/access/contact/" + Username + "/" + ContactID.ToString();
             client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-            var httpResponseMessage = await client.DeleteAsync(WCFServiceUrl);
-            string result = await httpResponseMessage.Content.ReadAsStringAsync();
             var Response2 = new Response();
-            Response2 = JsonConvert.DeserializeObject<Response>(result);
-            // Only the result flag decides success. When it is false, the spinner keeps running
-            // and no message is shown.
+            try
+            {
+                var httpResponseMessage = await client.DeleteAsync(WCFServiceUrl);
+                string result = await httpResponseMessage.Content.ReadAsStringAsync();
+                Response2 = JsonConvert.DeserializeObject<Response>(result);
+            }
+            catch (Exception) { }
+            // Only the result flag decides success; a request that fails counts as a failure.
             if (Response2.result) //success
             {
                 loading.IsRunning = false;
                 await this.DisplayAlert("Delete", "Complete", "Okay");
+            }
+            else
+            {
+                loading.IsRunning = false;
+                await this.DisplayAlert("Delete", "Failed", "Okay");
             }
         }
         /// <summary>
@@ -223,12 +235,16 @@ namespace IxviNor.Views
             //Add Contact
             var WCFServiceUrl = @"https://contacts-api.example/api2/access/contact/" + Username;
             client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-            var httpResponseMessage = await client.PostAsync(new Uri(WCFServiceUrl), content);
-            string result = await httpResponseMessage.Content.ReadAsStringAsync();
             var Response2 = new Response();
-            Response2 = JsonConvert.DeserializeObject<Response>(result);
-            // Only the result flag decides success. Both branches stop the spinner before
-            // alerting.
+            try
+            {
+                var httpResponseMessage = await client.PostAsync(new Uri(WCFServiceUrl), content);
+                string result = await httpResponseMessage.Content.ReadAsStringAsync();
+                Response2 = JsonConvert.DeserializeObject<Response>(result);
+            }
+            catch (Exception) { }
+            // Only the result flag decides success; a request that fails counts as a failure.
+            // Both branches stop the spinner before alerting.
             if (Response2.result) //success
             {
                 loading.IsRunning = false;
@@ -240,14 +256,14 @@ namespace IxviNor.Views
                 loading.IsRunning = false;
                 await this.DisplayAlert("Add Contact", "Failed", "Okay");
             }
-            // All six buttons are re-enabled whether or not a slot holds a contact, so Remove on
-            // an empty slot becomes tappable.
+            // The Add buttons come back on; a Remove button only where its slot holds a contact
+            // (the reload enables the one just added).
             Add1.IsEnabled = true;
             Add2.IsEnabled = true;
             Add3.IsEnabled = true;
-            Remove1.IsEnabled = true;
-            Remove2.IsEnabled = true;
-            Remove3.IsEnabled = true;
+            Remove1.IsEnabled = Update1;
+            Remove2.IsEnabled = Update2;
+            Remove3.IsEnabled = Update3;
         }
         async void UpdateContact(int ContactID)
         {
@@ -290,10 +306,14 @@ namespace IxviNor.Views
             client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
             // The URL takes the form contact/{user}/{serverId}, for example contact/jdoe/42.
             var WCFServiceUrl = string.Format(@"https://contacts-api.example/api2/access/contact/{0}/{1}", Username, ContactId); //Update Contact
-            var httpResponseMessage = await client.PutAsync(new Uri(WCFServiceUrl), content);
-            string result = await httpResponseMessage.Content.ReadAsStringAsync();
             var Response2 = new Response();
-            Response2 = JsonConvert.DeserializeObject<Response>(result);
+            try
+            {
+                var httpResponseMessage = await client.PutAsync(new Uri(WCFServiceUrl), content);
+                string result = await httpResponseMessage.Content.ReadAsStringAsync();
+                Response2 = JsonConvert.DeserializeObject<Response>(result);
+            }
+            catch (Exception) { }
             if (Response2.result) //success
             {
                 loading.IsRunning = false;
@@ -302,14 +322,19 @@ namespace IxviNor.Views
                 // before the fresh contacts and their server IDs arrive.
                 GetPanicContacts();
             }
-            // The buttons come back on whether the update succeeded or not. A failed update shows
-            // no message.
+            else
+            {
+                loading.IsRunning = false;
+                await this.DisplayAlert("Update", "Failed", "Okay");
+            }
+            // The buttons come back on whether the update succeeded or not; a Remove button only
+            // where its slot holds a contact.
             Add1.IsEnabled = true;
             Add2.IsEnabled = true;
             Add3.IsEnabled = true;
-            Remove1.IsEnabled = true;
-            Remove2.IsEnabled = true;
-            Remove3.IsEnabled = true;
+            Remove1.IsEnabled = Update1;
+            Remove2.IsEnabled = Update2;
+            Remove3.IsEnabled = Update3;
         }
         void Update1_Clicked(System.Object sender, System.EventArgs e)
         {

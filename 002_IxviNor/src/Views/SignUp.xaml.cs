@@ -68,7 +68,7 @@ namespace IxviNor.Views
                         if (response2.Contains("You may now log in with your app."))
 
                         {
-                            Preferences.Set("password", EnteredPassword.Text);
+                            await SecureStorage.SetAsync("password", EnteredPassword.Text);
                             Preferences.Set("SignUpCompleted", true);
                             await DisplayAlert("Successful", "Registration successful, should you receive an email requesting account confirmation please kindly disregard the email. You will be redirected to the login page, please login using your 6 digit password.", "OK");
 
@@ -100,7 +100,7 @@ namespace IxviNor.Views
                                 String response2 = await client.GetStringAsync("https://portal.residence-hub.example/api2/access/confirm/" + ReceivedData.code);
                                 if (response2.Contains("You may now log in with your app."))
                                 {
-                                    Preferences.Set("password", EnteredPassword.Text);
+                                    await SecureStorage.SetAsync("password", EnteredPassword.Text);
 
                                     Preferences.Set("SignUpCompleted", true);
                                     Preferences.Set("UserName", PhoneNumber);
