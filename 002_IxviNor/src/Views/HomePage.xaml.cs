@@ -177,8 +177,13 @@ namespace IxviNor.Views
             // taken off first and each tap still fires once.
             foreach (var tile in new[] { tile0, tile1, tile2, tile3, tile4, tile5 })
             {
-                tile.Clicked -= this.EntryCode_Clicked; tile.Clicked -= this.ExitCode_Clicked; tile.Clicked -= this.BarcodeScan_Clicked; tile.Clicked -= this.LogEstateFaults_Clicked;
-                tile.Clicked -= this.EstateContacts_Clicked; tile.Clicked -= this.Panic_Clicked; tile.Clicked -= this.LoadPage_Clicked;
+                tile.Clicked -= this.EntryCode_Clicked;
+                tile.Clicked -= this.ExitCode_Clicked;
+                tile.Clicked -= this.BarcodeScan_Clicked;
+                tile.Clicked -= this.LogEstateFaults_Clicked;
+                tile.Clicked -= this.EstateContacts_Clicked;
+                tile.Clicked -= this.Panic_Clicked;
+                tile.Clicked -= this.LoadPage_Clicked;
             }
 
 
