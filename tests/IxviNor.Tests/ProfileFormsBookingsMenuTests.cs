@@ -182,6 +182,7 @@ namespace IxviNor.Tests
             Assert.DoesNotContain("menu Newsletters", menu);
             Assert.Contains("== BarcodeScan", Tap("menu Scan To Entry/Exit"));
             Tap("HeaderImage");
+            WaitFor("== HomePage");
             var blank = Tap("Slider").Split('\n').Single(l => l.TrimEnd().EndsWith("] menu"));
             Assert.Contains("== LoginPage", Do("tap " + Number(blank)));
             Type("EnteredPassword", "111111");
