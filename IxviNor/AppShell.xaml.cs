@@ -64,10 +64,9 @@ namespace IxviNor
             // recomputed from the metadata below. A change in an estate's settings therefore shows
             // in the menu only after the shell is built again.
             var defaultEstate = Preferences.Get("DefaultEstate", "0");
-            var metadataCount = Preferences.Get("MetaDataCount", 0);
             // Defaulting to "null" keeps this non-null, so the Contains checks below simply find
             // nothing when no metadata is stored for the selected estate.
-            var json3 = Preferences.Get("MetaData" + defaultEstate, "null");
+            var metaData = Preferences.Get("MetaData" + defaultEstate, "null");
             //FYI it must be defaulted to something that doesn't contain the reserved word
 
             int ContractorsPermissionFormShowOnSideMenu = Preferences.Get("ContractorsPermissionFormEnabled", 0);
@@ -147,48 +146,48 @@ namespace IxviNor
             // The metadata is matched as raw text, so a flag counts only when written exactly as
             // "name":true with no space after the colon and with the same letter case. Any other
             // spelling leaves that entry at its default.
-            if (json3.Contains("\"ContractorsPermissionFormInFlyout\":true"))
+            if (metaData.Contains("\"ContractorsPermissionFormInFlyout\":true"))
             {
                 ContractorsPermissionFormShowOnSideMenu = 1;
                 Preferences.Set("ContractorsPermissionFormEnabled", ContractorsPermissionFormShowOnSideMenu);
             }
-            if (json3.Contains("\"facilitiesBookingInFlyout\":true"))
+            if (metaData.Contains("\"facilitiesBookingInFlyout\":true"))
             {
                 facilitiesBookingShowOnSideMenu = 1;
                 Preferences.Set("facilitiesBookingEnabled", facilitiesBookingShowOnSideMenu);
             }
-            if (json3.Contains("\"estateIssuesInFlyout\":true"))
+            if (metaData.Contains("\"estateIssuesInFlyout\":true"))
             {
                 estateissuesShowOnSideMenu = 1;
                 Preferences.Set("estateissuesEnabled", estateissuesShowOnSideMenu);
             }
-            if (json3.Contains("\"BarcodeScannerInFlyout\":true"))
+            if (metaData.Contains("\"BarcodeScannerInFlyout\":true"))
             {
                 barcodeScannerShowOnSideMenu = 1;
                 Preferences.Set("barcodeScannerEnabled", barcodeScannerShowOnSideMenu);
             }
-            if (json3.Contains("\"MyProfileInFlyout\":false"))
+            if (metaData.Contains("\"MyProfileInFlyout\":false"))
             {
                 myProfileInFlyout = 0;
                 Preferences.Set("myProfileEnabled", myProfileInFlyout);
             }
-            if (json3.Contains("\"MyAccessCodesInFlyout\":false"))
+            if (metaData.Contains("\"MyAccessCodesInFlyout\":false"))
             {
                 MyAccessCodesInFlyout = 0;
                 Preferences.Set("MyAccessCodesEnabled", MyAccessCodesInFlyout);
             }
 
-            if (json3.Contains("\"NotificationsInFlyout\":false"))
+            if (metaData.Contains("\"NotificationsInFlyout\":false"))
             {
                 NotificationsInFlyout = 0;
                 Preferences.Set("NotificationsEnabled", NotificationsInFlyout);
             }
-            if (json3.Contains("\"NewslettersInFlyout\":false"))
+            if (metaData.Contains("\"NewslettersInFlyout\":false"))
             {
                 NewslettersInFlyout = 0;
                 Preferences.Set("NewslettersEnabled", NewslettersInFlyout);
             }
-            if (json3.Contains("\"InfoInFlyout\":false"))
+            if (metaData.Contains("\"InfoInFlyout\":false"))
             {
                 InfoInFlyout = 0;
                 Preferences.Set("InfoEnabled", InfoInFlyout);

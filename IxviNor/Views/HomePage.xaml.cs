@@ -74,8 +74,6 @@ namespace IxviNor.Views
             // The poller is started before SetTheme sets CheckNotfi, so its first pass may only
             // idle.
             Task.Run(async () => await GetNewNewsNotfis());
-            DateTime LastcheckedDated = Preferences.Get("LastCheckedDate", DateTime.Now);
-            bool LastcheckedBool = Preferences.Get("NewNewsLetter", false);
             Loadset();
             SetTheme();
             // "Null" is a literal sentinel meaning no location has been saved, which triggers the
@@ -93,7 +91,7 @@ namespace IxviNor.Views
             bool darkmode = Preferences.Get("DarkMode", false);
             string version = VersionTracking.CurrentVersion;
 
-            VersionLabel.Text = ("Version " + version);
+            VersionLabel.Text = "Version " + version;
             if(darkmode == true)
             {
                 DarkMode.IsToggled = true;
@@ -163,10 +161,9 @@ namespace IxviNor.Views
         private async void SetTheme()
         {
             string DefaultEstateID = Preferences.Get("DefaultEstate", "0");
-            int AmountofMetaDatatStored = Preferences.Get("MetaDataCount", 0);
             // Metadata is cached per estate under "MetaData" plus the estate id. The literal
             // "null" is the fallback when nothing is cached.
-            string MetaDataClass = Preferences.Get("MetaData" + DefaultEstateID, "null");
+            string MetaDataJson = Preferences.Get("MetaData" + DefaultEstateID, "null");
 
             bool NewNews = Preferences.Get("NewNewsLetter", false);
             bool NewNot = Preferences.Get("NewNotfication", false);
@@ -190,54 +187,54 @@ namespace IxviNor.Views
             // The layout path runs only when the cached metadata for the default estate contains
             // "appLayout". It expects at least six entries, one per tile in order: tile0 to tile5.
             // Otherwise the else branch wires the tiles to their XAML default icons.
-            if (MetaDataClass.Contains("appLayout") == true)
+            if (MetaDataJson.Contains("appLayout") == true)
             {
-                MetaDataStructer MetaDataClasss = JsonConvert.DeserializeObject<MetaDataStructer>(MetaDataClass);
+                MetaDataStructer MetaData = JsonConvert.DeserializeObject<MetaDataStructer>(MetaDataJson);
 
 
                 // Tile names are compared case-sensitively. An unknown name, or "home_page",
                 // leaves the tile with its XAML image and no click handler.
-                if (MetaDataClasss.appLayout[0].tileName.Equals("access_code"))
+                if (MetaData.appLayout[0].tileName.Equals("access_code"))
                 {
                     tile0.Source = ImageSource.FromResource(
                     "IxviNor.Images.entry.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile0.Clicked += this.EntryCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[0].tileName.Equals("exit_code"))
+                else if (MetaData.appLayout[0].tileName.Equals("exit_code"))
                 {
                     tile0.Source = ImageSource.FromResource(
                     "IxviNor.Images.exit.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile0.Clicked += this.ExitCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[0].tileName.Equals("scan"))
+                else if (MetaData.appLayout[0].tileName.Equals("scan"))
                 {
                     tile0.Source = ImageSource.FromResource(
                     "IxviNor.Images.scan.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile0.Clicked += this.BarcodeScan_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[0].tileName.Equals("estate_issues"))
+                else if (MetaData.appLayout[0].tileName.Equals("estate_issues"))
                 {
                     tile0.Source = ImageSource.FromResource(
                     "IxviNor.Images.issues.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile0.Clicked += this.LogEstateFaults_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[0].tileName.Equals("estate_contacts"))
+                else if (MetaData.appLayout[0].tileName.Equals("estate_contacts"))
                 {
                     tile0.Source = ImageSource.FromResource(
                     "IxviNor.Images.estatecont.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile0.Clicked += this.EstateContacts_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[0].tileName.Equals("panic_button"))
+                else if (MetaData.appLayout[0].tileName.Equals("panic_button"))
                 {
                     tile0.Source = ImageSource.FromResource(
                     "IxviNor.Images.panic.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile0.Clicked += this.Panic_Clicked;
                 }
-                else if(MetaDataClasss.appLayout[0].tileName.Equals("home_page"))
+                else if(MetaData.appLayout[0].tileName.Equals("home_page"))
                 {
                     
                 }
-                else if (MetaDataClasss.appLayout[0].tileName.Equals("my_profile"))
+                else if (MetaData.appLayout[0].tileName.Equals("my_profile"))
                 {
                     // StyleId carries the Shell route that LoadPage_Clicked navigates to. It must
                     // match a registered route name.
@@ -246,14 +243,14 @@ namespace IxviNor.Views
                     "IxviNor.Images.myprofile.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile0.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[0].tileName.Equals("active_codes"))
+                else if (MetaData.appLayout[0].tileName.Equals("active_codes"))
                 {
                     tile0.StyleId = "MyAccessCodes";
                     tile0.Source = ImageSource.FromResource(
                     "IxviNor.Images.currentaccesscodes.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile0.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[0].tileName.Equals("notifications"))
+                else if (MetaData.appLayout[0].tileName.Equals("notifications"))
                 {
                     tile0.StyleId = "CourtesyNotfications";
                     tile0.Source = ImageSource.FromResource(
@@ -267,7 +264,7 @@ namespace IxviNor.Views
                     
                     tile0.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[0].tileName.Equals("newsletters"))
+                else if (MetaData.appLayout[0].tileName.Equals("newsletters"))
                 {
                     tile0.StyleId = "News";
                     tile0.Source = ImageSource.FromResource(
@@ -281,7 +278,7 @@ namespace IxviNor.Views
 
                     tile0.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[0].tileName.Equals("app_manual"))
+                else if (MetaData.appLayout[0].tileName.Equals("app_manual"))
                 {
                     tile0.StyleId = "MainPage";
                     // The manual tile reuses the "NewsletterURL" key, and the "MainPage" route
@@ -295,61 +292,61 @@ namespace IxviNor.Views
 
 
 
-                if (MetaDataClasss.appLayout[1].tileName.Equals("access_code"))
+                if (MetaData.appLayout[1].tileName.Equals("access_code"))
                 {
                     tile1.Source = ImageSource.FromResource(
                     "IxviNor.Images.entry.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile1.Clicked += this.EntryCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[1].tileName.Equals("exit_code"))
+                else if (MetaData.appLayout[1].tileName.Equals("exit_code"))
                 {
                     tile1.Source = ImageSource.FromResource(
                     "IxviNor.Images.exit.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile1.Clicked += this.ExitCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[1].tileName.Equals("scan"))
+                else if (MetaData.appLayout[1].tileName.Equals("scan"))
                 {
                     tile1.Source = ImageSource.FromResource(
                     "IxviNor.Images.scan.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile1.Clicked += this.BarcodeScan_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[1].tileName.Equals("estate_issues"))
+                else if (MetaData.appLayout[1].tileName.Equals("estate_issues"))
                 {
                     tile1.Source = ImageSource.FromResource(
                     "IxviNor.Images.issues.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile1.Clicked += this.LogEstateFaults_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[1].tileName.Equals("estate_contacts"))
+                else if (MetaData.appLayout[1].tileName.Equals("estate_contacts"))
                 {
                     tile1.Source = ImageSource.FromResource(
                     "IxviNor.Images.estatecont.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile1.Clicked += this.EstateContacts_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[1].tileName.Equals("panic_button"))
+                else if (MetaData.appLayout[1].tileName.Equals("panic_button"))
                 {
                     tile1.Source = ImageSource.FromResource(
                     "IxviNor.Images.panic.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile1.Clicked += this.Panic_Clicked;
                 }
-                else if(MetaDataClasss.appLayout[1].tileName.Equals("home_page"))
+                else if(MetaData.appLayout[1].tileName.Equals("home_page"))
                 {
                     
                 }
-                else if (MetaDataClasss.appLayout[1].tileName.Equals("my_profile"))
+                else if (MetaData.appLayout[1].tileName.Equals("my_profile"))
                 {
                     tile1.StyleId = "MyProfile";
                     tile1.Source = ImageSource.FromResource(
                     "IxviNor.Images.myprofile.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile1.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[1].tileName.Equals("active_codes"))
+                else if (MetaData.appLayout[1].tileName.Equals("active_codes"))
                 {
                     tile1.StyleId = "MyAccessCodes";
                     tile1.Source = ImageSource.FromResource(
                     "IxviNor.Images.currentaccesscodes.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile1.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[1].tileName.Equals("notifications"))
+                else if (MetaData.appLayout[1].tileName.Equals("notifications"))
                 {
                     tile1.StyleId = "CourtesyNotfications";
                     tile1.Source = ImageSource.FromResource(
@@ -363,7 +360,7 @@ namespace IxviNor.Views
 
                     tile1.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[1].tileName.Equals("newsletters"))
+                else if (MetaData.appLayout[1].tileName.Equals("newsletters"))
                 {
                     tile1.StyleId = "News";
                     tile1.Source = ImageSource.FromResource(
@@ -377,7 +374,7 @@ namespace IxviNor.Views
 
                     tile1.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[1].tileName.Equals("app_manual"))
+                else if (MetaData.appLayout[1].tileName.Equals("app_manual"))
                 {
                     tile1.StyleId = "MainPage";
                     Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
@@ -391,61 +388,61 @@ namespace IxviNor.Views
 
 
 
-                if (MetaDataClasss.appLayout[2].tileName.Equals("access_code"))
+                if (MetaData.appLayout[2].tileName.Equals("access_code"))
                 {
                     tile2.Source = ImageSource.FromResource(
                     "IxviNor.Images.entry.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile2.Clicked += this.EntryCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("exit_code"))
+                else if (MetaData.appLayout[2].tileName.Equals("exit_code"))
                 {
                     tile2.Source = ImageSource.FromResource(
                     "IxviNor.Images.exit.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile2.Clicked += this.ExitCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("scan"))
+                else if (MetaData.appLayout[2].tileName.Equals("scan"))
                 {
                     tile2.Source = ImageSource.FromResource(
                     "IxviNor.Images.scan.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile2.Clicked += this.BarcodeScan_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("estate_issues"))
+                else if (MetaData.appLayout[2].tileName.Equals("estate_issues"))
                 {
                     tile2.Source = ImageSource.FromResource(
                     "IxviNor.Images.issues.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile2.Clicked += this.LogEstateFaults_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("estate_contacts"))
+                else if (MetaData.appLayout[2].tileName.Equals("estate_contacts"))
                 {
                     tile2.Source = ImageSource.FromResource(
                     "IxviNor.Images.estatecont.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile2.Clicked += this.EstateContacts_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("panic_button"))
+                else if (MetaData.appLayout[2].tileName.Equals("panic_button"))
                 {
                     tile2.Source = ImageSource.FromResource(
                     "IxviNor.Images.panic.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile2.Clicked += this.Panic_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("home_page"))
+                else if (MetaData.appLayout[2].tileName.Equals("home_page"))
                 {
                     
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("my_profile"))
+                else if (MetaData.appLayout[2].tileName.Equals("my_profile"))
                 {
                     tile2.StyleId = "MyProfile";
                     tile2.Source = ImageSource.FromResource(
                     "IxviNor.Images.myprofile.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile2.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("active_codes"))
+                else if (MetaData.appLayout[2].tileName.Equals("active_codes"))
                 {
                     tile2.StyleId = "MyAccessCodes";
                     tile2.Source = ImageSource.FromResource(
                     "IxviNor.Images.currentaccesscodes.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile2.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("notifications"))
+                else if (MetaData.appLayout[2].tileName.Equals("notifications"))
                 {
                     tile2.StyleId = "CourtesyNotfications";
                     tile2.Source = ImageSource.FromResource(
@@ -459,7 +456,7 @@ namespace IxviNor.Views
 
                     tile2.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("newsletters"))
+                else if (MetaData.appLayout[2].tileName.Equals("newsletters"))
                 {
                     tile2.StyleId = "News";
                     tile2.Source = ImageSource.FromResource(
@@ -473,7 +470,7 @@ namespace IxviNor.Views
 
                     tile2.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[2].tileName.Equals("app_manual"))
+                else if (MetaData.appLayout[2].tileName.Equals("app_manual"))
                 {
                     tile2.StyleId = "MainPage";
                     Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
@@ -483,61 +480,61 @@ namespace IxviNor.Views
                 }
 
 
-                if (MetaDataClasss.appLayout[3].tileName.Equals("access_code"))
+                if (MetaData.appLayout[3].tileName.Equals("access_code"))
                 {
                     tile3.Source = ImageSource.FromResource(
                     "IxviNor.Images.entry.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile3.Clicked += this.EntryCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("exit_code"))
+                else if (MetaData.appLayout[3].tileName.Equals("exit_code"))
                 {
                     tile3.Source = ImageSource.FromResource(
                     "IxviNor.Images.exit.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile3.Clicked += this.ExitCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("scan"))
+                else if (MetaData.appLayout[3].tileName.Equals("scan"))
                 {
                     tile3.Source = ImageSource.FromResource(
                     "IxviNor.Images.scan.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile3.Clicked += this.BarcodeScan_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("estate_issues"))
+                else if (MetaData.appLayout[3].tileName.Equals("estate_issues"))
                 {
                     tile3.Source = ImageSource.FromResource(
                     "IxviNor.Images.issues.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile3.Clicked += this.LogEstateFaults_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("estate_contacts"))
+                else if (MetaData.appLayout[3].tileName.Equals("estate_contacts"))
                 {
                     tile3.Source = ImageSource.FromResource(
                     "IxviNor.Images.estatecont.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile3.Clicked += this.EstateContacts_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("panic_button"))
+                else if (MetaData.appLayout[3].tileName.Equals("panic_button"))
                 {
                     tile3.Source = ImageSource.FromResource(
                     "IxviNor.Images.panic.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile3.Clicked += this.Panic_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("home_page"))
+                else if (MetaData.appLayout[3].tileName.Equals("home_page"))
                 {
                     
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("my_profile"))
+                else if (MetaData.appLayout[3].tileName.Equals("my_profile"))
                 {
                     tile3.StyleId = "MyProfile";
                     tile3.Source = ImageSource.FromResource(
                     "IxviNor.Images.myprofile.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile3.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("active_codes"))
+                else if (MetaData.appLayout[3].tileName.Equals("active_codes"))
                 {
                     tile3.StyleId = "MyAccessCodes";
                     tile3.Source = ImageSource.FromResource(
                     "IxviNor.Images.currentaccesscodes.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile3.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("notifications"))
+                else if (MetaData.appLayout[3].tileName.Equals("notifications"))
                 {
                     tile3.StyleId = "CourtesyNotfications";
                     tile3.Source = ImageSource.FromResource(
@@ -551,7 +548,7 @@ namespace IxviNor.Views
 
                     tile3.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("newsletters"))
+                else if (MetaData.appLayout[3].tileName.Equals("newsletters"))
                 {
                     tile3.StyleId = "News";
                     tile3.Source = ImageSource.FromResource(
@@ -565,7 +562,7 @@ namespace IxviNor.Views
 
                     tile3.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[3].tileName.Equals("app_manual"))
+                else if (MetaData.appLayout[3].tileName.Equals("app_manual"))
                 {
                     tile3.StyleId = "MainPage";
                     Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
@@ -576,61 +573,61 @@ namespace IxviNor.Views
 
 
 
-                if (MetaDataClasss.appLayout[4].tileName.Equals("access_code"))
+                if (MetaData.appLayout[4].tileName.Equals("access_code"))
                 {
                     tile4.Source = ImageSource.FromResource(
                     "IxviNor.Images.entry.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile4.Clicked += this.EntryCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("exit_code"))
+                else if (MetaData.appLayout[4].tileName.Equals("exit_code"))
                 {
                     tile4.Source = ImageSource.FromResource(
                     "IxviNor.Images.exit.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile4.Clicked += this.ExitCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("scan"))
+                else if (MetaData.appLayout[4].tileName.Equals("scan"))
                 {
                     tile4.Source = ImageSource.FromResource(
                     "IxviNor.Images.scan.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile4.Clicked += this.BarcodeScan_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("estate_issues"))
+                else if (MetaData.appLayout[4].tileName.Equals("estate_issues"))
                 {
                     tile4.Source = ImageSource.FromResource(
                     "IxviNor.Images.issues.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile4.Clicked += this.LogEstateFaults_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("estate_contacts"))
+                else if (MetaData.appLayout[4].tileName.Equals("estate_contacts"))
                 {
                     tile4.Source = ImageSource.FromResource(
                     "IxviNor.Images.estatecont.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile4.Clicked += this.EstateContacts_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("panic_button"))
+                else if (MetaData.appLayout[4].tileName.Equals("panic_button"))
                 {
                     tile4.Source = ImageSource.FromResource(
                     "IxviNor.Images.panic.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile4.Clicked += this.Panic_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("home_page"))
+                else if (MetaData.appLayout[4].tileName.Equals("home_page"))
                 {
                     
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("my_profile"))
+                else if (MetaData.appLayout[4].tileName.Equals("my_profile"))
                 {
                     tile4.StyleId = "MyProfile";
                     tile4.Source = ImageSource.FromResource(
                     "IxviNor.Images.myprofile.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile4.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("active_codes"))
+                else if (MetaData.appLayout[4].tileName.Equals("active_codes"))
                 {
                     tile4.StyleId = "MyAccessCodes";
                     tile4.Source = ImageSource.FromResource(
                     "IxviNor.Images.currentaccesscodes.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile4.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("notifications"))
+                else if (MetaData.appLayout[4].tileName.Equals("notifications"))
                 {
                     tile4.StyleId = "CourtesyNotfications";
                     tile4.Source = ImageSource.FromResource(
@@ -644,7 +641,7 @@ namespace IxviNor.Views
 
                     tile4.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("newsletters"))
+                else if (MetaData.appLayout[4].tileName.Equals("newsletters"))
                 {
                     tile4.StyleId = "News";
                     tile4.Source = ImageSource.FromResource(
@@ -658,7 +655,7 @@ namespace IxviNor.Views
 
                     tile4.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[4].tileName.Equals("app_manual"))
+                else if (MetaData.appLayout[4].tileName.Equals("app_manual"))
                 {
                     tile4.StyleId = "MainPage";
                     Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
@@ -667,61 +664,61 @@ namespace IxviNor.Views
                     tile4.Clicked += this.LoadPage_Clicked;
                 }
 
-                if (MetaDataClasss.appLayout[5].tileName.Equals("access_code"))
+                if (MetaData.appLayout[5].tileName.Equals("access_code"))
                 {
                     tile5.Source = ImageSource.FromResource(
                     "IxviNor.Images.entry.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile5.Clicked += this.EntryCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("exit_code"))
+                else if (MetaData.appLayout[5].tileName.Equals("exit_code"))
                 {
                     tile5.Source = ImageSource.FromResource(
                     "IxviNor.Images.exit.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile5.Clicked += this.ExitCode_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("scan"))
+                else if (MetaData.appLayout[5].tileName.Equals("scan"))
                 {
                     tile5.Source = ImageSource.FromResource(
                     "IxviNor.Images.scan.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile5.Clicked += this.BarcodeScan_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("estate_issues"))
+                else if (MetaData.appLayout[5].tileName.Equals("estate_issues"))
                 {
                     tile5.Source = ImageSource.FromResource(
                     "IxviNor.Images.issues.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile5.Clicked += this.LogEstateFaults_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("estate_contacts"))
+                else if (MetaData.appLayout[5].tileName.Equals("estate_contacts"))
                 {
                     tile5.Source = ImageSource.FromResource(
                     "IxviNor.Images.estatecont.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile5.Clicked += this.EstateContacts_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("panic_button"))
+                else if (MetaData.appLayout[5].tileName.Equals("panic_button"))
                 {
                     tile5.Source = ImageSource.FromResource(
                     "IxviNor.Images.panic.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile5.Clicked += this.Panic_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("home_page"))
+                else if (MetaData.appLayout[5].tileName.Equals("home_page"))
                 {
                     
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("my_profile"))
+                else if (MetaData.appLayout[5].tileName.Equals("my_profile"))
                 {
                     tile5.StyleId = "MyProfile";
                     tile5.Source = ImageSource.FromResource(
                     "IxviNor.Images.myprofile.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile5.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("active_codes"))
+                else if (MetaData.appLayout[5].tileName.Equals("active_codes"))
                 {
                     tile5.StyleId = "MyAccessCodes";
                     tile5.Source = ImageSource.FromResource(
                     "IxviNor.Images.currentaccesscodes.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile5.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("notifications"))
+                else if (MetaData.appLayout[5].tileName.Equals("notifications"))
                 {
                     tile5.StyleId = "CourtesyNotfications";
                     tile5.Source = ImageSource.FromResource(
@@ -735,7 +732,7 @@ namespace IxviNor.Views
 
                     tile5.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("newsletters"))
+                else if (MetaData.appLayout[5].tileName.Equals("newsletters"))
                 {
                     tile5.StyleId = "News";
                     tile5.Source = ImageSource.FromResource(
@@ -749,7 +746,7 @@ namespace IxviNor.Views
 
                     tile5.Clicked += this.LoadPage_Clicked;
                 }
-                else if (MetaDataClasss.appLayout[5].tileName.Equals("app_manual"))
+                else if (MetaData.appLayout[5].tileName.Equals("app_manual"))
                 {
                     tile5.StyleId = "MainPage";
                     Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
@@ -1144,21 +1141,21 @@ namespace IxviNor.Views
             // of Clicked.
             MainLogo.Scale = 1.0;
             string DefaultEstateID = Preferences.Get("DefaultEstate", "0");
-            string MetaDataClass = Preferences.Get("MetaData" + DefaultEstateID, "null");
+            string MetaDataJson = Preferences.Get("MetaData" + DefaultEstateID, "null");
             // A custom logo action applies only when the cached metadata contains
             // "HomePageLogoClicked". Only its first entry is used, and a Type other than "URL" or
             // "PDF" does nothing.
-            if (MetaDataClass.Contains("HomePageLogoClicked"))
+            if (MetaDataJson.Contains("HomePageLogoClicked"))
             {
-                HomeButtonURL MetaDataClasss = JsonConvert.DeserializeObject<HomeButtonURL>(MetaDataClass);
+                HomeButtonURL MetaData = JsonConvert.DeserializeObject<HomeButtonURL>(MetaDataJson);
 
-                if (MetaDataClasss.HomePageLogoClicked[0].Type.Equals("URL"))
+                if (MetaData.HomePageLogoClicked[0].Type.Equals("URL"))
                 {
-                    Device.OpenUri(new Uri(MetaDataClasss.HomePageLogoClicked[0].URL));
+                    Device.OpenUri(new Uri(MetaData.HomePageLogoClicked[0].URL));
                 }
-                else if (MetaDataClasss.HomePageLogoClicked[0].Type.Equals("PDF"))
+                else if (MetaData.HomePageLogoClicked[0].Type.Equals("PDF"))
                 {
-                    Preferences.Set("NewsletterURL", MetaDataClasss.HomePageLogoClicked[0].PDF);
+                    Preferences.Set("NewsletterURL", MetaData.HomePageLogoClicked[0].PDF);
                     await Shell.Current.GoToAsync("MainPage");
                 }
             }
@@ -1222,7 +1219,7 @@ namespace IxviNor.Views
 
                                 // Preferences are written on this background task, but SetTheme
                                 // changes controls, so it has to be marshalled to the UI thread.
-                                Device.BeginInvokeOnMainThread(sg);
+                                Device.BeginInvokeOnMainThread(ShowNewNotification);
 
                             }
 
@@ -1272,7 +1269,7 @@ namespace IxviNor.Views
                                         {
 
                                             Preferences.Set("NewNewsLetter", true);
-                                            Device.BeginInvokeOnMainThread(sh);
+                                            Device.BeginInvokeOnMainThread(ShowNewNewsletter);
 
                                         }
                                     }
@@ -1307,14 +1304,14 @@ namespace IxviNor.Views
         }
 
         /// <summary>
-        /// sg and sh let the poller re-run SetTheme on the UI thread, so the tile icons pick up the
+        /// These let the poller re-run SetTheme on the UI thread, so the tile icons pick up the
         /// new notification or newsletter flag.
         /// </summary>
-        private void sg()
+        private void ShowNewNotification()
         {
             SetTheme();
         }
-        private void sh()
+        private void ShowNewNewsletter()
         {
             SetTheme();
         }
