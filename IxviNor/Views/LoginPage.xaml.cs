@@ -144,16 +144,14 @@ namespace IxviNor.Views
             LoggedOutActive = LoggedOut;
             InitializeComponent();
 
-            string Zero1Username = Preferences.Get("Zero1Username", "NoSuchUser1236759263498dv9fbfd98");
-
             Preferences.Set("FirstLoad", true);
-            PostOneSIgnalID();
+            PostOneSignalID();
             AllowAccess();
             string currentVersion = VersionTracking.CurrentVersion;
             VersionLabel.Text = "Version " + currentVersion;
         }
 
-        private async void PostOneSIgnalID()
+        private async void PostOneSignalID()
         {
             try
             {
@@ -184,7 +182,7 @@ namespace IxviNor.Views
                     DesiredAccuracy = GeolocationAccuracy.Lowest,
                     Timeout = TimeSpan.FromSeconds(1)
                 };
-                var location2 = await Geolocation.GetLocationAsync(request);
+                await Geolocation.GetLocationAsync(request);
             }
             catch (FeatureNotSupportedException fnsEx)
             {
@@ -357,9 +355,9 @@ namespace IxviNor.Views
             }
             else
             {
-                GetBlockedArray NewsLetterList = JsonConvert.DeserializeObject<GetBlockedArray>(result);
+                GetBlockedArray UserMeta = JsonConvert.DeserializeObject<GetBlockedArray>(result);
 
-                if (NewsLetterList.Blocked)
+                if (UserMeta.Blocked)
                 {
                     await DisplayAlert("Account Blocked", "The account has been blocked due to too many devices assigned to the account. Signup is prohibited for another 30 days.", "Okay");
                 }
@@ -454,8 +452,8 @@ namespace IxviNor.Views
             {
                 HttpClient ProfileClient = new HttpClient();
                 ProfileClient.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
-                string J = await ProfileClient.GetStringAsync("https://portal.example/api2/access/profile/" + SavedUserName);
-                Profile json = JsonConvert.DeserializeObject<Profile>(J);
+                string ProfileJson = await ProfileClient.GetStringAsync("https://portal.example/api2/access/profile/" + SavedUserName);
+                Profile json = JsonConvert.DeserializeObject<Profile>(ProfileJson);
                 if (json.result)
                 {
                     HttpClient Zero1client = new HttpClient();
@@ -524,7 +522,7 @@ namespace IxviNor.Views
             }
             return Task.CompletedTask;
         }
-        public async Task<object> TaskgetMetaData()
+        public async Task<object> GetMetaDataTask()
         {
 
             string EstateList = Preferences.Get("EstateList", "SelectEstate");
@@ -533,14 +531,14 @@ namespace IxviNor.Views
                 List<MyArray> EstateListsInfo = new List<MyArray>();
                 int count = 0;
                 EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateList);
-                HttpClient log4 = new HttpClient();
-                log4.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
+                HttpClient client = new HttpClient();
+                client.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
 
                 for (int x = 0; x < EstateListsInfo.Count; x++)
                 {
                     if (x == EstateListsInfo.Count - 1)
                     {
-                        string NewsLetterList2 = await log4.GetStringAsync("https://portal.example/api2/access/newsletters/" + EstateListsInfo[x].id);
+                        string NewsLetterList2 = await client.GetStringAsync("https://portal.example/api2/access/newsletters/" + EstateListsInfo[x].id);
                         if (!NewsLetterList2.Equals("[]"))
                         {
                             List<NewslettersData> JsonnewsletterResponce = new List<NewslettersData>();
@@ -558,7 +556,7 @@ namespace IxviNor.Views
                                 Preferences.Set("NewNewsLetter", true);
                             }
                         }
-                        string GetMETA = await log4.GetStringAsync("https://portal.example/api2/access/meta/" + EstateListsInfo[x].id);
+                        string GetMETA = await client.GetStringAsync("https://portal.example/api2/access/meta/" + EstateListsInfo[x].id);
 
                         Preferences.Set("MetaData" + count.ToString(), GetMETA);
                     }
@@ -570,7 +568,7 @@ namespace IxviNor.Views
                         }
                         else
                         {
-                            string NewsLetterList = await log4.GetStringAsync("https://portal.example/api2/access/newsletters/" + EstateListsInfo[x].id);
+                            string NewsLetterList = await client.GetStringAsync("https://portal.example/api2/access/newsletters/" + EstateListsInfo[x].id);
                             if (!NewsLetterList.Equals("[]"))
                             {
                                 List<NewslettersData> JsonnewsletterResponce = new List<NewslettersData>();
@@ -589,7 +587,7 @@ namespace IxviNor.Views
                                 }
 
                             }
-                            string GetMETA = await log4.GetStringAsync("https://portal.example/api2/access/meta/" + EstateListsInfo[x].id);
+                            string GetMETA = await client.GetStringAsync("https://portal.example/api2/access/meta/" + EstateListsInfo[x].id);
                             Preferences.Set("MetaData" + count.ToString(), GetMETA);
                             count++;
                         }
@@ -605,11 +603,11 @@ namespace IxviNor.Views
             string SavedUserName = Preferences.Get("UserName", "Failed");
             string OneSignalID = Preferences.Get("OneSignal", "No ID Found");
 
-            HttpClient log = new HttpClient();
-            log.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
+            HttpClient client = new HttpClient();
+            client.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
             if (!SavedUserName.Equals("Failed"))
             {
-                string EstateList = await log.GetStringAsync("https://portal.example/api2/access/estates/" + SavedUserName);
+                string EstateList = await client.GetStringAsync("https://portal.example/api2/access/estates/" + SavedUserName);
                 if (EstateList.Contains("id"))
                 {
                     List<MyArray> EstateListsInfo = new List<MyArray>();
@@ -653,15 +651,15 @@ namespace IxviNor.Views
                             }
                         }
                     }
-                    string resultblocked1 = await log.GetStringAsync("https://portal.example/api2/access/usermeta/" + SavedUserName);
-                    if (resultblocked1.Contains("null") || resultblocked1.Equals("false"))
+                    string UserMetaResult = await client.GetStringAsync("https://portal.example/api2/access/usermeta/" + SavedUserName);
+                    if (UserMetaResult.Contains("null") || UserMetaResult.Equals("false"))
                     {
                         Preferences.Set("ProfileBlocked", false);
                         UpdateBlocked(false);
                     }
                     else
                     {
-                        GetBlockedArray ApiCheck = JsonConvert.DeserializeObject<GetBlockedArray>(resultblocked1);
+                        GetBlockedArray ApiCheck = JsonConvert.DeserializeObject<GetBlockedArray>(UserMetaResult);
 
                         if (ApiCheck.Blocked)
                         {
@@ -697,49 +695,49 @@ namespace IxviNor.Views
             string SavedUserName = Preferences.Get("UserName", "Failed");
             int Estates = Preferences.Get("number", -1);
 
-            if ((AppInfo.PackageName.Equals("com.alderex.Solnetro")))
+            if (AppInfo.PackageName.Equals("com.alderex.Solnetro"))
             {
                 REST_API_KEY = "REST_API_KEY_PLACEHOLDER_1".ToLower();
                 APP_ID = "APP_ID_PLACEHOLDER_1".ToLower();
                 APPID = "solnetro";
             }
-            else if ((AppInfo.PackageName.Equals("com.solnetro.jalvirel")))
+            else if (AppInfo.PackageName.Equals("com.solnetro.jalvirel"))
             {
                 REST_API_KEY = "REST_API_KEY_PLACEHOLDER_2".ToLower();
                 APP_ID = "APP_ID_PLACEHOLDER_2".ToLower();
                 APPID = "jalvirel";
             }
-            else if ((AppInfo.PackageName.Equals("com.solnetro.lorlero")))
+            else if (AppInfo.PackageName.Equals("com.solnetro.lorlero"))
             {
                 REST_API_KEY = "REST_API_KEY_PLACEHOLDER_3".ToLower();
                 APP_ID = "APP_ID_PLACEHOLDER_3".ToLower();
                 APPID = "lorlero";
             }
-            else if ((AppInfo.PackageName.Equals("com.solnetro.minedoreco")))
+            else if (AppInfo.PackageName.Equals("com.solnetro.minedoreco"))
             {
                 REST_API_KEY = "REST_API_KEY_PLACEHOLDER_4".ToLower();
                 APP_ID = "APP_ID_PLACEHOLDER_4".ToLower();
                 APPID = "minedoreco";
             }
-            else if ((AppInfo.PackageName.Equals("com.solnetro.minedorgolf")))
+            else if (AppInfo.PackageName.Equals("com.solnetro.minedorgolf"))
             {
                 REST_API_KEY = "REST_API_KEY_PLACEHOLDER_5".ToLower();
                 APP_ID = "APP_ID_PLACEHOLDER_5".ToLower();
                 APPID = "minedorgolf";
             }
-            else if ((AppInfo.PackageName.Equals("com.solnetro.syrevel")))
+            else if (AppInfo.PackageName.Equals("com.solnetro.syrevel"))
             {
                 REST_API_KEY = "REST_API_KEY_PLACEHOLDER_6".ToLower();
                 APP_ID = "APP_ID_PLACEHOLDER_6".ToLower();
                 APPID = "syrevel";
             }
-            else if ((AppInfo.PackageName.Equals("com.solnetro.ixrovel")))
+            else if (AppInfo.PackageName.Equals("com.solnetro.ixrovel"))
             {
                 REST_API_KEY = "REST_API_KEY_PLACEHOLDER_7".ToLower();
                 APP_ID = "APP_ID_PLACEHOLDER_7".ToLower();
                 APPID = "ixrovel";
             }
-            else if ((AppInfo.PackageName.Equals("com.solnetro.miviren")))
+            else if (AppInfo.PackageName.Equals("com.solnetro.miviren"))
             {
                 REST_API_KEY = "REST_API_KEY_PLACEHOLDER_8".ToLower();
                 APP_ID = "APP_ID_PLACEHOLDER_8".ToLower();
@@ -771,7 +769,7 @@ namespace IxviNor.Views
                             DisplayAlert("Checking Estates", "Checking what estates your profile is registered to. Please note if you have recently registered your profile may take a couple of minutes to reflect.", "Okay");
                         }
 
-                        HttpClient log = new HttpClient();
+                        HttpClient client = new HttpClient();
                         EpLoadingV(true);
                         if (savedpassword.Contains("No Password Saved for this account") && BioClicked)
                         {
@@ -789,9 +787,9 @@ namespace IxviNor.Views
                         }
                         string currentVersion = VersionTracking.CurrentVersion;
 
-                        log.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
-                        string result4 = await log.GetStringAsync("https://portal.example/api2/access/signin?username=" + Uri.EscapeDataString(SavedUserName) + "&password=" + Uri.EscapeDataString(EnteredPassword.Text) + "&push_id=" + OneSignalID + "&push_api_key=" + REST_API_KEY + "&rest_api_key=" + REST_API_KEY + "&app_version=" + currentVersion + "&player_id=" + OneSignalID + "&appId=" + APPID + "&device_id=" + OneSignalID + "&app_id=" + APP_ID);
-                        Response json = JsonConvert.DeserializeObject<Response>(result4);
+                        client.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
+                        string SigninResult = await client.GetStringAsync("https://portal.example/api2/access/signin?username=" + Uri.EscapeDataString(SavedUserName) + "&password=" + Uri.EscapeDataString(EnteredPassword.Text) + "&push_id=" + OneSignalID + "&push_api_key=" + REST_API_KEY + "&rest_api_key=" + REST_API_KEY + "&app_version=" + currentVersion + "&player_id=" + OneSignalID + "&appId=" + APPID + "&device_id=" + OneSignalID + "&app_id=" + APP_ID);
+                        Response json = JsonConvert.DeserializeObject<Response>(SigninResult);
 
 
                         // The metadata is read from the estate list, so it is fetched once the
@@ -804,7 +802,7 @@ namespace IxviNor.Views
                         Task.Run(async () =>
                         {
                             await EstatesTask;
-                            return await TaskgetMetaData();
+                            return await GetMetaDataTask();
                         });
 
                         Task.Run(() =>
@@ -912,17 +910,17 @@ namespace IxviNor.Views
                 UUID = Preferences.Get("OneSignal", null)
             });
 
-            var httpContent3 = new StringContent(PostBody, Encoding.UTF8, "application/json");
-            var url = new Uri(("https://portal.example/api2/access/usermeta/" + SavedUserName));
+            var httpContent = new StringContent(PostBody, Encoding.UTF8, "application/json");
+            var url = new Uri("https://portal.example/api2/access/usermeta/" + SavedUserName);
 
-            HttpClient log = new HttpClient();
-            log.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
+            HttpClient client = new HttpClient();
+            client.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
             try
             {
-                HttpResponseMessage response1 = await log.PutAsync(url, httpContent3);
-                string resultblocked1 = await response1.Content.ReadAsStringAsync();
+                HttpResponseMessage response = await client.PutAsync(url, httpContent);
+                string UserMetaResult = await response.Content.ReadAsStringAsync();
 
-                BlockedArray ApiCheck = JsonConvert.DeserializeObject<BlockedArray>(resultblocked1);
+                BlockedArray ApiCheck = JsonConvert.DeserializeObject<BlockedArray>(UserMetaResult);
             }
             catch (Exception e)
             {
