@@ -182,8 +182,8 @@ namespace IxviNor.Views
                 var PanelInfo = JsonConvert.DeserializeObject<PanelArray>(PanelMeta);
 
                 char[] GateLocationData = PanelInfo.gps.location.ToCharArray();
-                string Longitude = string.Empty;
-                string Latitude= string.Empty;
+                string LatitudeText = string.Empty;
+                string LongitudeText= string.Empty;
                 bool switcher = true;
                 for (int i = 0; i< GateLocationData.Length; i++)
                 {
@@ -194,32 +194,32 @@ namespace IxviNor.Views
                             switcher = false;
                         } else if (GateLocationData[i].Equals('.'))
                         {
-                            Longitude = Longitude + NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
+                            LatitudeText = LatitudeText + NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
                         } else
                         {
-                            Longitude = Longitude + string.Format("{0}", GateLocationData[i]);
+                            LatitudeText = LatitudeText + string.Format("{0}", GateLocationData[i]);
                         }
                     }
                     else
                     {
                         if (GateLocationData[i].Equals('.'))
                         {
-                            Latitude = Latitude + NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
+                            LongitudeText = LongitudeText + NumberFormatInfo.CurrentInfo.NumberDecimalSeparator;
                         }
                         else
                         {
-                            Latitude = Latitude + string.Format("{0}", GateLocationData[i]);
+                            LongitudeText = LongitudeText + string.Format("{0}", GateLocationData[i]);
                         }
                     }
                 }
 
-                double LRes = Convert.ToDouble(Longitude);
-                double LAt = Convert.ToDouble(Latitude);
+                double Latitude = Convert.ToDouble(LatitudeText);
+                double Longitude = Convert.ToDouble(LongitudeText);
                
                 
-                Location GateLocaion = new Location(LRes, LAt);
+                Location GateLocation = new Location(Latitude, Longitude);
                 FenceRange = PanelInfo.gps.fenceRange;
-                CompareLocation(GateLocaion);
+                CompareLocation(GateLocation);
             }
             else
             {
@@ -284,7 +284,7 @@ namespace IxviNor.Views
             return stream;
         }
 
-        public async Task<object> CompareLocation(Location GateLocaion)
+        public async Task<object> CompareLocation(Location GateLocation)
         {
             bool runloop = true;
             while (runloop && Run)
@@ -298,8 +298,8 @@ namespace IxviNor.Views
 
                     });
 
-                    double distanceInMiles2 = Location.CalculateDistance(GateLocaion, Devicelocation, DistanceUnits.Miles);
-                    double Meters = UnitConverters.MilesToMeters(distanceInMiles2);
+                    double distanceInMiles = Location.CalculateDistance(GateLocation, Devicelocation, DistanceUnits.Miles);
+                    double Meters = UnitConverters.MilesToMeters(distanceInMiles);
                     if (Meters <= FenceRange)
                     {
                         runloop = false;

@@ -32,10 +32,10 @@ namespace IxviNor.Views
         {
             string AccessCode = Preferences.Get("CodeMessage", "null");
 
-            ShareMessage shareM = new ShareMessage();
-            shareM.Title = "Access Code";
-            shareM.Text = AccessCode;
-            CrossShare.Current.Share(shareM);
+            ShareMessage shareMessage = new ShareMessage();
+            shareMessage.Title = "Access Code";
+            shareMessage.Text = AccessCode;
+            CrossShare.Current.Share(shareMessage);
         }
 
         private async void ShareCodeWithLocation(object sender, EventArgs e)
@@ -64,10 +64,10 @@ namespace IxviNor.Views
                         message = old_message + "\n\rStand Location: " + User_Location + "\n\nhttp://gatepass.example";
                     }
 
-                    ShareMessage shareM = new ShareMessage();
-                    shareM.Title = "Access Code";
-                    shareM.Text = message;
-                    await CrossShare.Current.Share(shareM);
+                    ShareMessage shareMessage = new ShareMessage();
+                    shareMessage.Title = "Access Code";
+                    shareMessage.Text = message;
+                    await CrossShare.Current.Share(shareMessage);
                 }
 
         }
@@ -98,18 +98,18 @@ namespace IxviNor.Views
                 HttpClient client = new HttpClient();
                 loading.IsRunning = true;
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-                var taskk = await client.GetStringAsync("https://accessportal.example/api2/access/code-request?estate=" + KW + "&entries=" + entries + "&exit=" + exits + "&tel=" + username);
+                var response = await client.GetStringAsync("https://accessportal.example/api2/access/code-request?estate=" + KW + "&entries=" + entries + "&exit=" + exits + "&tel=" + username);
 
-                var rep = JsonConvert.DeserializeObject<Code>(taskk);
+                var reply = JsonConvert.DeserializeObject<Code>(response);
 
                 // Both values are stored before the result is checked, so sharing and cancelling
                 // use whatever the last response held, even when the result was false.
-                Preferences.Set("Codes", rep.authcode);
-                Preferences.Set("CodeMessage", rep.message);
+                Preferences.Set("Codes", reply.authcode);
+                Preferences.Set("CodeMessage", reply.message);
 
-                if (rep.result == true)
+                if (reply.result == true)
                 {
-                    ExitCode.Text = rep.authcode;
+                    ExitCode.Text = reply.authcode;
                     loading.IsRunning = false;
                 }
                 else
@@ -168,18 +168,18 @@ namespace IxviNor.Views
                 HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                 // A request that fails counts as a failed cancellation.
-                Code rep;
+                Code reply;
                 try
                 {
-                    var taskk = await client.GetStringAsync("https://accessportal.example/api2/access/code-cancel?username=" + username + "&code=" + Code + "&estate=" + KW);
-                    rep = JsonConvert.DeserializeObject<Code>(taskk);
+                    var response = await client.GetStringAsync("https://accessportal.example/api2/access/code-cancel?username=" + username + "&code=" + Code + "&estate=" + KW);
+                    reply = JsonConvert.DeserializeObject<Code>(response);
                 }
                 catch (Exception)
                 {
-                    rep = new Code();
+                    reply = new Code();
                 }
 
-                if (rep.result == true)
+                if (reply.result == true)
                 {
                     var res = await DisplayAlert("Successful", "Code has been marked for cancellation and should be disabled at the gate with in the next 15 mintues, Would you like to contact your estate ?", "Yes Please.", "No Thanks.");
                     if (res)

@@ -58,26 +58,23 @@ namespace IxviNor.Views
             try
             {
                 // With no stored user name, this default text is sent as the tel value.
-                string kw = Preferences.Get("UserName", "No Account Linked to this device, Please sign up using your cell phone number.");
+                string username = Preferences.Get("UserName", "No Account Linked to this device, Please sign up using your cell phone number.");
                 string estate = Preferences.Get("SignleEstateKW", "null");
-                int timingcounter = Preferences.Get("SignleEstate", (int)3);
                 HttpClient client = new HttpClient();
                 EpLoadingV(true);
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                 // entries=0 and exit=1 ask for an exit code rather than an entry code.
-                var responseCodeExit = await client.GetStringAsync($"https://accesscodes.example/api2/access/code-request?estate=" + $"{estate}" + "&entries=0" + "&exit=1" + "&tel=" + $"{kw}");
+                var responseCodeExit = await client.GetStringAsync("https://accesscodes.example/api2/access/code-request?estate=" + estate + "&entries=0" + "&exit=1" + "&tel=" + username);
 
-                var serialisCode = JsonConvert.SerializeObject(responseCodeExit);
-                var resultlist = new List<Code>();
-                Code que = JsonConvert.DeserializeObject<Code>(responseCodeExit);
+                Code code = JsonConvert.DeserializeObject<Code>(responseCodeExit);
                 // The message is stored before result is checked, so sharing sends the server's
                 // latest message even when no code was issued. If the request throws, the
                 // previously stored message stays.
-                Preferences.Set("Codes", que.message);
+                Preferences.Set("Codes", code.message);
 
-                if (que.result == true)
+                if (code.result == true)
                 {
-                    ExitCode.Text = que.authcode;
+                    ExitCode.Text = code.authcode;
                     EpLoadingV(false);
                 }
                 else
@@ -94,8 +91,8 @@ namespace IxviNor.Views
                 // taken to be offline.
                 if (Ex.Message.Contains("Unable to resolve host") == true)
                 {
-                    Ping testip = new Ping();
-                    PingReply reply = testip.Send("8.8.8.8", 2000);
+                    Ping ping = new Ping();
+                    PingReply reply = ping.Send("8.8.8.8", 2000);
                     if (reply.Status == IPStatus.Success)
                     {
                         await DisplayAlert("Maintenance", "We do apologise, our servers are down for maintenance.", "OK");

@@ -91,10 +91,7 @@ namespace Plugin.BarcodeScanner
 		{
 			// The view is hidden before subscribers are told of the cancel.
 			this.Hide(() => Options.InitialDelayBeforeAnalyzing);
-			// Copying the handler to a local keeps a subscriber removed in between from causing a
-			// null invoke.
-			var vfHandler = this.CancelButtonClicked;
-			vfHandler?.Invoke(this, EventArgs.Empty);
+			this.CancelButtonClicked?.Invoke(this, EventArgs.Empty);
 		}
 
 		/// <summary>
@@ -108,17 +105,17 @@ namespace Plugin.BarcodeScanner
 		/// </summary>
 		private static void OnOptionsChanged(BindableObject bindable, object oldValue, object newValue)
 		{
-			var bsmob = (BarcodeScannerMobile)bindable;
-			bsmob.Options.ApplyDefaults();
-			bsmob.ZxingScannerView.IsAnalyzing = false;
-            bsmob.ZxingScannerView.Options = bsmob.Options;
-			bsmob.ZxingScannerView.IsAnalyzing = true;
+			var scanner = (BarcodeScannerMobile)bindable;
+			scanner.Options.ApplyDefaults();
+			scanner.ZxingScannerView.IsAnalyzing = false;
+            scanner.ZxingScannerView.Options = scanner.Options;
+			scanner.ZxingScannerView.IsAnalyzing = true;
 		}
 
 		/// <summary>
 		/// Adding the same object twice gives two entries.
 		/// </summary>
-		public void SubscribeAsWeek(object o) => lstWeakRefSubscriber.Add(new WeakReference(o));
+		public void SubscribeAsWeak(object o) => lstWeakRefSubscriber.Add(new WeakReference(o));
 
 		public void RemoveWeakSubscriber(object o)
 		{
