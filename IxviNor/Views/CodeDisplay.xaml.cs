@@ -136,7 +136,7 @@ namespace IxviNor.Views
                 Code cancelResult;
                 try
                 {
-                    string response = await client.GetStringAsync($"https://gateservice.example/api2/access/code-cancel?username=" + userName + "&code=" + accessCode.authcode + "&estate=" + estateKeyword);
+                    string response = await client.GetStringAsync("https://gateservice.example/api2/access/code-cancel?username=" + userName + "&code=" + accessCode.authcode + "&estate=" + estateKeyword);
                     cancelResult = JsonConvert.DeserializeObject<Code>(response);
                 }
                 catch (Exception)
@@ -152,7 +152,7 @@ namespace IxviNor.Views
                     {
                         // The absolute route pops back to HomePage before pushing
                         // EstateContacts, so it works from wherever this page was reached.
-                        await Shell.Current.GoToAsync($"//HomePage/EstateContacts");
+                        await Shell.Current.GoToAsync("//HomePage/EstateContacts");
                     }
                 }
                 else
@@ -160,7 +160,7 @@ namespace IxviNor.Views
                     var contactEstate = await DisplayAlert("Failed", "Code cancellation failed, Would you like to contact your estate ?", "Yes Please.", "No Thanks.");
                     if (contactEstate)
                     {
-                        await Shell.Current.GoToAsync($"//HomePage/EstateContacts");
+                        await Shell.Current.GoToAsync("//HomePage/EstateContacts");
                     }
                 }
 
@@ -175,7 +175,7 @@ namespace IxviNor.Views
         {
             // The "///" prefix makes HomePage an absolute Shell route, replacing the navigation
             // stack instead of pushing onto it.
-            await Shell.Current.GoToAsync($"///HomePage");
+            await Shell.Current.GoToAsync("///HomePage");
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace IxviNor.Views
         public CodeType()
         {
             InitializeComponent();
-            Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(this.On<Xamarin.Forms.PlatformConfiguration.iOS>(), true);
+            On<Xamarin.Forms.PlatformConfiguration.iOS>().SetUseSafeArea(true);
             if (Preferences.Get("DarkMode", false))
             {
                 DarkModeChange();
@@ -45,8 +45,8 @@ namespace IxviNor.Views
                 }
                 // Keys are built per index, e.g. counter 2 reads "CodeTypeDescription2" and "KW2";
                 // a missing key falls back to the literal default text.
-                string desc = Preferences.Get("CodeTypeDescription" + counter.ToString() + "", "CodeTypeDescription");
-                string kw = Preferences.Get("KW" + counter.ToString() + "", "CodeTypeDescription");
+                string desc = Preferences.Get("CodeTypeDescription" + counter.ToString(), "CodeTypeDescription");
+                string kw = Preferences.Get("KW" + counter.ToString(), "CodeTypeDescription");
                 Button btn1 = new Button
                 {
                     Text = desc,
@@ -58,13 +58,6 @@ namespace IxviNor.Views
                     Margin = new Thickness(10, 0, 10, 0)
                 };
                 btn1.Clicked += OnDynamicBtnClicked;
-                Label label1 = new Label
-                {
-                    TextColor = Color.White,
-                    FontSize = 18,
-                    HorizontalOptions = LayoutOptions.Center,
-                    VerticalOptions = LayoutOptions.Center
-                };
                 Assembly imageAssembly = typeof(ImageResourceExtension).GetTypeInfo().Assembly;
                 // Icon is picked by case-insensitive substring of the description, first match
                 // wins, so "Visitor taxi" gets the visitor icon; anything unmatched also gets the
@@ -107,11 +100,11 @@ namespace IxviNor.Views
             Preferences.Set("SignleEstateKW", kw);
             if (IsExit == true)
             {
-                await Shell.Current.GoToAsync($"CodeDisplayExit");
+                await Shell.Current.GoToAsync("CodeDisplayExit");
             }
             else
             {
-                await Shell.Current.GoToAsync($"EntryExitCodePage");
+                await Shell.Current.GoToAsync("EntryExitCodePage");
             }
         }
 
@@ -119,7 +112,7 @@ namespace IxviNor.Views
         {
             // The "///" prefix makes HomePage an absolute Shell route, replacing the navigation
             // stack rather than pushing onto it.
-            await Shell.Current.GoToAsync($"///HomePage");
+            await Shell.Current.GoToAsync("///HomePage");
         }
 
     }

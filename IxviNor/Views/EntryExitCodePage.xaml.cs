@@ -20,7 +20,7 @@ namespace IxviNor.Views
         {
             InitializeComponent();
 
-            Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(On<iOS>(), true);
+            On<iOS>().SetUseSafeArea(true);
 
             if (Device.RuntimePlatform == "iOS")
             {
@@ -166,7 +166,7 @@ namespace IxviNor.Views
                  
                 if (item.result == true)
                 {                   
-                    await Shell.Current.GoToAsync($"CodeDisplay");  
+                    await Shell.Current.GoToAsync("CodeDisplay");  
                 }
                 else
                 {                    
@@ -177,7 +177,7 @@ namespace IxviNor.Views
                         bool answer = await DisplayAlert("Code Limit exceeded!", "Oh no your code limit for the day has been exceeded, would you like to contact your estate to request a code generation on your behalf ?", "Yes Please.", "No Thank You.");
                         if (answer == true)
                         {
-                            await Shell.Current.GoToAsync($"EstateContacts");
+                            await Shell.Current.GoToAsync("EstateContacts");
                         }
                     }
                     else
@@ -229,7 +229,7 @@ namespace IxviNor.Views
 
         async void Home_Clicked(System.Object sender, System.EventArgs e)
         {
-            await Shell.Current.GoToAsync($"///HomePage");
+            await Shell.Current.GoToAsync("///HomePage");
         }
 
         /// <summary>

@@ -168,12 +168,9 @@ namespace IxviNor.Views
                 // reported.
                 if (Ex.Message.Contains("Unable to resolve host"))
                 {
-                    using Ping p = new Ping();
-                    PingReply r;
-                    string s;
-                    s = "8.8.8.8";
-                    r = await p.SendPingAsync(s, 2000);
-                    if (r.Status == IPStatus.Success)
+                    using Ping ping = new Ping();
+                    PingReply reply = await ping.SendPingAsync("8.8.8.8", 2000);
+                    if (reply.Status == IPStatus.Success)
                     {
                         await DisplayAlert("Maintenance", "We do apologise, our servers are down for maintenance.", "OK");
                     }

@@ -108,13 +108,13 @@ namespace IxviNor.Views
             {
                 // When no user name is stored, this fallback text becomes part of the request URL.
                 string UserName = Preferences.Get("UserName", "No Password Saved for this account");
-                HttpClient testphone = new HttpClient();
+                HttpClient client = new HttpClient();
                 loading.IsRunning = true;
-                testphone.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-                string Response = await testphone.GetStringAsync("https://portal.example/api2/access/contacts/" + UserName);
+                client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
+                string ContactsJson = await client.GetStringAsync("https://portal.example/api2/access/contacts/" + UserName);
 
                 List<MyArray> serializedData = new List<MyArray>();
-                serializedData = JsonConvert.DeserializeObject<List<MyArray>>(Response);
+                serializedData = JsonConvert.DeserializeObject<List<MyArray>>(ContactsJson);
                 // Only the first three contacts fill the labels. Any further entries are ignored,
                 // and labels for missing entries keep their previous text.
                 for (int i = 0; i < serializedData.Count; i++)
@@ -222,10 +222,10 @@ namespace IxviNor.Views
 
                 // The ToString calls use the current culture, so this string may hold up to three
                 // commas: one decimal comma per coordinate plus the separator.
-                string Location = (location.Latitude.ToString() + "," + location.Longitude.ToString());
+                string Location = location.Latitude.ToString() + "," + location.Longitude.ToString();
 
-                NewPanic.lat = (location.Latitude.ToString());
-                NewPanic.lng = (location.Longitude.ToString());
+                NewPanic.lat = location.Latitude.ToString();
+                NewPanic.lng = location.Longitude.ToString();
                 // Normalises to a '.' decimal point so lat and lng go in the JSON the same way
                 // whatever the device culture.
                 NewPanic.lat = NewPanic.lat.Replace(",", ".");
@@ -297,11 +297,11 @@ namespace IxviNor.Views
                 };
                 var result = await client.PostAsync(url, content);
 
-                string Test = await result.Content.ReadAsStringAsync();
+                string ResponseText = await result.Content.ReadAsStringAsync();
 
                 // The body is deserialized before the status code is checked. A non-JSON body
                 // throws and ends up in the catch block instead of the failure alert below.
-                Response response = JsonConvert.DeserializeObject<Response>(Test);
+                Response response = JsonConvert.DeserializeObject<Response>(ResponseText);
                 loading.IsRunning = false;
                 if (result.IsSuccessStatusCode)
                 {

@@ -69,7 +69,7 @@ namespace IxviNor.Views
         {
             try
             {
-                string WCFServiceUrl;
+                string ServiceUrl;
 
                 // When no user name is stored, this fallback text becomes the user segment of the
                 // request URL.
@@ -77,9 +77,9 @@ namespace IxviNor.Views
                 var client = new HttpClient();
                 loading.IsRunning = true;
                 //Get Contact Info
-                WCFServiceUrl = @"https://contacts-api.example/api2/access/contacts/" + Username;
+                ServiceUrl = @"https://contacts-api.example/api2/access/contacts/" + Username;
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-                var dataValues = await client.GetStringAsync(WCFServiceUrl);
+                var dataValues = await client.GetStringAsync(ServiceUrl);
 
                 var MyArrayRecords = new List<MyArray>();
                 // A null or empty body gives no records, leaving every slot empty.
@@ -132,10 +132,9 @@ namespace IxviNor.Views
             catch (Exception ex)
             {
                 loading.IsRunning = false;
-                string exs = ex.Message;
                 // Only host-resolution failures reach the user. Any other exception, including bad
                 // JSON, just stops the spinner.
-                if (exs.Contains("Unable to resolve host"))
+                if (ex.Message.Contains("Unable to resolve host"))
                 {
                     using System.Net.NetworkInformation.Ping myPing = new System.Net.NetworkInformation.Ping();
                     // The ping, with a 2000 ms timeout, tells "server unreachable but internet up"
@@ -158,18 +157,18 @@ namespace IxviNor.Views
             var Username = Preferences.Get("UserName", "No Password Saved for this account");
             var client = new HttpClient();
             loading.IsRunning = true;
-            var WCFServiceUrl = @"https://contacts-api.example/api2/access/contact/" + Username + "/" + ContactID.ToString();
+            var ServiceUrl = @"https://contacts-api.example/api2/access/contact/" + Username + "/" + ContactID.ToString();
             client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-            var Response2 = new Response();
+            var ContactResponse = new Response();
             try
             {
-                var httpResponseMessage = await client.DeleteAsync(WCFServiceUrl);
+                var httpResponseMessage = await client.DeleteAsync(ServiceUrl);
                 string result = await httpResponseMessage.Content.ReadAsStringAsync();
-                Response2 = JsonConvert.DeserializeObject<Response>(result);
+                ContactResponse = JsonConvert.DeserializeObject<Response>(result);
             }
             catch (Exception) { }
             // Only the result flag decides success; a request that fails counts as a failure.
-            if (Response2.result) //success
+            if (ContactResponse.result) //success
             {
                 loading.IsRunning = false;
                 await this.DisplayAlert("Delete", "Complete", "Okay");
@@ -233,19 +232,19 @@ namespace IxviNor.Views
             var client = new HttpClient();
             loading.IsRunning = true;
             //Add Contact
-            var WCFServiceUrl = @"https://contacts-api.example/api2/access/contact/" + Username;
+            var ServiceUrl = @"https://contacts-api.example/api2/access/contact/" + Username;
             client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-            var Response2 = new Response();
+            var ContactResponse = new Response();
             try
             {
-                var httpResponseMessage = await client.PostAsync(new Uri(WCFServiceUrl), content);
+                var httpResponseMessage = await client.PostAsync(new Uri(ServiceUrl), content);
                 string result = await httpResponseMessage.Content.ReadAsStringAsync();
-                Response2 = JsonConvert.DeserializeObject<Response>(result);
+                ContactResponse = JsonConvert.DeserializeObject<Response>(result);
             }
             catch (Exception) { }
             // Only the result flag decides success; a request that fails counts as a failure.
             // Both branches stop the spinner before alerting.
-            if (Response2.result) //success
+            if (ContactResponse.result) //success
             {
                 loading.IsRunning = false;
                 await this.DisplayAlert("Add Contact", "Complete", "Okay");
@@ -305,16 +304,16 @@ namespace IxviNor.Views
             loading.IsRunning = true;
             client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
             // The URL takes the form contact/{user}/{serverId}, for example contact/jdoe/42.
-            var WCFServiceUrl = string.Format(@"https://contacts-api.example/api2/access/contact/{0}/{1}", Username, ContactId); //Update Contact
-            var Response2 = new Response();
+            var ServiceUrl = string.Format(@"https://contacts-api.example/api2/access/contact/{0}/{1}", Username, ContactId); //Update Contact
+            var ContactResponse = new Response();
             try
             {
-                var httpResponseMessage = await client.PutAsync(new Uri(WCFServiceUrl), content);
+                var httpResponseMessage = await client.PutAsync(new Uri(ServiceUrl), content);
                 string result = await httpResponseMessage.Content.ReadAsStringAsync();
-                Response2 = JsonConvert.DeserializeObject<Response>(result);
+                ContactResponse = JsonConvert.DeserializeObject<Response>(result);
             }
             catch (Exception) { }
-            if (Response2.result) //success
+            if (ContactResponse.result) //success
             {
                 loading.IsRunning = false;
                 await this.DisplayAlert("Update", "Complete", "Okay");

@@ -52,8 +52,8 @@ namespace IxviNor.Views
 
         private void DarkModeChange()
         {
-            main.BackgroundColor = (Color.FromHex("#262626"));
-            Search.BackgroundColor = (Color.FromHex("#262626"));
+            main.BackgroundColor = Color.FromHex("#262626");
+            Search.BackgroundColor = Color.FromHex("#262626");
             Search.TextColor = Color.FromHex("#0E75BD");
             Search.PlaceholderColor = Color.FromHex("#0E75BD");
 
@@ -68,15 +68,15 @@ namespace IxviNor.Views
                 App.Current.MainPage = new AppShell();
 
             else
-                await Shell.Current.GoToAsync($"///HomePage");
+                await Shell.Current.GoToAsync("///HomePage");
         }
 
         void OnSelectedItem(object sender, SelectionChangedEventArgs e)
         {
-            var st = e.CurrentSelection.FirstOrDefault() as Estate;
+            var estate = e.CurrentSelection.FirstOrDefault() as Estate;
             // Selecting nothing (as when the selection clears) gives a null name, and Showall then
             // matches no record.
-            var Estatename = st?.EstateName;
+            var Estatename = estate?.EstateName;
 
             Showall(Estatename);
         }
@@ -88,27 +88,27 @@ namespace IxviNor.Views
             // Here nothing catches it, unlike in GetEstates.
             string JsonList = Preferences.Get("EstateList", "SelectEstate");
 
-            List<MyArray> Prairie = new List<MyArray>();
-            Prairie = JsonConvert.DeserializeObject<List<MyArray>>(JsonList);
+            List<MyArray> EstateListsInfo = new List<MyArray>();
+            EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(JsonList);
 
             int total = 0;
             // Every stored record whose name matches the chosen estate is counted; the first
             // match's id is also kept as SignleEstateKW for pages that handle a single code.
-            for (int i = 0; i < Prairie.Count; i++)
+            for (int i = 0; i < EstateListsInfo.Count; i++)
             {
 
-                if (Prairie[i].name.Equals(check))
+                if (EstateListsInfo[i].name.Equals(check))
                 {
                     // Keys are numbered from 0 up to total - 1, and "number" holds the count.
                     // Slots left over from an earlier estate with more codes are not cleared, so
                     // readers should stop at "number".
-                    Preferences.Set("CodeTypeDescription" + total.ToString(), Prairie[i].description);
-                    Preferences.Set("KW" + total.ToString(), Prairie[i].id);
+                    Preferences.Set("CodeTypeDescription" + total.ToString(), EstateListsInfo[i].description);
+                    Preferences.Set("KW" + total.ToString(), EstateListsInfo[i].id);
                     total++;
 
                     if (total == 1)
                     {
-                        Preferences.Set("SignleEstateKW", Prairie[i].id);
+                        Preferences.Set("SignleEstateKW", EstateListsInfo[i].id);
                     }
                 }
 
@@ -162,50 +162,50 @@ namespace IxviNor.Views
 
             try
             {
-                List<MyArray> Prairie = new List<MyArray>();
-                Prairie = JsonConvert.DeserializeObject<List<MyArray>>(JsonList);
+                List<MyArray> EstateListsInfo = new List<MyArray>();
+                EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(JsonList);
 
                 bool IsExit = Preferences.Get("IsExit", false);
                
                 // Names are added only when the next record's name differs, so records for one
                 // estate must sit next to each other in the stored list; two codes named "Oak"
                 // next to each other add "Oak" once, but "Oak, Elm, Oak" adds "Oak" twice.
-                for (int i = 0; i < Prairie.Count; i++)
+                for (int i = 0; i < EstateListsInfo.Count; i++)
                 {
                     if (IsExit)
                     {
-                        if (i == Prairie.Count - 1)
+                        if (i == EstateListsInfo.Count - 1)
                         {
                             estates.Add(new Estate
                             {
-                                EstateName = Prairie[i].name,
+                                EstateName = EstateListsInfo[i].name,
                                 EstatesColour = TextColour
                             });
                         }
-                        else if (!Prairie[i].name.Equals(Prairie[i + 1].name))
+                        else if (!EstateListsInfo[i].name.Equals(EstateListsInfo[i + 1].name))
                         {
                             estates.Add(new Estate
                             {
-                                EstateName = Prairie[i].name,
+                                EstateName = EstateListsInfo[i].name,
                                 EstatesColour = TextColour
                             });
                         }
                     }
                     else
                     {
-                        if (i == Prairie.Count - 1)
+                        if (i == EstateListsInfo.Count - 1)
                         {
                             estates.Add(new Estate
                             {
-                                EstateName = Prairie[i].name,
+                                EstateName = EstateListsInfo[i].name,
                                 EstatesColour = TextColour
                             });
                         }
-                        else if (!Prairie[i].name.Equals(Prairie[i + 1].name))
+                        else if (!EstateListsInfo[i].name.Equals(EstateListsInfo[i + 1].name))
                         {
                             estates.Add(new Estate
                             {
-                                EstateName = Prairie[i].name,
+                                EstateName = EstateListsInfo[i].name,
                                 EstatesColour = TextColour
                             });
                         }
@@ -240,7 +240,7 @@ namespace IxviNor.Views
             else
             {
                 // Matching is a case-insensitive prefix test on the estate name, so "pr" matches
-                // "Prairie" but "air" does not. The view then shows this filtered result instead
+                // "EstateListsInfo" but "air" does not. The view then shows this filtered result instead
                 // of the shared collection.
                 EstateView.ItemsSource = estates.Where(x => x.EstateName.ToLower().StartsWith(e.NewTextValue.ToLower()));
             }
