@@ -49,7 +49,7 @@ namespace IxviNor.Views
             public string error { get; set; }
         }
 
-        Color bckRoundcolor = Color.White, cordercolor = Color.Black,textcolor = Color.Black, boxcolor = Color.Gray;
+        Color backgroundcolor = Color.White, bordercolor = Color.Black,textcolor = Color.Black, boxcolor = Color.Gray;
 
         public EstateContacts()
         {
@@ -125,8 +125,7 @@ namespace IxviNor.Views
             var clickedbtn = sender as Button;
             // StyleId holds the address set when the button was built.
             string emailaddress = clickedbtn.StyleId;
-            // The single address goes in the To list, despite the variable name.
-            List<string> ccRecepients = new List<string>
+            List<string> recipients = new List<string>
             {
                 emailaddress
             };
@@ -135,7 +134,7 @@ namespace IxviNor.Views
             {
                 var message = new EmailMessage
                 {
-                    To = ccRecepients
+                    To = recipients
                 };
                 await Email.ComposeAsync(message);
             }
@@ -163,8 +162,8 @@ namespace IxviNor.Views
                 // values when it is created.
                 if (Preferences.Get("DarkMode", false))
                 {
-                    bckRoundcolor = Color.FromHex("#333333");
-                    cordercolor = Color.Gray;
+                    backgroundcolor = Color.FromHex("#333333");
+                    bordercolor = Color.Gray;
                     textcolor = Color.White;
                     boxcolor = Color.LightGray;
                 }
@@ -199,24 +198,24 @@ namespace IxviNor.Views
                         // such estates add no cards.
                         if (!responseAccess.Equals("{}"))
                         {
-                            var convertingAccess = JsonConvert.DeserializeObject<MetaDataStructer>(responseAccess);
+                            var MetaData = JsonConvert.DeserializeObject<MetaDataStructer>(responseAccess);
                             // Assumes estateContacts is present whenever the response is not "{}";
                             // a missing list gives null and the loop throws into the catch block,
                             // which shows no alert for that case.
-                            for (int j = 0; j < convertingAccess.estateContacts.Count; j++)
+                            for (int j = 0; j < MetaData.estateContacts.Count; j++)
                             {
                                 // The raw number is carried in StyleId so the shared click handler
                                 // can read it back without a closure per button.
                                 var mobilebtn = new Button
                                 {
-                                    StyleId = convertingAccess.estateContacts[j].mobile,
+                                    StyleId = MetaData.estateContacts[j].mobile,
                                     FontSize = 15,
-                                    Text = "CELL: " + convertingAccess.estateContacts[j].mobile
+                                    Text = "CELL: " + MetaData.estateContacts[j].mobile
                                 };
                                 // A one-character value is treated as a placeholder for "no
                                 // number" and the button is hidden; a null value throws here
                                 // instead.
-                                if (convertingAccess.estateContacts[j].mobile.Length == 1)
+                                if (MetaData.estateContacts[j].mobile.Length == 1)
                                 {
                                     mobilebtn.IsVisible = false;
                                 }
@@ -229,11 +228,11 @@ namespace IxviNor.Views
                                 // one-character rule as the mobile button.
                                 var landlinebtn = new Button
                                 {
-                                    StyleId = convertingAccess.estateContacts[j].office,
+                                    StyleId = MetaData.estateContacts[j].office,
                                     FontSize = 15,
-                                    Text = "LANDLINE: " + convertingAccess.estateContacts[j].office
+                                    Text = "LANDLINE: " + MetaData.estateContacts[j].office
                                 };
-                                if (convertingAccess.estateContacts[j].office.Length == 1)
+                                if (MetaData.estateContacts[j].office.Length == 1)
                                 {
                                     landlinebtn.IsVisible = false;
                                 }
@@ -246,11 +245,11 @@ namespace IxviNor.Views
                                 // click handler.
                                 var emailbtn = new Button
                                 {
-                                    StyleId = convertingAccess.estateContacts[j].email,
+                                    StyleId = MetaData.estateContacts[j].email,
                                     FontSize = 15,
-                                    Text = "EMAIL: " + convertingAccess.estateContacts[j].email
+                                    Text = "EMAIL: " + MetaData.estateContacts[j].email
                                 };
-                                if (convertingAccess.estateContacts[j].email.Length == 1)
+                                if (MetaData.estateContacts[j].email.Length == 1)
                                 {
                                     emailbtn.IsVisible = false;
                                 }
@@ -259,20 +258,20 @@ namespace IxviNor.Views
                                     emailbtn.IsVisible = true;
                                 }
                                 emailbtn.Clicked += OnDynamicBtnClickedEmail;
-                                var l = new Frame
+                                var card = new Frame
                                 {
 
-                                    BorderColor = cordercolor,
+                                    BorderColor = bordercolor,
                                     CornerRadius = 5,
                                     Padding = 8,
-                                    BackgroundColor = bckRoundcolor,
+                                    BackgroundColor = backgroundcolor,
                                     Margin = new Thickness(5, 0, 5, 0),
                                     Content = new StackLayout
                                     {
                                         Children = {
                                                 new Label
                                                 {
-                                                    Text = convertingAccess.estateContacts[j].position + ": " + convertingAccess.estateContacts[j].name + " " + convertingAccess.estateContacts[j].surname,
+                                                    Text = MetaData.estateContacts[j].position + ": " + MetaData.estateContacts[j].name + " " + MetaData.estateContacts[j].surname,
                                                      FontSize = 15,
                                                      FontAttributes = FontAttributes.Bold,
                                                     HorizontalTextAlignment = TextAlignment.Center,
@@ -299,7 +298,7 @@ namespace IxviNor.Views
                                 };
                                 // Each contact becomes its own card; cards are appended in estate
                                 // order, then contact order within the estate.
-                                MainLayout.Children.Add(l);
+                                MainLayout.Children.Add(card);
                                 // Hidden once any card exists, so the image shows only when
                                 // nothing was added.
                                 NoDataImage.IsVisible = false;
@@ -311,16 +310,16 @@ namespace IxviNor.Views
                         var responseAccess = await client.GetStringAsync("https://api.community-hub.example/api2/access/meta/" + EstateListsInfo[i].id);
                         if (!responseAccess.Equals("{}"))
                         {
-                            var convertingAccess = JsonConvert.DeserializeObject<MetaDataStructer>(responseAccess);
-                            for (int j = 0; j < convertingAccess.estateContacts.Count; j++)
+                            var MetaData = JsonConvert.DeserializeObject<MetaDataStructer>(responseAccess);
+                            for (int j = 0; j < MetaData.estateContacts.Count; j++)
                             {
                                 var mobilebtn = new Button
                                 {
-                                    StyleId = convertingAccess.estateContacts[j].mobile,
+                                    StyleId = MetaData.estateContacts[j].mobile,
                                     FontSize = 15,
-                                    Text = "CELL: " + convertingAccess.estateContacts[j].mobile
+                                    Text = "CELL: " + MetaData.estateContacts[j].mobile
                                 };
-                                if (convertingAccess.estateContacts[j].mobile.Length == 1)
+                                if (MetaData.estateContacts[j].mobile.Length == 1)
                                 {
                                     mobilebtn.IsVisible = false;
                                 }
@@ -331,11 +330,11 @@ namespace IxviNor.Views
                                 mobilebtn.Clicked += OnDynamicBtnClicked;
                                 var landlinebtn = new Button
                                 {
-                                    StyleId = convertingAccess.estateContacts[j].office,
+                                    StyleId = MetaData.estateContacts[j].office,
                                     FontSize = 15,
-                                    Text = "LANDLINE: " + convertingAccess.estateContacts[j].office
+                                    Text = "LANDLINE: " + MetaData.estateContacts[j].office
                                 };
-                                if (convertingAccess.estateContacts[j].office.Length == 1)
+                                if (MetaData.estateContacts[j].office.Length == 1)
                                 {
                                     landlinebtn.IsVisible = false;
                                 }
@@ -346,11 +345,11 @@ namespace IxviNor.Views
                                 landlinebtn.Clicked += OnDynamicBtnClicked;
                                 var emailbtn = new Button
                                 {
-                                    StyleId = convertingAccess.estateContacts[j].email,
+                                    StyleId = MetaData.estateContacts[j].email,
                                     FontSize = 15,
-                                    Text = "EMAIL: " + convertingAccess.estateContacts[j].email
+                                    Text = "EMAIL: " + MetaData.estateContacts[j].email
                                 };
-                                if (convertingAccess.estateContacts[j].email.Length == 1)
+                                if (MetaData.estateContacts[j].email.Length == 1)
                                 {
                                     emailbtn.IsVisible = false;
                                 }
@@ -359,20 +358,20 @@ namespace IxviNor.Views
                                     emailbtn.IsVisible = true;
                                 }
                                 emailbtn.Clicked += OnDynamicBtnClickedEmail;
-                                var l = new Frame
+                                var card = new Frame
                                 {
 
-                                    BorderColor = cordercolor,
+                                    BorderColor = bordercolor,
                                     CornerRadius = 5,
                                     Padding = 8,
-                                    BackgroundColor = bckRoundcolor,
+                                    BackgroundColor = backgroundcolor,
                                     Margin = new Thickness(5, 0, 5, 0),
                                     Content = new StackLayout
                                     {
                                         Children = {
                                                 new Label
                                                 {
-                                                    Text = convertingAccess.estateContacts[j].position + ": " + convertingAccess.estateContacts[j].name + " " + convertingAccess.estateContacts[j].surname,
+                                                    Text = MetaData.estateContacts[j].position + ": " + MetaData.estateContacts[j].name + " " + MetaData.estateContacts[j].surname,
                                                      FontSize = 15,
                                                      FontAttributes = FontAttributes.Bold,
                                                     HorizontalTextAlignment = TextAlignment.Center,
@@ -397,7 +396,7 @@ namespace IxviNor.Views
                                             }
                                     }
                                 };
-                                MainLayout.Children.Add(l);
+                                MainLayout.Children.Add(card);
                                 NoDataImage.IsVisible = false;
                             }
                         }

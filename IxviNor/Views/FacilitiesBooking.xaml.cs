@@ -225,15 +225,15 @@ namespace IxviNor.Views
         {
             // This parses the index written to StyleId when the card was built and hands it to the
             // popup.
-            int WidgetInformationNumber = int.Parse((sender as Button).StyleId);
-            var page = new FacilitiesBookingMakeABooking(WidgetInformationNumber);
+            int FacilityIndex = int.Parse((sender as Button).StyleId);
+            var page = new FacilitiesBookingMakeABooking(FacilityIndex);
             await PopupNavigation.Instance.PushAsync(page, true);
         }
 
         private async void OnDynamicMyNookingsClicked(object sender, EventArgs e)
         {
-            int WidgetInformationNumber = int.Parse((sender as Button).StyleId);
-            var page = new FacilitiesBookingMyBookings(WidgetInformationNumber);
+            int FacilityIndex = int.Parse((sender as Button).StyleId);
+            var page = new FacilitiesBookingMyBookings(FacilityIndex);
             await PopupNavigation.Instance.PushAsync(page, true);
         }
 
@@ -252,8 +252,6 @@ namespace IxviNor.Views
             string FULLEstateList = Preferences.Get("EstateList", "SelectEstate");
             try
             {
-                string abc = Preferences.Get("MetaData" + pickerEstate.SelectedIndex.ToString(), "null");
-                Int32 ab = 0;
                 EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(FULLEstateList);
 
 
@@ -275,7 +273,6 @@ namespace IxviNor.Views
                     {
                         pickerEstate.Items.Add(EstateListsInfo[i].name);
                         EstateNames.Add(EstateListsInfo[i].estate);
-                        ab++;
                     }
 
                 }

@@ -14,11 +14,11 @@ namespace IxviNor.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class FacilitiesBookingMakeABooking : Rg.Plugins.Popup.Pages.PopupPage
     {
-        int PublicmyIdInt;
+        int FacilityIndex;
         string Zero1URL = @" https://manage.facility-service.example/uapi/";
         List<string> StartTimeLst = new List<string>();
         List<string> EndTimeLst = new List<string>();
-        public FacilitiesBookingMakeABooking(int myIdInt)
+        public FacilitiesBookingMakeABooking(int facilityIndex)
         {
             InitializeComponent();
 
@@ -26,7 +26,7 @@ namespace IxviNor.Views
 
             DateButton.Text = DateTime.Today.ToString("yyyy MMM dd dddd");
 
-            PublicmyIdInt = myIdInt;
+            FacilityIndex = facilityIndex;
 
             // This call is not awaited, so the constructor returns before the label and the slots
             // are filled.
@@ -74,11 +74,11 @@ namespace IxviNor.Views
             else
             {
                 // The facility list is read from the response cached in Preferences rather than
-                // fetched again, and myIdInt is used as an index into it. It must be a valid
+                // fetched again, and facilityIndex is used as an index into it. It must be a valid
                 // position in that cached list.
                 String responseJson = Preferences.Get("Zero1FacilitiespAPIResponse", "Null");
 
-                var rssItems = JsonConvert.DeserializeObject<FacilitiesBooking.FacilitiesResponse>(responseJson);
+                var facilitiesResponse = JsonConvert.DeserializeObject<FacilitiesBooking.FacilitiesResponse>(responseJson);
 
                 String receivedZero1Token = Preferences.Get("Zero1Token", "null");
 
@@ -90,19 +90,19 @@ namespace IxviNor.Views
 
                 String username = Preferences.Get("Zero1Username", "NoSuchUser1236759263498dv9fbfd98");
 
-                var responseJsonObj = new MakeAbooking();
-                responseJsonObj.UserName = username;
-                responseJsonObj.FacilityGuidId = rssItems.facilities[PublicmyIdInt].FacilityGuidId;
+                var request = new MakeAbooking();
+                request.UserName = username;
+                request.FacilityGuidId = facilitiesResponse.facilities[FacilityIndex].FacilityGuidId;
                 // SelectedIndex must point into the lists built by the most recent refresh; if the
                 // date changes and the refresh is still running, the index and the lists can come
                 // from different days.
-                responseJsonObj.StartTime = StartTimeLst[picker.SelectedIndex];
-                responseJsonObj.EndTime = EndTimeLst[picker.SelectedIndex];
-                responseJsonObj.Description = DescriptionEntry.Text;
+                request.StartTime = StartTimeLst[picker.SelectedIndex];
+                request.EndTime = EndTimeLst[picker.SelectedIndex];
+                request.Description = DescriptionEntry.Text;
 
                 // The serialized booking is wrapped in a "Message" property, which is the envelope
                 // the Bookings endpoint reads.
-                var content = new StringContent("{\"Message\":" + JsonConvert.SerializeObject(responseJsonObj) + "}", Encoding.UTF8, "application/json");
+                var content = new StringContent("{\"Message\":" + JsonConvert.SerializeObject(request) + "}", Encoding.UTF8, "application/json");
 
                 HttpResponseMessage Zero1BookingsAPIResponse;
                 string responseStr;
@@ -149,13 +149,13 @@ namespace IxviNor.Views
 
             String responseJson = Preferences.Get("Zero1FacilitiespAPIResponse", "Null");
 
-            var rssItems = JsonConvert.DeserializeObject<FacilitiesBooking.FacilitiesResponse>(responseJson);
+            var facilitiesResponse = JsonConvert.DeserializeObject<FacilitiesBooking.FacilitiesResponse>(responseJson);
 
-            BookingLabel.Text = "I would like to book the " + rssItems.facilities[PublicmyIdInt].FacilityName;
+            BookingLabel.Text = "I would like to book the " + facilitiesResponse.facilities[FacilityIndex].FacilityName;
 
-            var sessionTime = Convert.ToDateTime(rssItems.facilities[PublicmyIdInt].SessionTime);
-            var start = Convert.ToDateTime(rssItems.facilities[PublicmyIdInt].OpeningTime);
-            var end = Convert.ToDateTime(rssItems.facilities[PublicmyIdInt].ClosingTime);
+            var sessionTime = Convert.ToDateTime(facilitiesResponse.facilities[FacilityIndex].SessionTime);
+            var start = Convert.ToDateTime(facilitiesResponse.facilities[FacilityIndex].OpeningTime);
+            var end = Convert.ToDateTime(facilitiesResponse.facilities[FacilityIndex].ClosingTime);
 
             // Only the time of day is taken from the opening and closing values and placed on
             // today's date, so any date part in the stored strings is ignored. If closing is at or
@@ -174,7 +174,6 @@ namespace IxviNor.Views
 
             int gapBetweenSessions = 0;
 
-            //TIME TO GET BOOKED BOOKINGS
 
 
 
@@ -188,19 +187,19 @@ namespace IxviNor.Views
 
             String username = Preferences.Get("Zero1Username", "NoSuchUser1236759263498dv9fbfd98");
 
-            var responseJsonObj = new BookedBookingsAvalible();
-            responseJsonObj.UserName = username;
-            responseJsonObj.FacilityGuidId = rssItems.facilities[PublicmyIdInt].FacilityGuidId;
+            var request = new BookedBookingsAvalible();
+            request.UserName = username;
+            request.FacilityGuidId = facilitiesResponse.facilities[FacilityIndex].FacilityGuidId;
             // The query covers the whole picked day, from 00:00 to 23:59, so every booking for
             // that day is returned for matching.
-            responseJsonObj.FromDate = datePicker.Date.ToString("yyyy-MM-dd") + " 00:00";
-            responseJsonObj.ToDate = datePicker.Date.ToString("yyyy-MM-dd") + " 23:59";
+            request.FromDate = datePicker.Date.ToString("yyyy-MM-dd") + " 00:00";
+            request.ToDate = datePicker.Date.ToString("yyyy-MM-dd") + " 23:59";
 
 
             string responseStr;
             try
             {
-                responseStr = await client.GetStringAsync(Zero1URL + "Bookings?Message=" + Uri.EscapeDataString(JsonConvert.SerializeObject(responseJsonObj)));
+                responseStr = await client.GetStringAsync(Zero1URL + "Bookings?Message=" + Uri.EscapeDataString(JsonConvert.SerializeObject(request)));
             }
             catch (Exception ex)
             {
@@ -209,14 +208,13 @@ namespace IxviNor.Views
             }
             // A date picked while this request ran has started its own refresh, which fills the
             // slots instead.
-            if (responseJsonObj.FromDate != datePicker.Date.ToString("yyyy-MM-dd") + " 00:00")
+            if (request.FromDate != datePicker.Date.ToString("yyyy-MM-dd") + " 00:00")
             {
                 return;
             }
 
             var bookingResponse = JsonConvert.DeserializeObject<BookedBookingsResponse>(responseStr);
 
-            //TIME TO GET BOOKED BOOKINGS
 
 
 

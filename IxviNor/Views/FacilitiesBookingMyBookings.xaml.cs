@@ -22,20 +22,20 @@ namespace IxviNor.Views
         /// <summary>
         /// This holds the facility index passed in by the caller for the lifetime of the page.
         /// </summary>
-        private int PublicmyIdInt;
+        private int FacilityIndex;
         string Zero1URL = "https://manage.portal.example/uapi/";
         Color TextColour = Color.Black;
         Color BRColour = Color.White;
 
         /// <summary>
-        /// myIdInt is the position of the facility in the cached facilities list, and both the
+        /// facilityIndex is the position of the facility in the cached facilities list, and both the
         /// listing and the delete requests depend on it.
         /// </summary>
-        public FacilitiesBookingMyBookings(int myIdInt)
+        public FacilitiesBookingMyBookings(int facilityIndex)
         {
             InitializeComponent();
             loading.IsRunning = true;
-            PublicmyIdInt = myIdInt;
+            FacilityIndex = facilityIndex;
             GetFacilitiesBookingDetails();
         }
 
@@ -55,22 +55,22 @@ namespace IxviNor.Views
             MainLayout.Children.Clear();
             //User data from the API
             var zero1FacilitiesAPIResponse = Preferences.Get("Zero1FacilitiespAPIResponse", "Null");
-            // The facilities list comes from the response cached in preferences, so PublicmyIdInt
+            // The facilities list comes from the response cached in preferences, so FacilityIndex
             // must be a valid index into that cached list, or this line throws.
-            var jsonResponse = (JsonConvert.DeserializeObject<FacilitiesBooking.FacilitiesResponse>(zero1FacilitiesAPIResponse));
+            var jsonResponse = JsonConvert.DeserializeObject<FacilitiesBooking.FacilitiesResponse>(zero1FacilitiesAPIResponse);
 
-            FacilityName.Text = jsonResponse.facilities[PublicmyIdInt].FacilityName;
+            FacilityName.Text = jsonResponse.facilities[FacilityIndex].FacilityName;
             
             {
 
                 var zero1Token = Preferences.Get("Zero1Token", "null");
                 #region Facilities booking REST API Call
                 //API caller
-                var httpClient1 = new HttpClient();
+                var httpClient = new HttpClient();
                 //Authorization header value, composed of the username and password of the Api account, base64 encoded.
                 var byteArray = Encoding.ASCII.GetBytes("API_USERNAME:API_PASSWORD");
-                httpClient1.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
-                httpClient1.DefaultRequestHeaders.Add("x-access-token", zero1Token);
+                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
+                httpClient.DefaultRequestHeaders.Add("x-access-token", zero1Token);
 
                 // Username
                 var zero1Username = Preferences.Get("Zero1Username", "NoSuchUser1236759263498dv9fbfd98");
@@ -81,7 +81,7 @@ namespace IxviNor.Views
                 var apiRequestContent = new GETBookedBookings()
                 {
                     UserName = zero1Username,
-                    FacilityGuidId = jsonResponse.facilities[PublicmyIdInt].FacilityGuidId,
+                    FacilityGuidId = jsonResponse.facilities[FacilityIndex].FacilityGuidId,
                     FromDate = $"{DateTime.Today.ToString("yyyy-MM-dd")} 00:00",
                     ToDate = $"{DateTime.Today.AddYears(1).ToString("yyyy-MM-dd")} 23:59"
             };
@@ -94,7 +94,7 @@ namespace IxviNor.Views
                 string Zero1BookingspAPIResponse;
                 try
                 {
-                    Zero1BookingspAPIResponse = await httpClient1.GetStringAsync(Zero1URL + "Bookings?Message=" + bookingContent);
+                    Zero1BookingspAPIResponse = await httpClient.GetStringAsync(Zero1URL + "Bookings?Message=" + bookingContent);
                 }
                 catch (Exception ex)
                 {
@@ -103,7 +103,7 @@ namespace IxviNor.Views
                     return;
                 }
 
-                var BookingsjsonResponse = (JsonConvert.DeserializeObject<FacilitiesBookingMakeABooking.BookedBookingsResponse>(Zero1BookingspAPIResponse));
+                var BookingsjsonResponse = JsonConvert.DeserializeObject<FacilitiesBookingMakeABooking.BookedBookingsResponse>(Zero1BookingspAPIResponse);
                 #endregion
 
                 // This is reassigned on every matching booking, so no description carries over
@@ -131,7 +131,7 @@ namespace IxviNor.Views
                         // Add a Label to the StackLayout
                         var BuildingNameLabel = new Label
                         {
-                            Text = jsonResponse.facilities[PublicmyIdInt].FacilityName,
+                            Text = jsonResponse.facilities[FacilityIndex].FacilityName,
                             FontSize = 20,
                             HorizontalOptions = LayoutOptions.Center,
                             TextColor = TextColour,
@@ -246,17 +246,17 @@ namespace IxviNor.Views
                 #region delete API caller
                 // User data from the API
                 var zero1FacilitiesAPIResponse = Preferences.Get("Zero1FacilitiespAPIResponse", "Null");
-                var jsonResponse = (JsonConvert.DeserializeObject<FacilitiesBooking.FacilitiesResponse>(zero1FacilitiesAPIResponse));
+                var jsonResponse = JsonConvert.DeserializeObject<FacilitiesBooking.FacilitiesResponse>(zero1FacilitiesAPIResponse);
 
                 //API caller
-                var httpClient1 = new HttpClient();
+                var httpClient = new HttpClient();
                 //Authorization header value, composed of the username and password of the Api account, base64 encoded.
                 var byteArray = Encoding.ASCII.GetBytes("API_USERNAME:API_PASSWORD");
-                httpClient1.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
+                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
 
                 var zero1Token = Preferences.Get("Zero1Token", "null");
                 //Get the right Zero1Token
-                httpClient1.DefaultRequestHeaders.Add("x-access-token", zero1Token);
+                httpClient.DefaultRequestHeaders.Add("x-access-token", zero1Token);
 
                 // Username
                 var zero1Username = Preferences.Get("Zero1Username", "NoSuchUser1236759263498dv9fbfd98");
@@ -266,7 +266,7 @@ namespace IxviNor.Views
                 var apiRequestContent = new DELBookedBookings()
                 {
                     UserName = zero1Username,
-                    FacilityGuidId = jsonResponse.facilities[PublicmyIdInt].FacilityGuidId,
+                    FacilityGuidId = jsonResponse.facilities[FacilityIndex].FacilityGuidId,
                     BookingGuidId = myId
                 };
 
@@ -278,7 +278,7 @@ namespace IxviNor.Views
                 try
                 {
                     //Delete the booking api call
-                    Zero1BookingspAPIResponse = await httpClient1.DeleteAsync(Zero1URL + "Bookings?Message=" + bookingContent);
+                    Zero1BookingspAPIResponse = await httpClient.DeleteAsync(Zero1URL + "Bookings?Message=" + bookingContent);
 
                     //Get Response String
                     Zero1BookingspAPIResponseString = await Zero1BookingspAPIResponse.Content.ReadAsStringAsync();
@@ -291,7 +291,7 @@ namespace IxviNor.Views
                 if (Zero1BookingspAPIResponse != null && Zero1BookingspAPIResponse.IsSuccessStatusCode)
                 {
                     // The body is parsed only once the status says it is the success reply.
-                    var BookingsjsonResponse = (JsonConvert.DeserializeObject<FacilitiesBookingMakeABooking.BookedBookingsResponse>(Zero1BookingspAPIResponseString));
+                    var BookingsjsonResponse = JsonConvert.DeserializeObject<FacilitiesBookingMakeABooking.BookedBookingsResponse>(Zero1BookingspAPIResponseString);
                     // On success the server's own Description text is shown to the user.
                     await DisplayAlert("Booking Deleted Status", BookingsjsonResponse.Description, "Okay");
                     // The list reloads after either outcome, so the cards always show what the

@@ -20,7 +20,6 @@ namespace IxviNor.Views {
     public partial class MyAccessCodes : ContentPage {
         public MyAccessCodes()
         {
-            bool Reload = Preferences.Get("Reload", false);
             InitializeComponent();
             if (Device.RuntimePlatform == "iOS") {
                 this.On<Xamarin.Forms.PlatformConfiguration.iOS>().SetUseSafeArea(true);
@@ -57,7 +56,7 @@ namespace IxviNor.Views {
         {
             // Banners are cleared before reloading because CreateBanner only appends.
             MainLayout.Children.Clear();
-            GetEstatesContacts();
+            GetAccessCodes();
         }
 
         void DarkModeChange()
@@ -104,7 +103,7 @@ namespace IxviNor.Views {
                 if (RevokeData.result)
                 {
                     MainLayout.Children.Clear();
-                    GetEstatesContacts();
+                    GetAccessCodes();
                 }
                 else
                 {
@@ -136,7 +135,7 @@ namespace IxviNor.Views {
         /// The entries and exits counts arrive as text already, and SID becomes the StyleId of both
         /// buttons.
         /// </summary>
-        void CreateBanner(string code, string estate, DateTime date, string INamo, string OUTamo, int SID) {
+        void CreateBanner(string code, string estate, DateTime date, string entriesLeft, string exitsLeft, int SID) {
             var DmLabelColor = Color.Black;
             var DmBoxColor = Color.White;
             // Colors are fixed when the banner is built, so a change of mode only reaches the
@@ -162,8 +161,8 @@ namespace IxviNor.Views {
             Label CCodeLabel = new Label { Text = "Access Code: " + code, FontSize = 14, TextColor = DmLabelColor };
             Label CEstateLabel = new Label { Text = estate, FontSize = 14, HorizontalOptions = LayoutOptions.EndAndExpand, TextColor = DmLabelColor };
             Label CDateLabel = new Label { Text = date.ToString("yyyy/MM/dd"), FontSize = 14, VerticalOptions = LayoutOptions.CenterAndExpand, HorizontalOptions = LayoutOptions.StartAndExpand, TextColor = DmLabelColor };
-            Label CINamount = new Label { Text = INamo + " Entries left", FontSize = 14, VerticalOptions = LayoutOptions.CenterAndExpand, HorizontalOptions = LayoutOptions.CenterAndExpand, TextColor = Color.FromHex("#0077c0") };
-            Label CExamount = new Label { Text = OUTamo + " Exits left", FontSize = 14, VerticalOptions = LayoutOptions.CenterAndExpand, HorizontalOptions = LayoutOptions.CenterAndExpand, TextColor = Color.FromHex("#b33434") };
+            Label CINamount = new Label { Text = entriesLeft + " Entries left", FontSize = 14, VerticalOptions = LayoutOptions.CenterAndExpand, HorizontalOptions = LayoutOptions.CenterAndExpand, TextColor = Color.FromHex("#0077c0") };
+            Label CExamount = new Label { Text = exitsLeft + " Exits left", FontSize = 14, VerticalOptions = LayoutOptions.CenterAndExpand, HorizontalOptions = LayoutOptions.CenterAndExpand, TextColor = Color.FromHex("#b33434") };
 
             Button CDelBut = new Button { Text = "Revoke", BackgroundColor = Color.FromHex("#b33434"), StyleId = SID.ToString(), FontSize = 10 };
             CDelBut.Clicked += OnDynamicRevokeClicked;
@@ -235,7 +234,7 @@ namespace IxviNor.Views {
         /// Estates are read from the "EstateList" preference and requested one at a time in list
         /// order, so banners appear grouped by estate in that order.
         /// </summary>
-        public async void GetEstatesContacts()
+        public async void GetAccessCodes()
         {
             try
             {
@@ -278,13 +277,13 @@ namespace IxviNor.Views {
                                 // Entries left is requested minus used, and exits left is entries
                                 // minus exits: with 5 requested, 3 entries and 1 exit, this shows
                                 // 2 entries left and 2 exits left.
-                                var CIN = (GetAccessCodesData.data[j].entriesrequested - GetAccessCodesData.data[j].entries);
-                                var COUT = (GetAccessCodesData.data[j].entries - GetAccessCodesData.data[j].exits);
+                                var EntriesLeft = GetAccessCodesData.data[j].entriesrequested - GetAccessCodesData.data[j].entries;
+                                var ExitsLeft = GetAccessCodesData.data[j].entries - GetAccessCodesData.data[j].exits;
                                 // DateTime.Parse uses the current culture, and a value it cannot
                                 // read throws into the catch below, which ends loading and drops
                                 // every later code.
-                                DateTime CDate = DateTime.Parse(GetAccessCodesData.data[j].@for);
-                                CreateBanner(GetAccessCodesData.data[j].authcode, EstateListsInfo[i].name, CDate, CIN.ToString(), COUT.ToString(), datacount);
+                                DateTime CodeDate = DateTime.Parse(GetAccessCodesData.data[j].@for);
+                                CreateBanner(GetAccessCodesData.data[j].authcode, EstateListsInfo[i].name, CodeDate, EntriesLeft.ToString(), ExitsLeft.ToString(), datacount);
                             }
                         }
                     }
@@ -301,10 +300,10 @@ namespace IxviNor.Views {
                                     Preferences.Set("RevokeKW" + datacount.ToString(), EstateListsInfo[i].id);
                                     Preferences.Set("RevokeCode" + datacount.ToString(), GetAccessCodesData.data[j].authcode);
                                     Preferences.Set("ShareMessage" + datacount.ToString(), GetAccessCodesData.data[j].message);
-                                    var CIN = (GetAccessCodesData.data[j].entriesrequested - GetAccessCodesData.data[j].entries);
-                                    var COUT = (GetAccessCodesData.data[j].entries - GetAccessCodesData.data[j].exits);
-                                    DateTime CDate = DateTime.Parse(GetAccessCodesData.data[j].@for);
-                                    CreateBanner(GetAccessCodesData.data[j].authcode, EstateListsInfo[i].name, CDate, CIN.ToString(), COUT.ToString(), datacount);
+                                    var EntriesLeft = GetAccessCodesData.data[j].entriesrequested - GetAccessCodesData.data[j].entries;
+                                    var ExitsLeft = GetAccessCodesData.data[j].entries - GetAccessCodesData.data[j].exits;
+                                    DateTime CodeDate = DateTime.Parse(GetAccessCodesData.data[j].@for);
+                                    CreateBanner(GetAccessCodesData.data[j].authcode, EstateListsInfo[i].name, CodeDate, EntriesLeft.ToString(), ExitsLeft.ToString(), datacount);
                                 }
                             }
                         }
@@ -322,9 +321,9 @@ namespace IxviNor.Views {
                     // A ping with a 2-second timeout tells a down server apart from a lost
                     // connection: if the ping succeeds the device is online and the outage is
                     // blamed on the servers. Send blocks the UI thread while it waits.
-                    Ping CheckIDupValidity = new Ping();
-                    PingReply CheckIfServersAreDown = CheckIDupValidity.Send("8.8.8.8", 2000);
-                    if (CheckIfServersAreDown.Status == IPStatus.Success)
+                    Ping ping = new Ping();
+                    PingReply reply = ping.Send("8.8.8.8", 2000);
+                    if (reply.Status == IPStatus.Success)
                     {
                         await DisplayAlert("Maintenance", "We do apologise, our servers are down for maintenance.", "OK");
                     }
