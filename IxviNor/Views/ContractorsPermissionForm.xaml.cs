@@ -706,10 +706,10 @@ namespace IxviNor.Views
                     }
                 }
                 pickerEstate.ItemsSource = tempStringList;
-                int countStuff = pickerEstate.Items.Count;
+                int estateCount = pickerEstate.Items.Count;
 
                 // With a single estate, that estate becomes the default keyword index 0.
-                if (countStuff == 1 || countStuff == -1)
+                if (estateCount == 1 || estateCount == -1)
                 {
                     Preferences.Set("FaultKW", EstateListsInfo[0].id);
                     Preferences.Set("Keyword", "0");

@@ -125,9 +125,9 @@ namespace IxviNor.Views
                 {
                     int notficationcount = int.Parse(arrayListCount[i].ToString());
 
-                    var response = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(ListNotfciations[notficationcount]), System.Text.Encoding.UTF8, "application/json");
+                    var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(ListNotfciations[notficationcount]), System.Text.Encoding.UTF8, "application/json");
                     var uri = new Uri("https://api.notifications.example/api2/access/notification/markasread/" + arrayList[i]);
-                    await client.PutAsync(uri, response);
+                    await client.PutAsync(uri, content);
                 }
             }
             catch (Exception)
@@ -171,9 +171,9 @@ namespace IxviNor.Views
             var swipeitem = sender as SwipeItem;
             string Id = swipeitem.StyleId;
             string FrameRef = swipeitem.ClassId;
-            int FrameRef2 = int.Parse(FrameRef);
+            int FrameRefNumber = int.Parse(FrameRef);
             int FrameId = int.Parse(Id);
-            string FrameId2 = ListNotfciations[FrameId].id;
+            string NotificationId = ListNotfciations[FrameId].id;
             // The row is removed as itself, whatever rows were removed before it; the counters
             // below only follow the order of the deletes.
             View Row = MainLayout.Children.OfType<SwipeView>().First(v => v.RightItems.Contains(swipeitem));
@@ -184,16 +184,16 @@ namespace IxviNor.Views
                 loading.IsRunning = true;
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
 
-                var response = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(ListNotfciations[FrameId]), System.Text.Encoding.UTF8, "application/json");
-                var uri = new Uri("https://api.notifications.example/api2/access/notification/markasread/" + FrameId2);
-                var result1 = await client.PutAsync(uri, response);
-                var JsonTask1 = await result1.Content.ReadAsStringAsync();
+                var content = new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(ListNotfciations[FrameId]), System.Text.Encoding.UTF8, "application/json");
+                var uri = new Uri("https://api.notifications.example/api2/access/notification/markasread/" + NotificationId);
+                var result = await client.PutAsync(uri, content);
+                var resultJson = await result.Content.ReadAsStringAsync();
 
                 if (lowestnumber == -1)
                 {
-                    lowestnumber = FrameRef2;
+                    lowestnumber = FrameRefNumber;
                 }
-                if (JsonTask1.Contains("\"result\":true"))
+                if (resultJson.Contains("\"result\":true"))
                 {
                     // The cached list is what a rebuild reads, so it learns of the read mark too.
                     ListNotfciations[FrameId].read = "1";
@@ -201,31 +201,31 @@ namespace IxviNor.Views
                     if (FirstNumber == -1)
                     {
                         MainLayout.Children.Remove(Row);
-                        FirstNumber = FrameRef2;
-                        lowestnumber = FrameRef2;
+                        FirstNumber = FrameRefNumber;
+                        lowestnumber = FrameRefNumber;
                         HigherCount++;
                     }
-                    else if (FirstNumber < FrameRef2)
+                    else if (FirstNumber < FrameRefNumber)
                     {
                         //higher up the list goes up the number
                         MainLayout.Children.Remove(Row);
                         HigherCount++;
                     }
-                    else if (FirstNumber > FrameRef2)
+                    else if (FirstNumber > FrameRefNumber)
                     {
-                        if (FrameRef2 < lowestnumber)
+                        if (FrameRefNumber < lowestnumber)
                         {
                             //lowest is set
                             OldLowestNumber = lowestnumber;
-                            lowestnumber = FrameRef2;
+                            lowestnumber = FrameRefNumber;
                             MainLayout.Children.Remove(Row);
                         }
-                        if (FrameRef2 > lowestnumber)
+                        if (FrameRefNumber > lowestnumber)
                         {
                             //lowest is not set
-                            if (OldLowestNumber > FrameRef2)
+                            if (OldLowestNumber > FrameRefNumber)
                             {
-                                OldLowestNumber = FrameRef2;
+                                OldLowestNumber = FrameRefNumber;
                                 MainLayout.Children.Remove(Row);
                             }
                             else
@@ -278,20 +278,20 @@ namespace IxviNor.Views
                 }
                 if (FirstRun == 0)
                 {
-                    string yourJson = Preferences.Get("Notfications", "{" + "}");
-                    ListNotfciations = Newtonsoft.Json.JsonConvert.DeserializeObject<List<MyArray>>(yourJson);
+                    string NotificationsJson = Preferences.Get("Notfications", "{}");
+                    ListNotfciations = Newtonsoft.Json.JsonConvert.DeserializeObject<List<MyArray>>(NotificationsJson);
                     MainLayout.Children.Clear();
                 }
                 else
                 {
                     string Username = Preferences.Get("UserName", "No Password Saved for this account");
-                    HttpClient Connect = new HttpClient();
+                    HttpClient client = new HttpClient();
                     loading.IsRunning = true;
-                    Connect.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
+                    client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                     string url = "https://api.notifications.example/api2/access/notifications/" + Username;
-                    var content1 = await Connect.GetStringAsync(url);
-                    ListNotfciations = Newtonsoft.Json.JsonConvert.DeserializeObject<List<MyArray>>(content1);
-                    Preferences.Set("Notfications", content1);
+                    var NotificationsJson = await client.GetStringAsync(url);
+                    ListNotfciations = Newtonsoft.Json.JsonConvert.DeserializeObject<List<MyArray>>(NotificationsJson);
+                    Preferences.Set("Notfications", NotificationsJson);
                     FirstRun = 0;
                 }
                 int listcount = 0;
@@ -374,7 +374,7 @@ namespace IxviNor.Views
                         SwipeItems RightItems = new SwipeItems();
                         RightItems.Add(DeleteSwipeItem);
                         RightItems.Mode = SwipeMode.Reveal;
-                        var sw = new SwipeView
+                        var swipeView = new SwipeView
                         {
                             RightItems = RightItems,
                             Content = BackG
@@ -382,7 +382,7 @@ namespace IxviNor.Views
 
                         //Now we load the whole swip view into the main stack layout and continue the loop
 
-                        MainLayout.Children.Add(sw);
+                        MainLayout.Children.Add(swipeView);
                         NoDataImage.IsVisible = false;
                     }
                 }

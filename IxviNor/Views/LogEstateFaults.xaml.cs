@@ -96,7 +96,7 @@ namespace IxviNor.Views
         /// </summary>
         private void getestateissueCategories(object sender, EventArgs e)
         {
-            List<string> contacts = new List<string>();
+            List<string> categories = new List<string>();
 
             try
             {
@@ -115,22 +115,22 @@ namespace IxviNor.Views
 
                     for (int x = 0; x < MetaContactInfo.estateIssuesCategories.Count; x ++)
                     {
-                        contacts.Add(MetaContactInfo.estateIssuesCategories[x].type);
+                        categories.Add(MetaContactInfo.estateIssuesCategories[x].type);
                     }
                 }
                 else
                 {
-                    contacts.Add("Plumbing Issue");
-                    contacts.Add("Electrical fault");
-                    contacts.Add("Fibre Related Issue");
-                    contacts.Add("Foliage/Overgrowth Report");
-                    contacts.Add("Parking Violation");
-                    contacts.Add("Facility Query");
-                    contacts.Add("General Query");
-                    contacts.Add("Other");
+                    categories.Add("Plumbing Issue");
+                    categories.Add("Electrical fault");
+                    categories.Add("Fibre Related Issue");
+                    categories.Add("Foliage/Overgrowth Report");
+                    categories.Add("Parking Violation");
+                    categories.Add("Facility Query");
+                    categories.Add("General Query");
+                    categories.Add("Other");
                 }
 
-                picker.ItemsSource = contacts;
+                picker.ItemsSource = categories;
             }
             catch (Exception c)
             { 

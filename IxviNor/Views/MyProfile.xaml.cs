@@ -189,10 +189,10 @@ namespace IxviNor.Views
                     PushIdDetails.IsEnabled = true;
                 }
                 this.UserName.Text = UserName;
-                var clientrefeset = new HttpClient();
+                var client = new HttpClient();
                 loading.IsRunning = true;
-                clientrefeset.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
-                var result = await clientrefeset.GetStringAsync("https://api.portal.example/api2/access/profile/" + UserName);
+                client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
+                var result = await client.GetStringAsync("https://api.portal.example/api2/access/profile/" + UserName);
                 var profileresult = JsonConvert.DeserializeObject<Profile>(result);
                 if (profileresult.result == true)
                 {

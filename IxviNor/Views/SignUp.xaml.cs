@@ -46,8 +46,7 @@ namespace IxviNor.Views
                 NewUser.password = EnteredPassword.Text;
                 NewUser.confirm = EnteredConfirmPassword.Text;
 
-                string email_without_spaces1 = NewUser.email.Replace(" ", string.Empty);
-                NewUser.email = email_without_spaces1;
+                NewUser.email = NewUser.email.Replace(" ", string.Empty);
                 string json = JsonConvert.SerializeObject(NewUser);
                 StringContent content = new StringContent(json, Encoding.UTF8, "application/json");
 
@@ -81,9 +80,9 @@ namespace IxviNor.Views
                     }
                     else if (ReceivedData.result == false)
                     {
-                        HttpResponseMessage response3 = await client.DeleteAsync("https://portal.residence-hub.example/api2/access/user/" + PhoneNumber);
-                        ReceivedData ReceivedData1 = JsonConvert.DeserializeObject<ReceivedData>(await response3.Content.ReadAsStringAsync());
-                        if (ReceivedData1.result)
+                        HttpResponseMessage deleteResponse = await client.DeleteAsync("https://portal.residence-hub.example/api2/access/user/" + PhoneNumber);
+                        ReceivedData DeleteResult = JsonConvert.DeserializeObject<ReceivedData>(await deleteResponse.Content.ReadAsStringAsync());
+                        if (DeleteResult.result)
                         {
                             json = JsonConvert.SerializeObject(NewUser);
                             content = new StringContent(json, Encoding.UTF8, "application/json");
