@@ -176,12 +176,11 @@ namespace IxviNor.Views
 
                 var EstateLists = Preferences.Get("EstateList", "SelectEstate");
 
-                var EstateListsInfo = new List<MyArray>();
 
                 // The stored value defaults to "SelectEstate" when no list was saved, which is not
                 // valid JSON, so deserializing throws and the catch block handles it; no cards are
                 // added and the no-contacts image stays visible.
-                EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateLists);
+                var EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateLists);
 
                 // Only the last entry of a run of equal adjacent names is fetched; the next branch
                 // skips an entry whose name matches the one after it. With names A, A, B the

@@ -1195,8 +1195,7 @@ namespace IxviNor.Views
                             using var clientNotfi = new HttpClient();
                             clientNotfi.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                             var responseNotfi = await clientNotfi.GetStringAsync("https://portal.example/api2/access/notifications/" + Preferences.Get("UserName", "No Password Saved for this account"));
-                            var MyNotfi = new List<MyArrayNotfi>();
-                            MyNotfi = JsonConvert.DeserializeObject<List<MyArrayNotfi>>(responseNotfi);
+                            var MyNotfi = JsonConvert.DeserializeObject<List<MyArrayNotfi>>(responseNotfi);
                             // Only the first entry of the response is read, so this assumes the
                             // server lists the newest notification first. An empty list would
                             // throw here, and the catch below turns that into a 5 second wait.
@@ -1228,8 +1227,7 @@ namespace IxviNor.Views
                         {
 
                             string Estates = Preferences.Get("EstateList", "SelectEstate");
-                            List<MyArray> SelectedEstate = new List<MyArray> { };
-                            SelectedEstate = JsonConvert.DeserializeObject<List<MyArray>>(Estates);
+                            List<MyArray> SelectedEstate = JsonConvert.DeserializeObject<List<MyArray>>(Estates);
 
 
                             var httpClient = new HttpClient();
@@ -1250,8 +1248,7 @@ namespace IxviNor.Views
                                     var response = await httpClient.GetStringAsync("https://portal.example/api2/access/newsletters/" + SelectedEstate[i].id);
 
 
-                                    var MyValues = new List<NewslettersData>();
-                                    MyValues = JsonConvert.DeserializeObject<List<NewslettersData>>(response);
+                                    var MyValues = JsonConvert.DeserializeObject<List<NewslettersData>>(response);
                                     // An empty JSON array means this estate has no newsletters.
                                     // Checking for it first avoids indexing into an empty list.
                                     if (!response.Equals("[]"))

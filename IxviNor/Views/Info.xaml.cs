@@ -55,8 +55,7 @@ namespace IxviNor.Views
                 // The fallback "SelectEstate" is not JSON. If no list is saved, deserialization
                 // throws, and the catch below shows no alert for that message.
                 string EstateListJson = Preferences.Get("EstateList", "SelectEstate");
-                List<MyArray> EstateListsInfo = new List<MyArray>();
-                EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateListJson);
+                List<MyArray> EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateListJson);
 
                 for (int i= 0; i < EstateListsInfo.Count; i++)
                 {

@@ -528,9 +528,8 @@ namespace IxviNor.Views
             string EstateList = Preferences.Get("EstateList", "SelectEstate");
             if (!EstateList.Equals("SelectEstate"))
             {
-                List<MyArray> EstateListsInfo = new List<MyArray>();
                 int count = 0;
-                EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateList);
+                List<MyArray> EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateList);
                 HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_X_API_KEY");
 
@@ -541,8 +540,7 @@ namespace IxviNor.Views
                         string NewsLetterList2 = await client.GetStringAsync("https://portal.example/api2/access/newsletters/" + EstateListsInfo[x].id);
                         if (!NewsLetterList2.Equals("[]"))
                         {
-                            List<NewslettersData> JsonnewsletterResponce = new List<NewslettersData>();
-                            JsonnewsletterResponce = JsonConvert.DeserializeObject<List<NewslettersData>>(NewsLetterList2);
+                            List<NewslettersData> JsonnewsletterResponce = JsonConvert.DeserializeObject<List<NewslettersData>>(NewsLetterList2);
 
                             DateTime newsLetterDate = DateTime.Parse(JsonnewsletterResponce[0].date);
                             DateTime checkeddate = Preferences.Get("LastCheckedDate", newsLetterDate);
@@ -571,8 +569,7 @@ namespace IxviNor.Views
                             string NewsLetterList = await client.GetStringAsync("https://portal.example/api2/access/newsletters/" + EstateListsInfo[x].id);
                             if (!NewsLetterList.Equals("[]"))
                             {
-                                List<NewslettersData> JsonnewsletterResponce = new List<NewslettersData>();
-                                JsonnewsletterResponce = JsonConvert.DeserializeObject<List<NewslettersData>>(NewsLetterList);
+                                List<NewslettersData> JsonnewsletterResponce = JsonConvert.DeserializeObject<List<NewslettersData>>(NewsLetterList);
 
                                 DateTime newsLetterDate = DateTime.Parse(JsonnewsletterResponce[0].date);
                                 DateTime checkeddate = Preferences.Get("LastCheckedDate", newsLetterDate);
@@ -610,8 +607,7 @@ namespace IxviNor.Views
                 string EstateList = await client.GetStringAsync("https://portal.example/api2/access/estates/" + SavedUserName);
                 if (EstateList.Contains("id"))
                 {
-                    List<MyArray> EstateListsInfo = new List<MyArray>();
-                    EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateList);
+                    List<MyArray> EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateList);
 
                     for (int x = 0; x <= EstateListsInfo.Count - 1; x++)
                     {

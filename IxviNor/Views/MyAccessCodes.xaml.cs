@@ -243,10 +243,9 @@ namespace IxviNor.Views {
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                 string EstateLists = Preferences.Get("EstateList", "SelectEstate");
                 string SavedUserName = Preferences.Get("UserName", "No Account Linked to this device, Please sign up using your cell phone number.");
-                List<MyArray> EstateListsInfo = new List<MyArray>();
                 // A missing estate list leaves the default "SelectEstate", which is not JSON, so
                 // deserializing throws and lands in the catch, which shows the exception.
-                EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateLists);
+                List<MyArray> EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(EstateLists);
                 // datacount numbers every banner across all estates from 1, and that number is
                 // both the button StyleId and the suffix of the RevokeKW, RevokeCode and
                 // ShareMessage preference keys, so a button finds its code by key.

@@ -113,8 +113,7 @@ namespace IxviNor.Views
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                 string ContactsJson = await client.GetStringAsync("https://portal.example/api2/access/contacts/" + UserName);
 
-                List<MyArray> serializedData = new List<MyArray>();
-                serializedData = JsonConvert.DeserializeObject<List<MyArray>>(ContactsJson);
+                List<MyArray> serializedData = JsonConvert.DeserializeObject<List<MyArray>>(ContactsJson);
                 // Only the first three contacts fill the labels. Any further entries are ignored,
                 // and labels for missing entries keep their previous text.
                 for (int i = 0; i < serializedData.Count; i++)

@@ -81,9 +81,8 @@ namespace IxviNor.Views
                 client.DefaultRequestHeaders.Add("x-api-key", "YOUR_API_KEY");
                 var dataValues = await client.GetStringAsync(ServiceUrl);
 
-                var MyArrayRecords = new List<MyArray>();
                 // A null or empty body gives no records, leaving every slot empty.
-                MyArrayRecords = JsonConvert.DeserializeObject<List<MyArray>>(dataValues);
+                var MyArrayRecords = JsonConvert.DeserializeObject<List<MyArray>>(dataValues);
                 // Only the first three records fill the three slots, in the order the server
                 // returns them; extra records are ignored, and slots past the end of a shorter
                 // list are emptied back to Add slots.

@@ -88,8 +88,7 @@ namespace IxviNor.Views
             // Here nothing catches it, unlike in GetEstates.
             string JsonList = Preferences.Get("EstateList", "SelectEstate");
 
-            List<MyArray> EstateListsInfo = new List<MyArray>();
-            EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(JsonList);
+            List<MyArray> EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(JsonList);
 
             int total = 0;
             // Every stored record whose name matches the chosen estate is counted; the first
@@ -162,8 +161,7 @@ namespace IxviNor.Views
 
             try
             {
-                List<MyArray> EstateListsInfo = new List<MyArray>();
-                EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(JsonList);
+                List<MyArray> EstateListsInfo = JsonConvert.DeserializeObject<List<MyArray>>(JsonList);
 
                 bool IsExit = Preferences.Get("IsExit", false);
                
