@@ -244,7 +244,7 @@ namespace IxviNor.Views
                                 HorizontalTextAlignment = TextAlignment.Center,
                                 TextColor = TextColour,
                             };
-                            Switch NewSlider = new Switch
+                            Switch NewSwitch = new Switch
                             {
                                 HorizontalOptions = LayoutOptions.Center,
                                 OnColor = Color.Green,
@@ -255,9 +255,9 @@ namespace IxviNor.Views
                             await Task.Delay(50);
                             multiStack.Children.Add(NewLabel);
                             await Task.Delay(50);
-                            multiStack.Children.Add(NewSlider);
+                            multiStack.Children.Add(NewSwitch);
                             await Task.Delay(50);
-                            NewSlider.Toggled += OnDynamicSwitchToggled;
+                            NewSwitch.Toggled += OnDynamicSwitchToggled;
                         }
 
                         // multiStack is removed and added again on every pass, which keeps it
@@ -511,10 +511,10 @@ namespace IxviNor.Views
             {
                 try
                 {
-                    string MetaData2 = Preferences.Get("MetaData" + keyword, "null");
-                    if (MetaData2.Contains("ContractorsPermissionFormContact"))
+                    string MetaData = Preferences.Get("MetaData" + keyword, "null");
+                    if (MetaData.Contains("ContractorsPermissionFormContact"))
                     {
-                        MetaDataStructer json = JsonConvert.DeserializeObject<MetaDataStructer>(MetaData2);
+                        MetaDataStructer json = JsonConvert.DeserializeObject<MetaDataStructer>(MetaData);
                         string tempFormValue;
 
                         if(pickerEmailContacts.SelectedIndex == -1)
@@ -569,10 +569,10 @@ namespace IxviNor.Views
         /// </summary>
         async void OnDynamicSwitchToggled(System.Object sender, System.EventArgs e)
         {
-            Switch switchExpression = sender as Switch;
+            Switch toggledSwitch = sender as Switch;
             // The toggled switch is hidden so the same group cannot be added twice from it.
             // Further copies come only through the new "Add Another" switch.
-            switchExpression.IsVisible = false;
+            toggledSwitch.IsVisible = false;
             string MetaData = Preferences.Get("MetaData" + keyword, "null");
 
             if (MetaData.Contains("formData"))
@@ -582,15 +582,15 @@ namespace IxviNor.Views
 
                 // StyleId always holds the integer index set when the switch was created, either a
                 // tickbox switch or an "Add Another" switch copying it.
-                x = int.Parse(switchExpression.StyleId);
+                x = int.Parse(toggledSwitch.StyleId);
 
-                if (switchExpression.IsToggled == true)
+                if (toggledSwitch.IsToggled == true)
                 {
                     // From the second copy on, the "Add Another" label of the switch just toggled
                     // is removed; a tickbox's own label stays.
                     if (intAddCount > 1)
                     {
-                        var index = multiStack.Children.IndexOf(switchExpression);
+                        var index = multiStack.Children.IndexOf(toggledSwitch);
                         if (index > 0 && (multiStack.Children[index - 1] as Label)?.Text == "Add Another ?")
                             multiStack.Children.RemoveAt(index - 1);
                     }
@@ -634,7 +634,7 @@ namespace IxviNor.Views
                         };
                         Switch AddAnotherSwitch = new Switch
                         {
-                            StyleId = switchExpression.StyleId,
+                            StyleId = toggledSwitch.StyleId,
                             HorizontalOptions = LayoutOptions.Center
                         };
 

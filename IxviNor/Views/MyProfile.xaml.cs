@@ -293,13 +293,13 @@ namespace IxviNor.Views
 
                 var content = new StringContent(JsonConvert.SerializeObject("null"), Encoding.UTF8, "application/json");
                 var uri = new Uri("https://api.portal.example/api2/access/usermeta/" + UserName);
-                var clientnewuserdelete = new HttpClient()
+                var client = new HttpClient()
                 {
                     DefaultRequestHeaders = { { "x-api-key", "YOUR_API_KEY" } }
                 };
 
                 HttpResponseMessage deleteresponse = null;
-                try { deleteresponse = await clientnewuserdelete.PutAsync(uri, content); } catch (Exception) { }
+                try { deleteresponse = await client.PutAsync(uri, content); } catch (Exception) { }
                 if (deleteresponse == null || !deleteresponse.IsSuccessStatusCode)
                 {
                     await DisplayAlert("Delete My Account", "Your account could not be deleted, please try again.", "Okay");
@@ -471,15 +471,15 @@ namespace IxviNor.Views
 
                 var content = new StringContent(JsonConvert.SerializeObject(newUser), Encoding.UTF8, "application/json");
                 var uri = new Uri("https://api.portal.example/api2/access/profile/" + UserName.Text);
-                var clientnewuser = new HttpClient()
+                var client = new HttpClient()
                 {
                     DefaultRequestHeaders = { { "x-api-key", "YOUR_API_KEY" } }
                 };
 
 
-                var response = await clientnewuser.PutAsync(uri, content);
-                var newuser = JsonConvert.DeserializeObject<Response>(await response.Content.ReadAsStringAsync());
-                if (newuser.result == true)
+                var response = await client.PutAsync(uri, content);
+                var updateResult = JsonConvert.DeserializeObject<Response>(await response.Content.ReadAsStringAsync());
+                if (updateResult.result == true)
                 {
                     await DisplayAlert("Update", "Account Updated", "CANCEL", "OK");
                 }
