@@ -9,7 +9,7 @@ namespace IxviNor.Tests
         const string SideGate = "{\"type\":\"access\",\"panel\":\"OH-SIDE\",\"lane\":\"2\"}";
 
         [Fact]
-        public void J10_ScanOpensAFencedGateOnceThePhoneIsInRange()
+        public void ScanOpensAFencedGateOnceThePhoneIsInRange()
         {
             LoggedIn("0821111111", "111111");
             Tap("tile2: scan.png");
@@ -88,7 +88,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J11_FaultIsMailedToTheEstateWithCategoryCommentLocationAndPhoto()
+        public void FaultIsMailedToTheEstateWithCategoryCommentLocationAndPhoto()
         {
             LoggedInWithMetadata("0821111111", "111111");
             Phone.OnUi(() => Xamarin.Forms.Shell.Current.GoToAsync("LogEstateFaults"));
@@ -120,7 +120,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J12_EstateContactsDialMailAndHideOneCharacterValues()
+        public void EstateContactsDialMailAndHideOneCharacterValues()
         {
             LoggedInWithMetadata("0821111111", "111111");
             Phone.OnUi(() => Xamarin.Forms.Shell.Current.GoToAsync("EstateContacts"));
@@ -135,7 +135,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J13_PanicIsSentToTheContactsAndCancelled()
+        public void PanicIsSentToTheContactsAndCancelled()
         {
             LoggedIn("0821111111", "111111");
             var panic = Tap("tile5: panic.png");

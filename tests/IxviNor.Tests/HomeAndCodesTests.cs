@@ -11,7 +11,7 @@ namespace IxviNor.Tests
         T Pref<T>(Func<T> read) => Phone.OnUi(read);
 
         [Fact]
-        public void J5_HomeTilesFollowTheEstateLayoutAndKeepTheDarkMode()
+        public void HomeTilesFollowTheEstateLayoutAndKeepTheDarkMode()
         {
             var home = LoggedInWithMetadata("0821111111", "111111");
             Assert.Contains("tile1: notifications.png -> CourtesyNotfications", home);
@@ -67,7 +67,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J6_EntryCodeForAChosenDayIsGeneratedSharedAndRevoked()
+        public void EntryCodeForAChosenDayIsGeneratedSharedAndRevoked()
         {
             LoggedIn("0821111111", "111111");
             Phone.OnUi(() => { Preferences.Set("StandLocation", (string)null); return 0; });
@@ -138,7 +138,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J7_SeveralEstatesAreChosenByNameAndCodeTypesByButton()
+        public void SeveralEstatesAreChosenByNameAndCodeTypesByButton()
         {
             LoggedIn("0823333333", "333333");
             var list = Tap("tile0: entry.png");
@@ -161,7 +161,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J8_ExitCodeIsAskedForOneExitAndShared()
+        public void ExitCodeIsAskedForOneExitAndShared()
         {
             LoggedIn("0821111111", "111111");
             var shown = Tap("tile1: exit.png");
@@ -183,7 +183,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J9_MyAccessCodesListsLiveCodesAndRevokesThem()
+        public void MyAccessCodesListsLiveCodesAndRevokesThem()
         {
             LoggedIn("0821111111", "111111");
             Tap("tile0: entry.png");

@@ -11,7 +11,7 @@ namespace IxviNor.Tests
     public class NoticesInfoAndViewersTests : Harness
     {
         [Fact]
-        public void J14_UnreadNotificationsAreListedAndMarkedReadBySelectionOrSwipe()
+        public void UnreadNotificationsAreListedAndMarkedReadBySelectionOrSwipe()
         {
             LoggedInWithMetadata("0821111111", "111111");
             var list = Tap("tile1:");
@@ -85,7 +85,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J15_NewslettersListNewestFirstAndOpenTheirPdf()
+        public void NewslettersListNewestFirstAndOpenTheirPdf()
         {
             var old = new System.DateTime(2026, 1, 1).ToBinary();
             LoggedInWithMetadata("0821111111", "111111", $",\"LastCheckedDate\":\"{old}\"");
@@ -106,7 +106,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J16_InfoItemsOpenThePdfViewerOrTheBrowserAndTheManual()
+        public void InfoItemsOpenThePdfViewerOrTheBrowserAndTheManual()
         {
             LoggedIn("0823333333", "333333");
             Phone.WaitIdle();
@@ -125,7 +125,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J22_ScannerPluginShowsItsTextsAndCancelClosesIt()
+        public void ScannerPluginShowsItsTextsAndCancelClosesIt()
         {
             LoggedIn("0821111111", "111111");
             var view = Phone.OnUi(() =>
@@ -146,7 +146,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J23_SavedPdfIsShownWithItsNameAndTheBackTapReturns()
+        public void SavedPdfIsShownWithItsNameAndTheBackTapReturns()
         {
             LoggedIn("0821111111", "111111");
             var pdf = Path.Combine(Phone.DataFolder, "note.pdf");

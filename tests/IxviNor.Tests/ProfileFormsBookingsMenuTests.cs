@@ -21,7 +21,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J17_ProfileIsLoadedSavedAndItsPinChanged()
+        public void ProfileIsLoadedSavedAndItsPinChanged()
         {
             LoggedIn("0821111111", "111111");
             Tap("Slider");
@@ -86,7 +86,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J18_ContractorsFormWritesThePdfShowsItAndMailsTheChosenGroup()
+        public void ContractorsFormWritesThePdfShowsItAndMailsTheChosenGroup()
         {
             LoggedInWithMetadata("0821111111", "111111");
             Go("ContractorsPermissionForm");
@@ -116,7 +116,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J19_FreeSlotIsBookedOnceListedAndDeleted()
+        public void FreeSlotIsBookedOnceListedAndDeleted()
         {
             LoggedInWithMetadata("0821111111", "111111");
             Go("FacilitiesBooking");
@@ -171,7 +171,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J20_SideMenuFollowsTheFlagsAfterTheShellIsBuiltAgainAndLogoutReturnsToLogin()
+        public void SideMenuFollowsTheFlagsAfterTheShellIsBuiltAgainAndLogoutReturnsToLogin()
         {
             LoggedInWithMetadata("0821111111", "111111");
             Phone.Dispose();
@@ -195,7 +195,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J21_PushIdOfTheConfiguredAppReachesTheProfile()
+        public void PushIdOfTheConfiguredAppReachesTheProfile()
         {
             LoggedIn("0821111111", "111111");
             Assert.Contains("push: subscribed to app YOUR_ONESIGNAL_APP_ID_1 as ", string.Join("\n", Phone.DeviceLog));

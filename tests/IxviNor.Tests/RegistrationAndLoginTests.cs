@@ -26,7 +26,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J1_NewResidentRegistersWithOneTimePinAndLandsOnLogin()
+        public void NewResidentRegistersWithOneTimePinAndLandsOnLogin()
         {
             var pin = OneTimePinFor("0826666666");
             Type("EnteredPin", "000000");
@@ -93,7 +93,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J2_ResidentLogsInByPinAndOpensTheShellOnHome()
+        public void ResidentLogsInByPinAndOpensTheShellOnHome()
         {
             Start(Registered("0821111111", ",\"UseBiometrics\":\"False\"", "111111"));
             Assert.Contains("Please Enter a Password", Tap("LOGIN"));
@@ -168,7 +168,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J3_ForgotPinMailsThePinToTheResident()
+        public void ForgotPinMailsThePinToTheResident()
         {
             Start(Registered("0821111111", ",\"UseBiometrics\":\"False\""));
             Tap("I FORGOT MY 6 DIGIT PIN");
@@ -177,7 +177,7 @@ namespace IxviNor.Tests
         }
 
         [Fact]
-        public void J4_RegisterButtonOpensOtpUnlessTheAccountIsBlocked()
+        public void RegisterButtonOpensOtpUnlessTheAccountIsBlocked()
         {
             Start(Registered("0821111111", ",\"UseBiometrics\":\"False\""));
             Assert.Contains("== OTP", Tap("REGISTER"));
