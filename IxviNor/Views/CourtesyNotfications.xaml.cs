@@ -18,8 +18,6 @@ namespace IxviNor.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CourtesyNotfications : ContentPage
     {
-        int HigherCount;
-        int LowerCount;
         int CheckBoxCount;
         List<MyArray> ListNotfciations = new List<MyArray>();
         public CourtesyNotfications()
@@ -49,20 +47,12 @@ namespace IxviNor.Views
             }
         }
 
-        int FirstNumber = -1;
-        int lowestnumber = -1;
-        int OldLowestNumber = -1;
         int FirstRun = 1;
         System.Collections.ArrayList arrayList = new System.Collections.ArrayList();
         System.Collections.ArrayList arrayListCount = new System.Collections.ArrayList();
 
         protected async override void OnAppearing()
         {
-            HigherCount = 0;
-            LowerCount = 0;
-            FirstNumber = -1;
-            lowestnumber = -1;
-            OldLowestNumber = -1;
             FirstRun = 1;
             DeleteButton.IsVisible = false;
             DeleteLabel.IsVisible = false;
@@ -106,12 +96,6 @@ namespace IxviNor.Views
         }
         async void Delete_Selected(object sender, EventArgs e)
         {
-            HigherCount = 0;
-            LowerCount = 0;
-            FirstNumber = -1;
-            lowestnumber = -1;
-            OldLowestNumber = -1;
-
             DeleteButton.IsVisible = false;
             DeleteLabel.IsVisible = false;
 
@@ -170,12 +154,9 @@ namespace IxviNor.Views
         {
             var swipeitem = sender as SwipeItem;
             string Id = swipeitem.StyleId;
-            string FrameRef = swipeitem.ClassId;
-            int FrameRefNumber = int.Parse(FrameRef);
             int FrameId = int.Parse(Id);
             string NotificationId = ListNotfciations[FrameId].id;
-            // The row is removed as itself, whatever rows were removed before it; the counters
-            // below only follow the order of the deletes.
+            // The row is removed as itself, whatever rows were removed before it.
             View Row = MainLayout.Children.OfType<SwipeView>().First(v => v.RightItems.Contains(swipeitem));
 
             try
@@ -189,53 +170,12 @@ namespace IxviNor.Views
                 var result = await client.PutAsync(uri, content);
                 var resultJson = await result.Content.ReadAsStringAsync();
 
-                if (lowestnumber == -1)
-                {
-                    lowestnumber = FrameRefNumber;
-                }
                 if (resultJson.Contains("\"result\":true"))
                 {
                     // The cached list is what a rebuild reads, so it learns of the read mark too.
                     ListNotfciations[FrameId].read = "1";
                     Preferences.Set("Notfications", Newtonsoft.Json.JsonConvert.SerializeObject(ListNotfciations));
-                    if (FirstNumber == -1)
-                    {
-                        MainLayout.Children.Remove(Row);
-                        FirstNumber = FrameRefNumber;
-                        lowestnumber = FrameRefNumber;
-                        HigherCount++;
-                    }
-                    else if (FirstNumber < FrameRefNumber)
-                    {
-                        //higher up the list goes up the number
-                        MainLayout.Children.Remove(Row);
-                        HigherCount++;
-                    }
-                    else if (FirstNumber > FrameRefNumber)
-                    {
-                        if (FrameRefNumber < lowestnumber)
-                        {
-                            //lowest is set
-                            OldLowestNumber = lowestnumber;
-                            lowestnumber = FrameRefNumber;
-                            MainLayout.Children.Remove(Row);
-                        }
-                        if (FrameRefNumber > lowestnumber)
-                        {
-                            //lowest is not set
-                            if (OldLowestNumber > FrameRefNumber)
-                            {
-                                OldLowestNumber = FrameRefNumber;
-                                MainLayout.Children.Remove(Row);
-                            }
-                            else
-                            {
-                                MainLayout.Children.Remove(Row);
-                            }
-                        }
-                        LowerCount++;
-                        HigherCount++;
-                    }
+                    MainLayout.Children.Remove(Row);
                     loading.IsRunning = false;
                 }
                 else
