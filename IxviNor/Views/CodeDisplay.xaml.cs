@@ -57,11 +57,9 @@ namespace IxviNor.Views
             else
             {
                 string shareText = string.Empty;
-                // With no stored code this deserializes to null, and there is nothing to share.
-                Code accessCode = JsonConvert.DeserializeObject<Code>(Preferences.Get("AccessCode", "null"));
+                Code accessCode = await StoredCode();
                 if (accessCode == null)
                 {
-                    await DisplayAlert("No Code", "There is no access code on this device.", "Okay");
                     return;
                 }
 
@@ -93,10 +91,9 @@ namespace IxviNor.Views
         {
             // Reads the code fresh from preferences on each tap, so a code stored after the page
             // opened is shared.
-            Code code = JsonConvert.DeserializeObject<Code>(Preferences.Get("AccessCode", "null"));
+            Code code = await StoredCode();
             if (code == null)
             {
-                await DisplayAlert("No Code", "There is no access code on this device.", "Okay");
                 return;
             }
             await Share.RequestAsync(new ShareTextRequest
@@ -109,6 +106,20 @@ namespace IxviNor.Views
 
 
         /// <summary>
+        /// The stored access code. With none stored this deserializes to null, and the resident is
+        /// told there is no code.
+        /// </summary>
+        async System.Threading.Tasks.Task<Code> StoredCode()
+        {
+            Code code = JsonConvert.DeserializeObject<Code>(Preferences.Get("AccessCode", "null"));
+            if (code == null)
+            {
+                await DisplayAlert("No Code", "There is no access code on this device.", "Okay");
+            }
+            return code;
+        }
+
+        /// <summary>
         /// Cancels the code.
         /// </summary>
         private async void CancelCode(object sender, EventArgs e)
@@ -118,10 +129,9 @@ namespace IxviNor.Views
             {
                 string userName = Preferences.Get("UserName", "No Account Linked to this device, Please sign up using your cell phone number.");
                 string estateKeyword = Preferences.Get("SignleEstateKW", "null");
-                Code accessCode = JsonConvert.DeserializeObject<Code>(Preferences.Get("AccessCode", "null"));
+                Code accessCode = await StoredCode();
                 if (accessCode == null)
                 {
-                    await DisplayAlert("No Code", "There is no access code on this device.", "Okay");
                     return;
                 }
 
