@@ -79,6 +79,17 @@ namespace IxviNor.Views
             GetLocation();
         }
 
+        protected override void OnAppearing()
+        {
+            // The side menu's entry shows the same page each time: once its location loop has
+            // ended, set it going again as the constructor does.
+            if (!Run)
+            {
+                Run = true;
+                GetLocation();
+            }
+        }
+
         async void Home_Clicked(object sender, EventArgs e)
         {
             Run = false;

@@ -931,6 +931,12 @@ namespace IxviNor.Views
                         "IxviNor.Images.notifications.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
 
             }
+            // A newsletter tap writes its own address into "NewsletterURL", so the manual tile
+            // writes the manual's again before the viewer reads it.
+            if (PageToLoad.Equals("MainPage"))
+            {
+                Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
+            }
             // Navigation uses the route stored in StyleId. A tile without one would pass a null
             // route.
             await Shell.Current.GoToAsync(PageToLoad);

@@ -103,6 +103,10 @@ namespace IxviNor.Tests
             Assert.Contains("page 1: December at Oak HillHoliday gate hours.", WaitFor("page 1:"));
             Assert.DoesNotContain("(busy)", Phone.Screen);
             Assert.Contains("Syncfusion trial", Phone.Screen);
+            Do("back");
+            Tap("homewhite.png");
+            Tap("tile5: app manual.png");
+            Assert.Contains("IxviNor app manual", WaitFor("page 1:"));
         }
 
         [Fact]

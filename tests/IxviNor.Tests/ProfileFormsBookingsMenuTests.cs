@@ -183,6 +183,12 @@ namespace IxviNor.Tests
             Assert.Contains("== BarcodeScan", Tap("menu Scan To Entry/Exit"));
             Tap("HeaderImage");
             WaitFor("== HomePage");
+            Tap("Slider");
+            Tap("menu Scan To Entry/Exit");
+            Do("gps -25.7500 28.1900");
+            Do("scan {\"type\":\"access\",\"panel\":\"OH-MAIN\",\"lane\":\"1\"}");
+            WaitFor("== HomePage");
+            Assert.Equal(new[] { "OH-MAIN lane 1 opened for 0821111111" }, Portal.GateLog);
             var blank = Tap("Slider").Split('\n').Single(l => l.TrimEnd().EndsWith("] menu"));
             Assert.Contains("== LoginPage", Do("tap " + Number(blank)));
             Type("EnteredPassword", "111111");
