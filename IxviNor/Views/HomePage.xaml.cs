@@ -281,9 +281,6 @@ namespace IxviNor.Views
                 else if (MetaData.appLayout[0].tileName.Equals("app_manual"))
                 {
                     tile0.StyleId = "MainPage";
-                    // The manual tile reuses the "NewsletterURL" key, and the "MainPage" route
-                    // displays whatever PDF that key holds.
-                    Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
                     tile0.Source = ImageSource.FromResource(
                     "IxviNor.Images.app manual.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile0.Clicked += this.LoadPage_Clicked;
@@ -377,7 +374,6 @@ namespace IxviNor.Views
                 else if (MetaData.appLayout[1].tileName.Equals("app_manual"))
                 {
                     tile1.StyleId = "MainPage";
-                    Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
                     tile1.Source = ImageSource.FromResource(
                     "IxviNor.Images.app manual.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile1.Clicked += this.LoadPage_Clicked;
@@ -473,7 +469,6 @@ namespace IxviNor.Views
                 else if (MetaData.appLayout[2].tileName.Equals("app_manual"))
                 {
                     tile2.StyleId = "MainPage";
-                    Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
                     tile2.Source = ImageSource.FromResource(
                     "IxviNor.Images.app manual.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile2.Clicked += this.LoadPage_Clicked;
@@ -565,7 +560,6 @@ namespace IxviNor.Views
                 else if (MetaData.appLayout[3].tileName.Equals("app_manual"))
                 {
                     tile3.StyleId = "MainPage";
-                    Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
                     tile3.Source = ImageSource.FromResource(
                     "IxviNor.Images.app manual.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile3.Clicked += this.LoadPage_Clicked;
@@ -658,7 +652,6 @@ namespace IxviNor.Views
                 else if (MetaData.appLayout[4].tileName.Equals("app_manual"))
                 {
                     tile4.StyleId = "MainPage";
-                    Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
                     tile4.Source = ImageSource.FromResource(
                     "IxviNor.Images.app manual.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile4.Clicked += this.LoadPage_Clicked;
@@ -749,7 +742,6 @@ namespace IxviNor.Views
                 else if (MetaData.appLayout[5].tileName.Equals("app_manual"))
                 {
                     tile5.StyleId = "MainPage";
-                    Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
                     tile5.Source = ImageSource.FromResource(
                     "IxviNor.Images.app manual.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
                     tile5.Clicked += this.LoadPage_Clicked;
@@ -931,8 +923,9 @@ namespace IxviNor.Views
                         "IxviNor.Images.notifications.png", typeof(ImageResourceExtension).GetTypeInfo().Assembly);
 
             }
-            // A newsletter tap writes its own address into "NewsletterURL", so the manual tile
-            // writes the manual's again before the viewer reads it.
+            // The manual tile reuses the "NewsletterURL" key, and the "MainPage" route displays
+            // whatever PDF that key holds, so the tap writes the manual's address there, as a
+            // newsletter tap writes its own.
             if (PageToLoad.Equals("MainPage"))
             {
                 Preferences.Set("NewsletterURL", "https://files.example/app-manual.pdf");
